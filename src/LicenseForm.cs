@@ -78,6 +78,21 @@ partial class LicenseForm : Form
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw))).Substring(0, 16);
     }
 
+    /// <summary>
+    /// First non-empty value of one property across the instances of a WMI class. Where WMI is
+    /// missing the query throws, and GetHardwareId falls back.
+    /// </summary>
+    private static string GetWmiValue(string wmiClass, string property)
+    {
+        using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
+        foreach (ManagementObject obj in searcher.Get())
+        {
+            string value = obj[property]?.ToString()?.Trim() ?? "";
+            if (value.Length > 0) return value;
+        }
+        return "";
+    }
+
     private static string GetMachineGuid()
     {
         try

@@ -72,7 +72,7 @@ static class TerminalIdentity
                     // If two data folders name the same install dir, the later one enumerated
                     // wins.
                     dirMap[dir] = new TerminalInfo(Path.Combine(folder, "MQL5", "Files"),
-                                                   CleanFolderName(dir, id), id, portable: false);
+                                                   CleanFolderName(dir, id), id, Portable: false);
                 }
                 catch { }
             }
@@ -92,7 +92,7 @@ static class TerminalIdentity
             string filesFolder = Path.Combine(exeDir, "MQL5", "Files");
             if (Directory.Exists(filesFolder))
                 result[pid] = new TerminalInfo(filesFolder, CleanFolderName(exeDir, Path.GetFileName(exeDir)),
-                                               TerminalIdentity.PortableId(exeDir), portable: true);
+                                               TerminalIdentity.PortableId(exeDir), Portable: true);
         }
         return result;
     }

@@ -1,5 +1,3 @@
-namespace CybeNo;
-
 // Bitácora diaria: modo "antes del trading" (números, 8 compromisos + firma)
 // y modo "después del trading".
 internal sealed partial class JournalForm : Form

@@ -1,5 +1,3 @@
-namespace CybeNo;
-
 /// <summary>
 /// Folders and identity of a detected trading terminal; Portable marks a terminal running in
 /// portable mode.

@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using static System.Net.Mime.MediaTypeNames;
 
-namespace ForestBotNS
-{
     internal partial class MainForm
     {
         /// <summary>
@@ -56,4 +54,3 @@ namespace ForestBotNS
             catch { /* an unreadable halt file must not throw */ }
         }
     }
-}
