@@ -88,14 +88,18 @@ internal class CachedStatus
         return true;
     }
 
-    // Only a cache without a tick snapshot whose wall-clock age is within maxDays passes.
+    // True when the cache's wall-clock age is within maxDays and, when a tick snapshot exists and
+    // no reboot happened since, the monotonic elapsed time agrees with it.
     public bool IsGraceWindowValid(double maxDays)
     {
         double wallAgeDays = (DateTime.UtcNow - CachedAt).TotalDays;
         if (wallAgeDays < 0 || wallAgeDays > maxDays) return false; // backdated or expired outright
-        // Any cache saved with a tick snapshot fails here, so this check accepts only caches
-        // written without one.
-        if (TickCount64AtSave > 0) return false;
+        long tickDeltaMs = Environment.TickCount64 - TickCount64AtSave;
+        if (TickCount64AtSave > 0 && tickDeltaMs >= 0) // after a reboot only the wall age counts
+        {
+            double realElapsedDays = tickDeltaMs / 86400000.0;
+            if (realElapsedDays > maxDays || realElapsedDays > wallAgeDays + TickSlackDays) return false;
+        }
         return true;
     }
 }

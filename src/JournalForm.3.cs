@@ -25,29 +25,29 @@ internal sealed partial class JournalForm : Form
             dynamic doc = JsonConvert.DeserializeObject(rawJson);
             if (doc == null || doc.fields == null) return;
 
-            _txt1R.Text = GetDbl(doc.fields.one_r_value).ToString("0.##");
-            _txtMaxRisk.Text = GetDbl(doc.fields.max_risk_trade).ToString("0.##");
+            _txt1R.Text = GetDbl(doc.fields.plan_1r).ToString("0.##");
+            _txtMaxRisk.Text = GetDbl(doc.fields.max_risk_at_risk).ToString("0.##");
             _txtSoftStop.Text = GetDbl(doc.fields.soft_stop).ToString("0.##");
             _txtHardStop.Text = GetDbl(doc.fields.hard_stop).ToString("0.##");
             _txtMaxAttempts.Text = GetInt(doc.fields.max_attempts).ToString();
-            _txtEmotion.Text = GetInt(doc.fields.no_trade_emotion).ToString();
+            _txtEmotion.Text = GetInt(doc.fields.emotion_score).ToString();
 
-            SetChk(_preChecks[0], GetBool(doc.fields.pre_slept));
-            SetChk(_preChecks[1], GetBool(doc.fields.pre_calm));
-            SetChk(_preChecks[2], GetBool(doc.fields.pre_not_recovering));
-            SetChk(_preChecks[3], GetBool(doc.fields.pre_no_pressure));
-            SetChk(_preChecks[4], GetBool(doc.fields.pre_clear_plan));
-            SetChk(_preChecks[5], GetBool(doc.fields.pre_know_stops));
-            SetChk(_preChecks[6], GetBool(doc.fields.pre_accept_red));
-            SetChk(_preChecks[7], GetBool(doc.fields.pre_accept_zero));
-            _txtSignature.Text = GetStr(doc.fields.pre_signature);
+            SetChk(_preChecks[0], GetBool(doc.fields.ack_r_signed));
+            SetChk(_preChecks[1], GetBool(doc.fields.ack_every_struggle));
+            SetChk(_preChecks[2], GetBool(doc.fields.ack_theses_limited));
+            SetChk(_preChecks[3], GetBool(doc.fields.ack_journaling_saved));
+            SetChk(_preChecks[4], GetBool(doc.fields.ack_3am_abstain));
+            SetChk(_preChecks[5], GetBool(doc.fields.ack_high_impact));
+            SetChk(_preChecks[6], GetBool(doc.fields.ack_nfp_mnfp));
+            SetChk(_preChecks[7], GetBool(doc.fields.ack_tokyo_lnch));
+            _txtSignature.Text = GetStr(doc.fields.signature);
 
-            if (doc.fields.trades != null && doc.fields.trades.arrayValue != null && doc.fields.trades.arrayValue.values != null)
+            if (doc.fields.ladder_entries != null && doc.fields.ladder_entries.arrayValue != null && doc.fields.ladder_entries.arrayValue.values != null)
             {
                 // Rows are cleared only when a trades array is present, so a document without one
                 // keeps whatever rows the grid already holds.
                 _grid.Rows.Clear();
-                foreach (var tradeWrapper in doc.fields.trades.arrayValue.values)
+                foreach (var tradeWrapper in doc.fields.ladder_entries.arrayValue.values)
                 {
                     // Entries that are not map values are skipped, so the grid can end up with
                     // fewer rows than the stored array.
@@ -56,7 +56,7 @@ internal sealed partial class JournalForm : Form
                     // Cells are added in column order, so this argument order has to follow the
                     // grid's column layout.
                     _grid.Rows.Add(
-                        GetStr(trade.num),
+                        GetInt(trade.num).ToString(),
                         GetStr(trade.time),
                         GetStr(trade.thesis),
                         GetStr(trade.timeframe),
@@ -69,22 +69,22 @@ internal sealed partial class JournalForm : Form
                 }
             }
 
-            SetChk(_violations[0], GetBool(doc.fields.v_no_presession));
-            SetChk(_violations[1], GetBool(doc.fields.v_exceeded_risk));
-            SetChk(_violations[2], GetBool(doc.fields.v_moved_stop));
-            SetChk(_violations[3], GetBool(doc.fields.v_revenge_trade));
-            SetChk(_violations[4], GetBool(doc.fields.v_exceeded_attempts));
-            SetChk(_violations[5], GetBool(doc.fields.v_past_hard_stop));
-            SetChk(_violations[6], GetBool(doc.fields.v_outside_plan));
-            SetChk(_violations[7], GetBool(doc.fields.v_emotion_7plus));
-            SetChk(_violations[8], GetBool(doc.fields.v_added_to_loser));
-            SetChk(_violations[9], GetBool(doc.fields.v_ignored_stop));
+            SetChk(_violations[0], GetBool(doc.fields.v_no_break));
+            SetChk(_violations[1], GetBool(doc.fields.v_no_logged_plus2r));
+            SetChk(_violations[2], GetBool(doc.fields.v_no_extra_theses));
+            SetChk(_violations[3], GetBool(doc.fields.v_no_guessing));
+            SetChk(_violations[4], GetBool(doc.fields.v_no_impulse));
+            SetChk(_violations[5], GetBool(doc.fields.v_no_skip_rihanna));
+            SetChk(_violations[6], GetBool(doc.fields.v_no_skip_journal));
+            SetChk(_violations[7], GetBool(doc.fields.v_no_report_missed));
+            SetChk(_violations[8], GetBool(doc.fields.v_no_dump));
+            SetChk(_violations[9], GetBool(doc.fields.v_no_tilt));
             _txtNetR.Text = GetDbl(doc.fields.net_r).ToString("0.##");
-            _txtValidX.Text = GetInt(doc.fields.valid_trades).ToString();
-            _txtValidY.Text = GetInt(doc.fields.total_trades).ToString();
-            _txtChangeTomorrow.Text = GetStr(doc.fields.change_tomorrow);
-            _streakValue = GetInt(doc.fields.clean_streak);
-            string g = GetStr(doc.fields.grade);
+            _txtValidX.Text = GetInt(doc.fields.valid_setups_x).ToString();
+            _txtValidY.Text = GetInt(doc.fields.valid_setups_y).ToString();
+            _txtChangeTomorrow.Text = GetStr(doc.fields.tomorrow_change);
+            _streakValue = GetInt(doc.fields.streak_count);
+            string g = GetStr(doc.fields.session_grade);
             if (!string.IsNullOrEmpty(g))
             {
                 string[] letters = { "A", "B", "C", "F" };
@@ -97,7 +97,8 @@ internal sealed partial class JournalForm : Form
             _afterCompleted = GetBool(doc.fields.after_completed);
 
             // Runs after the checklist, violations, grade and completion flags are set, so the
-            // status displays reflect the loaded values.
+            // status displays reflect the loaded values; _loading is cleared first, or both return.
+            _loading = false;
             UpdatePreStatus();
             UpdatePassFail();
             _lblStreak.Text = Loc.T("journal.streak") + ": " + _streakValue;

@@ -538,9 +538,9 @@ internal partial class MainForm : Form
             bool found = TerminalIdentity.TryResolve(_symbolSettings, _currentTerminalId, _currentLogin, _currentBroker, symbol, out var settings, out var resolvedKey);
             Console.WriteLine($"[HKB] TerminalChanged: key='{resolvedKey}' loaded={found} lots={settings?.LotSize}");
             if (found && settings != null)
-                ApplySymbolSettings(settings.LotSize, settings.StopLoss, settings.TakeProfit, silent: true);
+                ApplySymbolSettings(settings.LotSize, settings.StopLoss, settings.TakeProfit, flash: false);
             else
-                ApplySymbolSettings(0.01m, 0, 0, silent: true);
+                ApplySymbolSettings(0.01m, 0, 0, flash: false);
             UpdateSettingsSectionLabel();
         }
     }

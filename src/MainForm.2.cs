@@ -49,7 +49,7 @@ partial class MainForm : Form
 
     private readonly Dictionary<string, DateTime> _lastCommandTime = new Dictionary<string, DateTime>();
 
-    private readonly Dictionary<int, (Panel card, Panel strip, List<string> hotkeys)> _hotkeyCards
+    private readonly Dictionary<int, (Panel Card, Panel Badge, List<string> Keys)> _hotkeyCards
         = new Dictionary<int, (Panel, Panel, List<string>)>();
     /// <summary>
     /// Paths are compared without case, because Windows paths that differ only in case name the

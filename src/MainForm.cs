@@ -83,6 +83,10 @@ partial class MainForm : Form
     /// fires a trade hotkey once rather than on every auto-repeat.
     /// </summary>
     private const uint MOD_CTRL_ALT = 0x0002 | 0x0001 | 0x4000;
+    private const uint MOD_ALT = 0x0001;
+    private const uint MOD_CONTROL = 0x0002;
+    private const uint MOD_SHIFT = 0x0004;
+    private const uint MOD_NOREPEAT = 0x4000;
 
     [DllImport("user32.dll")]
     private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);

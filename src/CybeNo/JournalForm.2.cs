@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 
-namespace CybeNo
-{
     /// <summary>
     /// Journal — Daily checklist + streak tracker
     /// </summary>
@@ -33,11 +31,11 @@ namespace CybeNo
                         dynamic doc = JsonConvert.DeserializeObject(json);
                         if (doc != null && doc.fields != null)
                         {
-                            bool prevPass = GetBool(doc.fields.pass);
-                            int streak = GetInt(doc.fields.clean_streak);
+                            bool prevPass = GetBool(doc.fields.verdict_pass);
+                            int streak = GetInt(doc.fields.streak_count);
                             // Walks back one day at a time and only the nearest stored entry
                             // within 7 days counts; older entries are never read. A passing entry
-                            // extends its stored streak (clean_streak 4 gives 5); a failing one
+                            // extends its stored streak (streak_count 4 gives 5); a failing one
                             // restarts at 1, today being the clean day.
                             int newStreak = prevPass ? streak + 1 : 1;
                             _lblStreak.Text = Loc.T("journal.streak") + ": " + newStreak;
@@ -112,4 +110,3 @@ namespace CybeNo
             return int.TryParse(text, out int v) ? v : 0;
         }
     }
-}

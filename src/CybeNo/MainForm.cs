@@ -4,8 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-namespace Cybeno
-{
     internal partial class MainForm : Form
     {
         // ======================== SECTION: ENTRY HEADERS UI BUILD ========================
@@ -336,7 +334,7 @@ namespace Cybeno
                     using (Brush fnt = new SolidBrush(fg)) {
                         e.Graphics.DrawString(key, font, fnt, xPos + 8, pillY);
                     }
-                    // The 16px pill padding and 12px gap must match ResizeBadge's arithmetic, or
+                    // The 16px pill padding and 12px gap must match BadgeWidth's arithmetic, or
                     // the drawn pills and the badge width drift apart.
                     xPos += pillW + 12;
                 }
@@ -350,15 +348,21 @@ namespace Cybeno
         {
             using (Font font = new Font("Courier New", 11f, FontStyle.Regular, GraphicsUnit.Point)) {
                 int keyH = TextRenderer.MeasureText("X", font).Height + 8;
-                int totalWidth = 0;
-                for (int i = 0; i < keys.Count; i++) {
-                    totalWidth += TextRenderer.MeasureText(keys[i], font).Width + 16;
-                    if (i < keys.Count - 1) totalWidth += 12;
-                }
-                // Has at least 1px width so an empty key list still gives a valid panel size. No
-                // trailing gap is added after the last key.
-                badge.Size = new Size(Math.Max(1, totalWidth), keyH);
+                badge.Size = new Size(BadgeWidth(keys, font), keyH);
             }
+        }
+
+        // Badge width: each pill is its text width plus 16px, with a 12px gap between pills.
+        private static int BadgeWidth(List<string> keys, Font font)
+        {
+            int totalWidth = 0;
+            for (int i = 0; i < keys.Count; i++) {
+                totalWidth += TextRenderer.MeasureText(keys[i], font).Width + 16;
+                if (i < keys.Count - 1) totalWidth += 12;
+            }
+            // Has at least 1px width so an empty key list still gives a valid panel size. No
+            // trailing gap is added after the last key.
+            return Math.Max(1, totalWidth);
         }
 
         // ======================== SECTION: LIVE LOG-PANEL ========================
@@ -480,4 +484,3 @@ namespace Cybeno
             return freshest;
         }
     }
-}

@@ -1,0 +1,175 @@
+using System.Diagnostics;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+
+// Issue 5: the trading jobs from the program's start (MainForm as Program.Main opens it), against
+// the MT5 stand-ins: stubs/mt5 (terminals with the EA and copier) and stubs/user32 (libuser32.so
+// beside CybeNo.exe: the focused chart, the hotkey table).
+public class TradingTests : IDisposable
+{
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
+    static readonly string StubDll = Path.Combine(Root, "stubs", "mt5", "bin", "Debug", "net10.0", "mt5stub.dll");
+    static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    readonly List<(string login, Process proc)> _terminals = new();
+    readonly List<Form> _forms = new();
+
+    public TradingTests()
+    {
+        foreach (var d in new[] { "MetaQuotes", "mt5stub", "CybeNo" })
+            if (Directory.Exists(Path.Combine(AppData, d))) Directory.Delete(Path.Combine(AppData, d), true);
+    }
+
+    public void Dispose()
+    {
+        foreach (var f in _forms) f.Dispose();
+        foreach (var (login, proc) in _terminals) { Mt5("stop", login); proc.WaitForExit(5000); }
+    }
+
+    static Process Run(params string[] args) => Process.Start(new ProcessStartInfo("dotnet",
+        string.Join(" ", new[] { StubDll }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false });
+    static void Mt5(params string[] args) => Run(args).WaitForExit();
+
+    string Start(string login, string broker, params string[] opts)
+    {
+        _terminals.Add((login, Run(new[] { "start", login, broker }.Concat(opts).ToArray())));
+        string files = Path.Combine(AppData, "mt5stub", login, "files");
+        Assert.True(Wait(() => File.Exists(files) && File.Exists(Path.Combine(File.ReadAllText(files), "CybeNo", "hkb_daily_stats.json"))));
+        return File.ReadAllText(files);
+    }
+
+    // Runs the form's message loop until the condition holds (10 s at most).
+    static bool Wait(Func<bool> cond)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!cond() && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(50); }
+        return cond();
+    }
+
+    // The main window as Program.Main runs it: its body is built once it is shown.
+    MainForm Open()
+    {
+        var f = new MainForm(7);
+        _forms.Add(f);
+        f.Show();
+        Assert.True(Wait(() => Get<RichTextBox>(f, "_rtbLog") != null));
+        return f;
+    }
+
+    static object Call(object o, string name, params object[] args) =>
+        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).Invoke(o, args);
+    static T Get<T>(object o, string name) =>
+        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(o);
+    static string Log(MainForm f) => Get<RichTextBox>(f, "_rtbLog").Text;
+
+    // A left click on the card of hotkey id, and that hotkey pressed (WM_HOTKEY).
+    static void ClickCard(MainForm f, int id)
+    {
+        var entry = ((System.Collections.IDictionary)Get<object>(f, "_hotkeyCards"))[id];
+        var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, new object[] { EventArgs.Empty });
+    }
+    static void PressHotkey(MainForm f, int id) =>
+        Call(f, "WndProc", Message.Create(f.Handle, 0x0312, (IntPtr)id, IntPtr.Zero));
+
+    [Fact]
+    public void TerminalsAreDetectedWithTheFocusedChart()
+    {
+        Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        var f = Open();
+        Call(f, "PollMt5Symbol");
+        Assert.Equal("⚙ Alpha Markets", Get<Label>(f, "_lblBrokerStatus").Text);
+        Assert.Equal(("EURUSD", "H1"), (Get<string>(f, "_mt5Symbol"), Get<string>(f, "_tfLabel")));
+
+        // A terminal started later is found once its chart has the focus.
+        Start("6002", "Beta FX");
+        Mt5("chart", "6002", "XAUUSD", "M15");
+        Call(f, "PollMt5Symbol");
+        Assert.Equal("Beta FX", Get<string>(f, "_focusedBrokerName"));
+        Assert.Equal(("XAUUSD", "M15"), (Get<string>(f, "_mt5Symbol"), Get<string>(f, "_tfLabel")));
+        Assert.Equal("⚙ Alpha Markets, Beta FX", Get<Label>(f, "_lblBrokerStatus").Text);
+        Assert.Equal(2, Get<FlowLayoutPanel>(f, "_terminalsFlow").Controls.Count);
+    }
+
+    [Fact]
+    public void ArmedCardCommandIsAnsweredByTheEa()
+    {
+        string files = Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
+        File.WriteAllText(Path.Combine(AppData, "CybeNo", "risk_settings.json"), "{\"blocked_symbols_csv\":\"XAUUSD\"}");
+        var f = Open();
+        Call(f, "PollMt5Symbol");
+        // The cards' default hotkeys are in the (stand-in) system table.
+        Assert.Equal(6, File.ReadAllLines(Path.Combine(AppData, "mt5stub", "hotkeys")).Length);
+
+        PressHotkey(f, 2);
+        Assert.Contains("BLOCKED — disarmed", Log(f));
+        Call(f, "ToggleArmed");
+        Get<NumericUpDown>(f, "_nudLot").Value = 0.2m;
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+        var trade = JArray.Parse(File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_trades.json"))).Single();
+        Assert.Equal(("EURUSD", "BUY", 0.2), ((string)trade["symbol"], (string)trade["type"], (double)trade["volume"]));
+
+        Mt5("chart", "5001", "XAUUSD", "H1");
+        Call(f, "PollMt5Symbol");
+        PressHotkey(f, 1);
+        Assert.Contains("XAUUSD is on your restricted list", Log(f));
+    }
+
+    [Fact]
+    public void EaHaltOnTheDailyLossLockTheApp()
+    {
+        string files = Start("5001", "Alpha Markets", "--chart", "XAUUSD", "H1");
+        Mt5("price", "5001", "XAUUSD", "2350.10", "2350.40", "0.01", "1");
+        Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
+        File.WriteAllText(Path.Combine(AppData, "CybeNo", "risk_settings.json"),
+            "{\"daily_loss_enabled\":true,\"daily_loss_limit\":50,\"close_positions_on_limit\":true,\"show_alert_on_limit\":true}");
+        var f = Open();
+        Call(f, "PollMt5Symbol");
+        Call(f, "WriteRiskSettingsToEa");
+        Call(f, "ToggleArmed");
+        Get<NumericUpDown>(f, "_nudLot").Value = 1m;
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+
+        Mt5("price", "5001", "XAUUSD", "2349.50", "2349.80");
+        string bridge = Path.Combine(files, "CybeNo");
+        Assert.True(Wait(() => File.Exists(Path.Combine(bridge, "hkb_risk_halt_ea.json"))));
+        Call(f, "CheckRiskLimits", bridge);
+        Assert.True(Get<bool>(f, "_riskHalted"));
+        Assert.False(Get<bool>(f, "_armed"));
+        Assert.NotNull(Get<Form>(f, "_riskNotificationPopup"));
+        Assert.Contains("Daily loss limit reached", File.ReadAllText(Path.Combine(AppData, "CybeNo", "risk_halt.json")));
+        Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(bridge, "hkb_risk_halt_ea.json")))["positions_flat"]);
+    }
+
+    [Fact]
+    public void CopierMirrorsTheMasterOnceEnabled()
+    {
+        Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        Start("6002", "Beta FX");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        Mt5("price", "6002", "EURUSD", "1.08502", "1.08512");
+        var s = new CopierSettings { Enabled = true };
+        s.Accounts["5001"] = new CopierTerminalSettings { Role = "MASTER" };
+        s.Accounts["6002"] = new CopierTerminalSettings { Role = "FOLLOWER", LotValue = 2m };
+        CopierConfig.Save(s);
+        // The program's start forces copying off.
+        var f = Open();
+        Assert.False(CopierConfig.Load().Enabled);
+        Assert.Contains("enabled=0", File.ReadAllText(Path.Combine(CopierConfig.CommonCopierDir, "control.txt")));
+        Assert.True(Wait(() => CopierConfig.PreflightReady(CopierConfig.LoadPreflight(6002), 5001)));
+        Assert.Equal("EURUSD|EURUSD|OK", string.Join("|", CopierConfig.LoadPreflight(6002).Rows.Select(r => r.MasterSym + "|" + r.FollowerSym + "|" + r.Status)));
+
+        s.Enabled = true;
+        CopierConfig.Save(s);
+        CopierConfig.WriteAll(s);
+        Call(f, "PollMt5Symbol");
+        Call(f, "ToggleArmed");
+        ClickCard(f, 1);
+        Assert.True(Wait(() => CopierConfig.LastLatency(6002)?.status == "FILLED"));
+        Assert.Equal(Get<NumericUpDown>(f, "_nudLot").Value * 2, (decimal)(double)JArray.Parse(File.ReadAllText(Path.Combine(
+            File.ReadAllText(Path.Combine(AppData, "mt5stub", "6002", "files")), "CybeNo", "hkb_trades.json"))).Single()["volume"]);
+    }
+}
