@@ -25,6 +25,7 @@ public class MainFormTests
         string root = Path.Combine(Path.GetTempPath(), "cybeno-hotkey-" + Guid.NewGuid().ToString("N"));
         string files = Path.Combine(root, "MQL5", "Files");
         Directory.CreateDirectory(files);
+        string stubDir = Environment.GetEnvironmentVariable("MT5STUB_DIR");
         Environment.SetEnvironmentVariable("MT5STUB_DIR", root);
         File.Copy("/bin/sleep", Path.Combine(root, "terminal64"));
         var terminal = Process.Start(Path.Combine(root, "terminal64"), "120");
@@ -48,6 +49,11 @@ public class MainFormTests
             string cmd = Directory.GetFiles(Path.Combine(files, "CybeNo", "in"), "cmd_*_BUY_*.txt").Single();
             Assert.StartsWith("BUY|", File.ReadAllText(cmd));
         }
-        finally { terminal.Kill(); Directory.Delete(root, true); }
+        finally
+        {
+            terminal.Kill();
+            Environment.SetEnvironmentVariable("MT5STUB_DIR", stubDir);
+            Directory.Delete(root, true);
+        }
     }
 }

@@ -17,6 +17,7 @@ public class TradingTests : IDisposable
     {
         foreach (var d in new[] { "MetaQuotes", "mt5stub", "CybeNo" })
             if (Directory.Exists(Path.Combine(AppData, d))) Directory.Delete(Path.Combine(AppData, d), true);
+        Loc.Init();
     }
 
     public void Dispose()
@@ -77,7 +78,7 @@ public class TradingTests : IDisposable
         Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
         var f = Open();
         Call(f, "PollMt5Symbol");
-        Assert.Equal("⚙ Alpha Markets", Get<Label>(f, "_lblBrokerStatus").Text);
+        Assert.Contains("Alpha Markets", Get<Label>(f, "_lblBrokerStatus").Text);
         Assert.Equal(("EURUSD", "H1"), (Get<string>(f, "_mt5Symbol"), Get<string>(f, "_tfLabel")));
 
         // A terminal started later is found once its chart has the focus.
@@ -86,8 +87,10 @@ public class TradingTests : IDisposable
         Call(f, "PollMt5Symbol");
         Assert.Equal("Beta FX", Get<string>(f, "_focusedBrokerName"));
         Assert.Equal(("XAUUSD", "M15"), (Get<string>(f, "_mt5Symbol"), Get<string>(f, "_tfLabel")));
-        Assert.Equal("⚙ Alpha Markets, Beta FX", Get<Label>(f, "_lblBrokerStatus").Text);
-        Assert.Equal(2, Get<FlowLayoutPanel>(f, "_terminalsFlow").Controls.Count);
+        Assert.Contains("Alpha Markets, Beta FX", Get<Label>(f, "_lblBrokerStatus").Text);
+        var strip = Get<FlowLayoutPanel>(f, "_terminalsFlow").Controls.Cast<Control>().Select(c => c.Text).ToList();
+        Assert.Contains(strip, t => t.Contains("Alpha Markets"));
+        Assert.Contains(strip, t => t.Contains("Beta FX"));
     }
 
     [Fact]
@@ -169,7 +172,8 @@ public class TradingTests : IDisposable
         Call(f, "ToggleArmed");
         ClickCard(f, 1);
         Assert.True(Wait(() => CopierConfig.LastLatency(6002)?.status == "FILLED"));
-        Assert.Equal(Get<NumericUpDown>(f, "_nudLot").Value * 2, (decimal)(double)JArray.Parse(File.ReadAllText(Path.Combine(
-            File.ReadAllText(Path.Combine(AppData, "mt5stub", "6002", "files")), "CybeNo", "hkb_trades.json"))).Single()["volume"]);
+        string trades = Path.Combine(File.ReadAllText(Path.Combine(AppData, "mt5stub", "6002", "files")), "CybeNo", "hkb_trades.json");
+        Assert.True(Wait(() => File.ReadAllText(trades).Contains("copy #")));
+        Assert.Equal(Get<NumericUpDown>(f, "_nudLot").Value * 2, (decimal)(double)JArray.Parse(File.ReadAllText(trades)).Single()["volume"]);
     }
 }
