@@ -183,6 +183,7 @@ partial class MainForm : Form
                     SetRiskHaltedUI(true);   // ← UI first
 
                     PersistHaltState(_currentAccountNumber, haltReason);   // ← Then persist
+                    WriteEaHaltFile(_currentAccountNumber, true);
 
                     // Re-read settings for the alert preference
                     dynamic alertSettings = null;

@@ -838,14 +838,16 @@ class RiskManagerForm : Form
             _pnlBlockedList.Controls.Add(btnRm);
         }
 
-        // Shift all controls below the list by the difference in height
-        int freshEnd  = _pnlBlockedList.Bottom;
+        // Shift all controls below the list by the difference in height. Tops are taken in
+        // unscrolled panel coordinates (AutoScrollPosition.Y is minus the scroll offset).
+        int scrollY   = _scrollPanel.AutoScrollPosition.Y;
+        int freshEnd  = _pnlBlockedList.Bottom - scrollY;
         int oldEnd    = _blockedSectionEndY;
         // When the height is unchanged nothing below needs to move.
         if (freshEnd == oldEnd) return;
         int shift = freshEnd - oldEnd;
         foreach (Control c in _scrollPanel.Controls)
-            if (c != _pnlBlockedList && c.Top >= oldEnd)
+            if (c != _pnlBlockedList && c.Top - scrollY >= oldEnd)
                 c.Top += shift;
         _blockedSectionEndY = freshEnd;
     }

@@ -100,7 +100,7 @@ app.MapMethods("/v1/projects/{project}/databases/{db}/documents/{**path}", new[]
         if (req.Query["currentDocument.exists"] == "true" && doc == null) return NotFound(path);
         if (req.Query["currentDocument.exists"] == "false" && doc != null) return Error(409, "ALREADY_EXISTS");
         string now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff'Z'");
-        var merged = mask.Count > 0 ? (doc?["fields"]?.AsObject() ?? new JsonObject()) : new JsonObject();
+        var merged = mask.Count > 0 ? (doc?["fields"]?.DeepClone().AsObject() ?? new JsonObject()) : new JsonObject();
         foreach (var name in mask.Count > 0 ? mask : fields.Select(kv => kv.Key).ToList())
         {
             merged.Remove(name);

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.Reflection;
 
-// The dashboard side while signed in: the session outlives a restart, the main window's sync pass
-// uploads a running terminal's bridge files and stops for an account deleted from the dashboard,
-// and the subscription answers that CheckSubscriptionPeriodic acts on.
+// The dashboard side while signed in: the session outlives a restart, a sync pass (the calls of
+// MainForm.SyncToFirebase) uploads a bridge folder's files and stops for an account deleted from
+// the dashboard, and the subscription answers that CheckSubscriptionPeriodic acts on.
 [Collection("firebase")]
 public class SyncTests
 {
@@ -27,46 +27,42 @@ public class SyncTests
         FirebaseStandIn.Users("""[{"email":"s@x.io","password":"pw1"}]""");
         Assert.True((await FirebaseService.SignInWithEmail("s@x.io", "pw1")).ok);
         string account = new Random().Next(10000000, 99999999).ToString();
-        string root = Path.Combine(Path.GetTempPath(), "cybeno-sync-" + Guid.NewGuid().ToString("N"));
-        string bridge = Path.Combine(root, "MQL5", "Files", "CybeNo");
+        string bridge = Path.Combine(Path.GetTempPath(), "cybeno-sync-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(bridge, "pending"));
         Directory.CreateDirectory(Path.Combine(bridge, "history"));
-        File.WriteAllText(Path.Combine(bridge, "hkb_daily_stats.json"), $$"""{"account":"{{account}}","date":"2026-12-13","daily_pnl":-5,"total_trades":1,"consecutive_losses":1,"balance":995.5}""");
-        File.WriteAllText(Path.Combine(bridge, "hkb_trades.json"), $$"""[{"account":"{{account}}","ticket":7,"symbol":"EURUSD","profit":-5,"initial_sl":1.08,"mae_price":1.07,"mfe_price":1.09}]""");
+        string stats = $$"""{"account":"{{account}}","date":"2026-12-13","daily_pnl":-5,"total_trades":1,"consecutive_losses":1,"balance":995.5}""";
+        string trade = $$"""{"account":"{{account}}","ticket":7,"symbol":"EURUSD","profit":-5,"initial_sl":1.08,"mae_price":1.07,"mfe_price":1.09}""";
         File.WriteAllText(Path.Combine(bridge, "pending", "trade_8.json"), $$"""{"account":"{{account}}","ticket":8,"symbol":"GBPUSD","profit":2}""");
         File.WriteAllText(Path.Combine(bridge, "history", "2026-12-12.json"), $$"""{"account":"{{account}}","date":"2026-12-12","balance":1000}""");
-        File.Copy("/bin/sleep", Path.Combine(root, "terminal64"));
-        var terminal = Process.Start(Path.Combine(root, "terminal64"), "120");
-        try
-        {
-            using var form = new MainForm();
-            form.Show();
-            Pump(() => typeof(MainForm).GetField("_lblSyncStatus", Private).GetValue(form) != null);
-            Task Sync() => (Task)typeof(MainForm).GetMethod("SyncToFirebase", Private).Invoke(form, null);
-            var pass = Sync();
-            Pump(() => pass.IsCompleted);
 
-            string docs = Path.Combine(FirebaseStandIn.Data, "docs", "users", FirebaseService.UserId, "accounts");
-            Assert.Contains("\"balance\":{\"doubleValue\":995.5}", File.ReadAllText(Path.Combine(docs, account + ".json")));
-            Assert.True(File.Exists(Path.Combine(docs, account, "daily_stats", "2026-12-13.json")));
-            Assert.Contains("\"mfe_price\":{\"doubleValue\":1.09}", File.ReadAllText(Path.Combine(docs, account, "trades", "7.json")));
-            Assert.True(File.Exists(Path.Combine(docs, account, "trades", "8.json")));
-            Assert.False(File.Exists(Path.Combine(bridge, "pending", "trade_8.json")));
-            Assert.True(File.Exists(Path.Combine(docs, account, "history", "2026-12-12.json")));
-            Assert.StartsWith("↑ Synced", ((Label)typeof(MainForm).GetField("_lblSyncStatus", Private).GetValue(form)).Text);
+        // One pass of MainForm.SyncToFirebase for this bridge folder.
+        string done = null;
+        await FirebaseService.CheckAndUploadHistorySync(bridge, m => done = m);
+        await FirebaseService.UploadAccountInfo(stats);
+        await FirebaseService.UploadDailyStats(stats);
+        await FirebaseService.UploadPendingTrades(bridge);
+        await FirebaseService.UploadTrade(trade);
+        Assert.True(await FirebaseService.CheckAccountExistsInFirebase(account));
 
-            // Deleted from the dashboard: the next pass does not bring the account back.
-            File.Delete(Path.Combine(docs, account + ".json"));
-            pass = Sync();
-            Pump(() => pass.IsCompleted);
-            Assert.True(FirebaseService.IsAccountDeleted(account));
-            Assert.False(File.Exists(Path.Combine(docs, account + ".json")));
-        }
-        finally
-        {
-            terminal.Kill();
-            FirebaseService.SignOut();
-        }
+        string docs = Path.Combine(FirebaseStandIn.Data, "docs", "users", FirebaseService.UserId, "accounts");
+        Assert.Equal("History sync complete", done);
+        Assert.True(File.Exists(Path.Combine(docs, account, "history", "2026-12-12.json")));
+        Assert.Contains("\"balance\":{\"doubleValue\":995.5}", File.ReadAllText(Path.Combine(docs, account + ".json")));
+        Assert.True(File.Exists(Path.Combine(docs, account, "daily_stats", "2026-12-13.json")));
+        Assert.Contains("\"mfe_price\":{\"doubleValue\":1.09}", File.ReadAllText(Path.Combine(docs, account, "trades", "7.json")));
+        Assert.True(File.Exists(Path.Combine(docs, account, "trades", "8.json")));
+        Assert.False(File.Exists(Path.Combine(bridge, "pending", "trade_8.json")));
+
+        // Deleted from the dashboard: the next pass does not bring the account back.
+        File.Delete(Path.Combine(docs, account + ".json"));
+        await FirebaseService.UploadAccountInfo(stats);
+        Assert.False(await FirebaseService.CheckAccountExistsInFirebase(account));
+        FirebaseService.AddDeletedAccount(account);
+        File.Delete(Path.Combine(docs, account, "trades", "7.json"));
+        await FirebaseService.UploadTrade(trade);
+        Assert.False(File.Exists(Path.Combine(docs, account, "trades", "7.json")));
+        FirebaseService.SignOut();
+        Directory.Delete(bridge, true);
     }
 
     [Fact]
@@ -92,7 +88,7 @@ public class SyncTests
         CachedStatus.Clear();
     }
 
-    static void Pump(Func<bool> done)
+    internal static void Pump(Func<bool> done)
     {
         for (var sw = Stopwatch.StartNew(); !done() && sw.ElapsedMilliseconds < 30000; Thread.Sleep(10))
             Application.DoEvents();

@@ -9,7 +9,7 @@ public class TradingTests : IDisposable
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
     static readonly string StubDll = Path.Combine(Root, "stubs", "mt5", "bin", "Debug", "net10.0", "mt5stub.dll");
-    static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    internal static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     readonly List<(string login, Process proc)> _terminals = new();
     readonly List<Form> _forms = new();
 
@@ -28,9 +28,9 @@ public class TradingTests : IDisposable
 
     static Process Run(params string[] args) => Process.Start(new ProcessStartInfo("dotnet",
         string.Join(" ", new[] { StubDll }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false });
-    static void Mt5(params string[] args) => Run(args).WaitForExit();
+    internal static void Mt5(params string[] args) => Run(args).WaitForExit();
 
-    string Start(string login, string broker, params string[] opts)
+    internal string Start(string login, string broker, params string[] opts)
     {
         _terminals.Add((login, Run(new[] { "start", login, broker }.Concat(opts).ToArray())));
         string files = Path.Combine(AppData, "mt5stub", login, "files");
@@ -39,7 +39,7 @@ public class TradingTests : IDisposable
     }
 
     // Runs the form's message loop until the condition holds (10 s at most).
-    static bool Wait(Func<bool> cond)
+    internal static bool Wait(Func<bool> cond)
     {
         var sw = Stopwatch.StartNew();
         while (!cond() && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(50); }
@@ -47,7 +47,7 @@ public class TradingTests : IDisposable
     }
 
     // The main window as Program.Main runs it: its body is built once it is shown.
-    MainForm Open()
+    internal MainForm Open()
     {
         var f = new MainForm(7);
         _forms.Add(f);
@@ -56,14 +56,14 @@ public class TradingTests : IDisposable
         return f;
     }
 
-    static object Call(object o, string name, params object[] args) =>
+    internal static object Call(object o, string name, params object[] args) =>
         typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).Invoke(o, args);
-    static T Get<T>(object o, string name) =>
+    internal static T Get<T>(object o, string name) =>
         (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(o);
-    static string Log(MainForm f) => Get<RichTextBox>(f, "_rtbLog").Text;
+    internal static string Log(MainForm f) => Get<RichTextBox>(f, "_rtbLog").Text;
 
     // A left click on the card of hotkey id, and that hotkey pressed (WM_HOTKEY).
-    static void ClickCard(MainForm f, int id)
+    internal static void ClickCard(MainForm f, int id)
     {
         var entry = ((System.Collections.IDictionary)Get<object>(f, "_hotkeyCards"))[id];
         var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);

@@ -1,0 +1,80 @@
+using System.Reflection;
+
+// The journal as the dashboard opens it, against the Firebase stand-in: what SaveJournal stores is
+// what LoadJournal reads back into the controls, and the streak counts on from the earlier days.
+[Collection("firebase")]
+public class JournalTests
+{
+    const BindingFlags Priv = BindingFlags.NonPublic | BindingFlags.Instance;
+    readonly string _account = "J" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    static void SignIn()
+    {
+        FirebaseStandIn.Users("""[{"email":"j@x.io","password":"pw1"}]""");
+        Assert.True(Task.Run(() => FirebaseService.SignInWithEmail("j@x.io", "pw1")).Result.ok);
+    }
+
+    static T F<T>(JournalForm f, string name) => (T)typeof(JournalForm).GetField(name, Priv).GetValue(f);
+
+    // Run off the test thread, whose WinForms context has no message loop to continue the awaits on.
+    static void Run(JournalForm f, string method) =>
+        Task.Run(() => (Task)typeof(JournalForm).GetMethod(method, Priv).Invoke(f, null)).Wait();
+
+    [Fact]
+    public void SavedDayLoadsBackIntoTheControls()
+    {
+        SignIn();
+        var a = new JournalForm("2025-03-12", _account, null);
+        string[] numbers = { "_txt1R", "_txtMaxRisk", "_txtSoftStop", "_txtHardStop", "_txtMaxAttempts", "_txtEmotion",
+                             "_txtNetR", "_txtValidX", "_txtValidY" };
+        string[] values  = { "100", "250", "300", "500", "3", "7", "2.5", "1", "2" };
+        for (int i = 0; i < numbers.Length; i++) F<TextBox>(a, numbers[i]).Text = values[i];
+        foreach (var c in F<CheckBox[]>(a, "_preChecks")) c.Checked = true;
+        F<TextBox>(a, "_txtSignature").Text = "J. Trader";
+        F<DataGridView>(a, "_grid").Rows.Add("1", "09:30", "BOS", "15M", "2.5", "3", "Y", "Y", "clean");
+        F<DataGridView>(a, "_grid").Rows.Add("3", "10:05", "FVG", "5M", "-1", "6", "N", "N", "");
+        F<CheckBox[]>(a, "_violations")[2].Checked = true;
+        typeof(JournalForm).GetMethod("SelectGrade", Priv).Invoke(a, new object[] { "B", 1 });
+        F<TextBox>(a, "_txtChangeTomorrow").Text = "Wait for the open";
+        Run(a, "SaveJournal");
+        Assert.StartsWith("✓", F<Label>(a, "_lblStatus").Text);
+
+        var b = new JournalForm("2025-03-12", _account, null);
+        // Not shown: LoadJournal runs as the Shown handler runs it.
+        typeof(JournalForm).GetField("_loading", Priv).SetValue(b, true);
+        Run(b, "LoadJournal");
+        for (int i = 0; i < numbers.Length; i++) Assert.Equal(values[i], F<TextBox>(b, numbers[i]).Text);
+        Assert.All(F<CheckBox[]>(b, "_preChecks"), c => Assert.True(c.Checked));
+        Assert.Equal("J. Trader", F<TextBox>(b, "_txtSignature").Text);
+        var rows = F<DataGridView>(b, "_grid").Rows.Cast<DataGridViewRow>()
+                   .Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToArray();
+        Assert.Equal(new[] { "1|09:30|BOS|15M|2.5|3|Y|Y|clean", "3|10:05|FVG|5M|-1|6|N|N|" }, rows);
+        Assert.Equal(new[] { 2 }, F<CheckBox[]>(b, "_violations").Select((c, i) => c.Checked ? i : -1).Where(i => i >= 0));
+        Assert.Equal("B", F<string>(b, "_selectedGrade"));
+        Assert.Equal("Wait for the open", F<TextBox>(b, "_txtChangeTomorrow").Text);
+        Assert.Equal(Loc.T("journal.pre_complete"), F<Label>(b, "_lblPreStatus").Text);
+        Assert.Equal("✕ " + Loc.T("journal.fail"), F<Label>(b, "_lblResult").Text);
+        FirebaseService.SignOut();
+    }
+
+    [Fact]
+    public void StreakCountsOnFromTheEarlierSavedDays()
+    {
+        SignIn();
+        // Each day is saved from the after tab, as its last save of the day is.
+        int SaveDay(string date, bool violation)
+        {
+            var f = new JournalForm(date, _account, null);
+            typeof(JournalForm).GetField("_activeTab", Priv).SetValue(f, 1);
+            F<CheckBox[]>(f, "_violations")[0].Checked = violation;
+            Run(f, "SaveJournal");
+            return F<int>(f, "_streakValue");
+        }
+        Assert.Equal(1, SaveDay("2025-04-07", false));
+        Assert.Equal(2, SaveDay("2025-04-08", false));
+        Assert.Equal(3, SaveDay("2025-04-10", false));   // a day without a journal is skipped
+        Assert.Equal(0, SaveDay("2025-04-11", true));
+        Assert.Equal(1, SaveDay("2025-04-14", false));   // after a failed day it starts again
+        FirebaseService.SignOut();
+    }
+}

@@ -1,0 +1,209 @@
+using System.Diagnostics;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using static TradingTests;
+
+// Issue 5, the risk manager, the risk monitoring of the sync pass (signed in to the Firebase
+// stand-in) and the copier window, from MainForm as Program.Main opens it, against the MT5 stand-ins.
+[Collection("firebase")]
+public class RiskCopierTests : IDisposable
+{
+    readonly TradingTests _t = new();
+    public void Dispose() { _t.Dispose(); FirebaseService.SignOut(); }
+
+    static T F<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static string Read(params string[] path) => File.ReadAllText(Path.Combine(path));
+    static bool Alive(string login) =>
+        Process.GetProcesses().Any(p => p.Id.ToString() == Read(AppData, "mt5stub", login, "pid").Trim());
+
+    // Answers the next modal dialog (the user typing and clicking in it).
+    static void Answer(Func<Form, bool> act)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 300 };
+        t.Tick += (_, _) =>
+        {
+            var d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+            if (d != null && act(d)) t.Stop();
+        };
+        t.Start();
+    }
+    static bool Type(Form d, string text)
+    {
+        d.Controls.OfType<TextBox>().Single().Text = text;
+        ((Button)d.AcceptButton).PerformClick();
+        return true;
+    }
+
+    // Signed in before the window exists: later awaits would wait for its message loop.
+    static async Task SignIn()
+    {
+        FirebaseStandIn.Users("""[{"email":"r@x.io","password":"pw1"}]""");
+        Assert.True((await FirebaseService.SignInWithEmail("r@x.io", "pw1")).ok);
+    }
+    static void Sync(MainForm f)
+    {
+        var pass = (Task)Call(f, "SyncToFirebase");
+        Assert.True(Wait(() => pass.IsCompleted) || Wait(() => pass.IsCompleted));
+    }
+
+    [Fact]
+    public void RiskManagerSavesToEveryTerminalAndLocksUntilTheBrokerDatePasses()
+    {
+        string bridge = Path.Combine(_t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1"), "CybeNo");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        var f = _t.Open();
+        Call(f, "PollMt5Symbol");
+        Call(f, "OpenRiskManager");
+        var rm = Get<RiskManagerForm>(f, "_riskManagerForm");
+        Assert.True(Wait(() => F<System.Windows.Forms.Timer>(rm, "_refreshTimer") != null));
+        F<TextBox>(rm, "_txtLoss").Text = "50";
+        F<CheckBox>(rm, "_chkLoss").Checked = true;
+        F<TextBox>(rm, "_txtBlockedAdd").Text = "nas100.cash";
+        F<Button>(rm, "_btnBlockedAdd").PerformClick();
+        F<Button>(rm, "_btnSave").PerformClick();
+        var saved = JObject.Parse(Read(RiskManagerForm.SettingsFile));
+        Assert.Equal((50.0, true, "NAS100"), ((double)saved["daily_loss_limit"], (bool)saved["daily_loss_enabled"], (string)saved["blocked_symbols_csv"]));
+        Assert.Equal(Read(RiskManagerForm.SettingsFile), Read(bridge, "hkb_risk_settings.json"));
+
+        // Progress from the EA's daily stats.
+        Call(f, "ToggleArmed");
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+        Call(f, "CheckRiskLimits", bridge);
+        Assert.Equal("1", F<Label>(rm, "_lblTradesVal").Text);
+
+        // Lock for 7 days: pick the days, then type CONFIRM.
+        string today = (string)JObject.Parse(Read(bridge, "hkb_daily_stats.json"))["date"];
+        Answer(d =>
+        {
+            if (d.Controls.OfType<NumericUpDown>().FirstOrDefault() is not { } days) return Type(d, "CONFIRM");
+            days.Value = 7;
+            ((Button)d.AcceptButton).PerformClick();
+            return false;
+        });
+        F<Button>(rm, "_btnLock").PerformClick();
+        Assert.True(rm.IsDisposed);
+        Assert.Equal(DateTime.Parse(today).AddDays(7).ToString("yyyy-MM-dd"), (string)JObject.Parse(Read(AppData, "CybeNo", "risk_lock.json"))["locked_until"]);
+        Call(f, "OpenRiskManager");
+        Assert.Null(Get<RiskManagerForm>(f, "_riskManagerForm"));
+
+        // Once the broker date reaches the lock's end, the window opens again.
+        File.WriteAllText(Path.Combine(AppData, "CybeNo", "risk_lock.json"), $$"""{"locked":true,"locked_until":"{{today}}","duration_days":7}""");
+        Call(f, "ClearExpiredRiskLock");
+        Call(f, "OpenRiskManager");
+        Assert.NotNull(Get<RiskManagerForm>(f, "_riskManagerForm"));
+    }
+
+    [Fact]
+    public async Task HaltClosesMt5KeepsItClosedAndSurvivesARestart()
+    {
+        string bridge = Path.Combine(_t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1"), "CybeNo");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
+        await SignIn();
+        File.WriteAllText(RiskManagerForm.SettingsFile, """{"daily_loss_enabled":true,"daily_loss_limit":50,"close_positions_on_limit":true,"show_alert_on_limit":false,"kill_mt5_on_limit":true,"kill_mt5_delay_seconds":5}""");
+        var f = _t.Open();
+        Call(f, "PollMt5Symbol");
+        Call(f, "WriteRiskSettingsToEa");
+        Call(f, "ToggleArmed");
+        Get<NumericUpDown>(f, "_nudLot").Value = 1m;
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+        Mt5("price", "5001", "EURUSD", "1.08440", "1.08450");
+        Assert.True(Wait(() => File.Exists(Path.Combine(bridge, "hkb_risk_halt_ea.json"))));
+
+        Sync(f);
+        Assert.True(Get<bool>(f, "_riskHalted"));
+        Assert.Contains("5001:true", Read(bridge, "hkb_risk_halt.txt"));
+        Assert.True(Wait(() => !Alive("5001")));
+        Assert.Contains("✓ MT5 killed: Alpha Markets", Log(f));
+
+        // A restart of the program keeps the halt and the lock; a reopened terminal is closed again.
+        f.Dispose();
+        var g = _t.Open();
+        Assert.True(Get<bool>(g, "_riskHalted"));
+        Assert.True(Get<bool>(g, "_mt5Locked"));
+        _t.Start("5001", "Alpha Markets");
+        Assert.True(Wait(() => !Alive("5001")));
+    }
+
+    [Fact]
+    public async Task StepAwaySendsTheHaltAndClosesMt5()
+    {
+        string bridge = Path.Combine(_t.Start("6002", "Beta FX", "--chart", "EURUSD", "H1"), "CybeNo");
+        Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
+        File.WriteAllText(RiskManagerForm.SettingsFile, "{}");
+        await SignIn();
+        var f = _t.Open();
+        Call(f, "PollMt5Symbol");
+        Answer(d => Type(d, "lock"));
+        Call(f, "StepAwayClicked");
+        Assert.True(Wait(() => File.Exists(Path.Combine(bridge, "hkb_risk_halt_ea.json"))));
+        Sync(f);
+        Assert.Contains("Step away", Get<string>(f, "_riskHaltReason"));
+        Assert.True(Wait(() => !Alive("6002")) || Wait(() => !Alive("6002")));
+    }
+
+    [Fact]
+    public void CopierWindowSetsRolesShowsStatusAndPreflightAndSwitches()
+    {
+        _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        _t.Start("6002", "Beta FX");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        Mt5("price", "5001", "GBPUSD", "1.27100", "1.27115");
+        Mt5("price", "6002", "EURUSD", "1.08300", "1.08315");
+        Mt5("price", "6002", "GBPUSD.r", "1.27098", "1.27112");
+        var f = _t.Open();
+        var c = new CopierForm((List<(string, string)>)Call(f, "GetCopierAccounts"));
+        c.Show();
+        var combos = c.Controls.OfType<ComboBox>().ToList();
+        var nums = c.Controls.OfType<NumericUpDown>().ToList();
+        combos[0].SelectedIndex = 1;   // Alpha Markets #5001: MASTER
+        combos[3].SelectedIndex = 2;   // Beta FX #6002: FOLLOWER, fixed 0.5 lot
+        combos[4].SelectedIndex = 1;
+        nums[3].Value = 0.5m;
+        nums[4].Value = 1000;          // its market is 195 points off the master's
+        var acc = CopierConfig.Load().Accounts["6002"];
+        Assert.Equal(("FOLLOWER", "FIXED", 0.5m), (acc.Role, acc.LotMode, acc.LotValue));
+        Assert.Contains("role=FOLLOWER\nmaster=5001\nlot_mode=FIXED\nlot_value=0.5\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
+        var status = F<Label>(c, "_lblStatus");
+        Assert.True(Wait(() => status.Text.Contains("ms ago") && CopierConfig.PreflightReady(CopierConfig.LoadPreflight(6002), 5001)));
+
+        // ON: the preflight grid from the follower's rows; GBPUSD is mapped by hand, then confirmed.
+        string match = null;
+        Answer(d =>
+        {
+            var grid = d.Controls.OfType<DataGridView>().Single();
+            var row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["msym"].Value == "GBPUSD");
+            if (row == null) return false;
+            match = row.Cells["fsym"].Value + "|" + row.Cells["how"].Value;
+            row.Cells["fsym"].Value = "GBPUSDm";
+            typeof(PreflightForm).GetMethod("OnCellEndEdit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d, new object[] { grid, new DataGridViewCellEventArgs(row.Cells["fsym"].ColumnIndex, row.Index) });
+            d.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.pf_confirm")).PerformClick();
+            return true;
+        });
+        F<Button>(c, "_btnOnOff").PerformClick();
+        Assert.Equal("GBPUSD.R|suffix", match);
+        Assert.Contains("map=GBPUSD>GBPUSDm\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
+        Assert.Contains("enabled=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
+
+        // A copied trade whose stop the follower's market has already passed: latency and pending lines.
+        Call(f, "PollMt5Symbol");
+        Call(f, "ToggleArmed");
+        Get<NumericUpDown>(f, "_nudSL").Value = 10;
+        ClickCard(f, 1);
+        Assert.True(Wait(() => status.Text.Contains("FILLED") && status.Text.Contains("waiting since")));
+
+        F<Button>(c, "_btnOnOff").PerformClick();
+        Assert.Contains("enabled=0", Read(CopierConfig.CommonCopierDir, "control.txt"));
+        Answer(d =>
+        {
+            d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+            return true;
+        });
+        c.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.kill")).PerformClick();
+        Assert.Contains("kill_seq=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
+        c.Dispose();
+    }
+}

@@ -1,0 +1,154 @@
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+
+// Issue 5, the settings jobs from the program's start (TradingTests' stand-ins and helpers):
+// per-symbol lot/SL/TP and AUTO SL/TP, hotkey rebinding, auto size / click SL, symbol mapping.
+public class SettingsTests : IDisposable
+{
+    readonly TradingTests _t = new();
+    public void Dispose() => _t.Dispose();
+
+    static string AppFile(string name) => Path.Combine(TradingTests.AppData, "CybeNo", name);
+    static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static void Click(Control c) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+    static Button Btn(Control f, string key) => f.Controls.Cast<Control>()
+        .SelectMany(c => new[] { c }.Concat(c.Controls.Cast<Control>())).OfType<Button>().First(b => b.Text == Loc.T(key));
+
+    // Acts on a modal dialog once it shows (its ShowDialog runs the message loop meanwhile).
+    static void OnDialog<TForm>(Action<TForm> act) where TForm : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, __) =>
+        {
+            var d = Application.OpenForms.OfType<TForm>().FirstOrDefault(x => x.Visible);
+            if (d == null) return;
+            timer.Dispose();
+            act(d);
+        };
+        timer.Start();
+    }
+
+    [Fact]
+    public void LotSlTpFollowTheChartAndTerminalAndAreSaved()
+    {
+        string files1 = _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        string files2 = _t.Start("6002", "Beta FX");
+        // The program keeps a terminal's login for 3 s, and earlier tests' windows may have read
+        // it before the EA wrote it.
+        Assert.True(TradingTests.Wait(() => (long)TradingTests.Call(null, "GetTerminalLogin", files1) == 5001));
+        var f = _t.Open();
+        var (lot, sl) = (TradingTests.Get<NumericUpDown>(f, "_nudLot"), TradingTests.Get<NumericUpDown>(f, "_nudSL"));
+        void Chart(string login, string sym)
+        {
+            TradingTests.Mt5("chart", login, sym, "H1");
+            TradingTests.Call(f, "PollMt5Symbol");
+        }
+        TradingTests.Call(f, "PollMt5Symbol");
+        lot.Value = 0.3m;
+        sl.Value = 20;
+        var saved = JObject.Parse(File.ReadAllText(AppFile("symbol_settings.json"))).Properties().Single(p => p.Name.EndsWith(":5001|EURUSD"));
+        Assert.Equal((0.3m, 20), ((decimal)saved.Value["lots"], (int)saved.Value["sl"]));
+
+        Chart("5001", "XAUUSD");
+        Assert.Equal((0.01m, 0m), (lot.Value, sl.Value));
+        Chart("6002", "EURUSD");
+        Assert.Equal((0.01m, 0m), (lot.Value, sl.Value));
+        Chart("5001", "EURUSD");
+        Assert.Equal((0.3m, 20m), (lot.Value, sl.Value));
+
+        TradingTests.Get<Button>(f, "_btnAutoSltp").PerformClick();
+        JObject EaMap(string files) => JObject.Parse(File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_auto_sltp.json")));
+        Assert.Equal((true, 20), ((bool)EaMap(files1)["enabled"], (int)EaMap(files1)["EURUSD_sl"]));
+        Assert.True((bool)EaMap(files2)["enabled"]);
+        Assert.Null(EaMap(files2)["EURUSD_sl"]);
+    }
+
+    [Fact]
+    public void CardHotkeyRebindIsSavedAndRegistered()
+    {
+        _t.Start("5001", "Alpha Markets");   // the user32 stand-in keeps its table in the terminals' folder
+        var f = _t.Open();
+        OnDialog<HotkeyDialog>(d =>
+        {
+            foreach (var k in new[] { Keys.ControlKey, Keys.ShiftKey, Keys.K })
+                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d, new object[] { new KeyEventArgs(k) });
+            Btn(d, "hotkeydlg.btn_save").PerformClick();
+        });
+        var entry = ((System.Collections.IDictionary)TradingTests.Get<object>(f, "_hotkeyCards"))[1];
+        var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);
+        typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(card, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+
+        Assert.Equal("Ctrl+Shift+K", (string)JObject.Parse(File.ReadAllText(AppFile("hotkeys.json")))["BUY"]);
+        Assert.Contains($"{(long)f.Handle} 1 {0x4006} {(int)Keys.K}",
+            File.ReadAllLines(Path.Combine(TradingTests.AppData, "mt5stub", "hotkeys")).Select(l => l.Substring(l.IndexOf(' ') + 1)));
+    }
+
+    [Fact]
+    public void AutoSizeSendsAutoOrdersAndClickSlMode()
+    {
+        string files = _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        TradingTests.Mt5("price", "5001", "EURUSD", "1.08400", "1.08410");
+        var f = _t.Open();
+        TradingTests.Call(f, "PollMt5Symbol");
+        TradingTests.Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        void Save(params string[] toggles)
+        {
+            TradingTests.Get<Button>(f, "_btnAutoSize").PerformClick();
+            var form = Application.OpenForms.OfType<AutoSizeForm>().Single();
+            foreach (var t in toggles) Click(Field<Control>(form, t));
+            Btn(form, "autosize.btn_save").PerformClick();
+            form.Close();
+        }
+        string ClickMode() => File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_click_mode.json"));
+
+        Save("_chkEnabled");
+        Assert.True((bool)JObject.Parse(File.ReadAllText(AutoSizeForm.SettingsFile))["enabled"]);
+        TradingTests.Call(f, "ToggleArmed");
+        TradingTests.ClickCard(f, 1);
+        Assert.True(TradingTests.Wait(() => TradingTests.Log(f).Contains("✓ FILLED")));
+        // The EA sized it: the stop under the last 5 minutes' low, 1% of the equity at risk.
+        var trade = JArray.Parse(File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_trades.json"))).Single();
+        Assert.Equal((1.084, 0.9), ((double)trade["sl"], (double)trade["volume"]));
+
+        Save("_chkEnabled", "_chkClickSL");
+        Assert.Contains("\"click_mode\":true", ClickMode());
+        Assert.Contains("Click-SL mode ON (1.0% risk)", TradingTests.Log(f));
+        Assert.True(TradingTests.Wait(() => !Directory.EnumerateFiles(Path.Combine(files, "CybeNo", "in")).Any()));
+        // The next start loads the mode.
+        Assert.Contains("CLICK SL", TradingTests.Get<Button>(_t.Open(), "_btnAutoSize").Text);
+
+        Save("_chkClickSL");
+        Assert.Contains("\"click_mode\":false", ClickMode());
+    }
+
+    [Fact]
+    public void SymbolMappingsReachEveryTerminalAndNameTheChart()
+    {
+        string files1 = _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        string files2 = _t.Start("6002", "Beta FX");
+        var f = _t.Open();
+        OnDialog<SymbolMappingForm>(d =>
+        {
+            Btn(d, "symmap.btn_add").PerformClick();
+            var grid = Field<DataGridView>(d, "_grid");
+            grid.EndEdit();
+            (grid.Rows[0].Cells[0].Value, grid.Rows[0].Cells[1].Value) = ("gold", "xauusd");
+            Btn(d, "symmap.btn_save").PerformClick();
+        });
+        TradingTests.Get<Button>(f, "_btnSymMap").PerformClick();
+
+        Assert.Equal("XAUUSD", (string)JObject.Parse(File.ReadAllText(AppFile("symbol_mappings.json")))["GOLD"]);
+        // A terminal that the (5 s) process scan has not listed yet gets the map at a later poll.
+        foreach (var map in new[] { files1, files2 }.Select(d => Path.Combine(d, "CybeNo", "hkb_symbol_map.txt")))
+        {
+            Assert.True(TradingTests.Wait(() => File.Exists(map)));
+            Assert.Equal("GOLD=XAUUSD\n", File.ReadAllText(map));
+        }
+        TradingTests.Mt5("chart", "5001", "GOLD.pro", "H1");
+        TradingTests.Call(f, "PollMt5Symbol");
+        Assert.Equal("XAUUSD", TradingTests.Get<string>(f, "_currentSymbol"));
+    }
+}
