@@ -9,7 +9,29 @@ using static TradingTests;
 public class RiskCopierTests : IDisposable
 {
     readonly TradingTests _t = new();
-    public void Dispose() { _t.Dispose(); FirebaseService.SignOut(); }
+    // No test may hang on a dialog nobody answers: one still open 5 s later is closed and fails the test.
+    readonly System.Windows.Forms.Timer _guard = new() { Interval = 5000 };
+    Form _open;
+    string _unanswered;
+    public RiskCopierTests()
+    {
+        // The terminals of the test before are still in MainForm's static cache for 5 s.
+        typeof(MainForm).GetField("_terminalCacheTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, DateTime.MinValue);
+        _guard.Tick += (_, _) =>
+        {
+            var d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+            if (d != null && d == _open) { _unanswered ??= d.Text; d.Close(); }
+            _open = d;
+        };
+        _guard.Start();
+    }
+    public void Dispose()
+    {
+        _guard.Dispose();
+        _t.Dispose();
+        FirebaseService.SignOut();
+        Assert.Null(_unanswered);
+    }
 
     static T F<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
@@ -18,7 +40,7 @@ public class RiskCopierTests : IDisposable
         Process.GetProcesses().Any(p => p.Id.ToString() == Read(AppData, "mt5stub", login, "pid").Trim());
 
     // Answers the next modal dialog (the user typing and clicking in it).
-    static void Answer(Func<Form, bool> act)
+    static System.Windows.Forms.Timer Answer(Func<Form, bool> act)
     {
         var t = new System.Windows.Forms.Timer { Interval = 300 };
         t.Tick += (_, _) =>
@@ -27,6 +49,7 @@ public class RiskCopierTests : IDisposable
             if (d != null && act(d)) t.Stop();
         };
         t.Start();
+        return t;
     }
     static bool Type(Form d, string text)
     {
@@ -35,11 +58,11 @@ public class RiskCopierTests : IDisposable
         return true;
     }
 
-    // Signed in before the window exists: later awaits would wait for its message loop.
-    static async Task SignIn()
+    // Signed in off the UI thread: an await in the test would move it (and its windows) to another thread.
+    static void SignIn()
     {
         FirebaseStandIn.Users("""[{"email":"r@x.io","password":"pw1"}]""");
-        Assert.True((await FirebaseService.SignInWithEmail("r@x.io", "pw1")).ok);
+        Assert.True(Task.Run(() => FirebaseService.SignInWithEmail("r@x.io", "pw1")).Result.ok);
     }
     static void Sync(MainForm f)
     {
@@ -75,7 +98,7 @@ public class RiskCopierTests : IDisposable
 
         // Lock for 7 days: pick the days, then type CONFIRM.
         string today = (string)JObject.Parse(Read(bridge, "hkb_daily_stats.json"))["date"];
-        Answer(d =>
+        using var a1 = Answer(d =>
         {
             if (d.Controls.OfType<NumericUpDown>().FirstOrDefault() is not { } days) return Type(d, "CONFIRM");
             days.Value = 7;
@@ -96,12 +119,12 @@ public class RiskCopierTests : IDisposable
     }
 
     [Fact]
-    public async Task HaltClosesMt5KeepsItClosedAndSurvivesARestart()
+    public void HaltClosesMt5KeepsItClosedAndSurvivesARestart()
     {
         string bridge = Path.Combine(_t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1"), "CybeNo");
         Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
         Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
-        await SignIn();
+        SignIn();
         File.WriteAllText(RiskManagerForm.SettingsFile, """{"daily_loss_enabled":true,"daily_loss_limit":50,"close_positions_on_limit":true,"show_alert_on_limit":false,"kill_mt5_on_limit":true,"kill_mt5_delay_seconds":5}""");
         var f = _t.Open();
         Call(f, "PollMt5Symbol");
@@ -129,15 +152,15 @@ public class RiskCopierTests : IDisposable
     }
 
     [Fact]
-    public async Task StepAwaySendsTheHaltAndClosesMt5()
+    public void StepAwaySendsTheHaltAndClosesMt5()
     {
         string bridge = Path.Combine(_t.Start("6002", "Beta FX", "--chart", "EURUSD", "H1"), "CybeNo");
         Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
         File.WriteAllText(RiskManagerForm.SettingsFile, "{}");
-        await SignIn();
+        SignIn();
         var f = _t.Open();
         Call(f, "PollMt5Symbol");
-        Answer(d => Type(d, "lock"));
+        using var a1 = Answer(d => Type(d, "lock"));
         Call(f, "StepAwayClicked");
         Assert.True(Wait(() => File.Exists(Path.Combine(bridge, "hkb_risk_halt_ea.json"))));
         Sync(f);
@@ -155,7 +178,7 @@ public class RiskCopierTests : IDisposable
         Mt5("price", "6002", "EURUSD", "1.08300", "1.08315");
         Mt5("price", "6002", "GBPUSD.r", "1.27098", "1.27112");
         var f = _t.Open();
-        var c = new CopierForm((List<(string, string)>)Call(f, "GetCopierAccounts"));
+        using var c = new CopierForm((List<(string, string)>)Call(f, "GetCopierAccounts"));
         c.Show();
         var combos = c.Controls.OfType<ComboBox>().ToList();
         var nums = c.Controls.OfType<NumericUpDown>().ToList();
@@ -172,7 +195,7 @@ public class RiskCopierTests : IDisposable
 
         // ON: the preflight grid from the follower's rows; GBPUSD is mapped by hand, then confirmed.
         string match = null;
-        Answer(d =>
+        using var a1 = Answer(d =>
         {
             var grid = d.Controls.OfType<DataGridView>().Single();
             var row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["msym"].Value == "GBPUSD");
@@ -191,19 +214,18 @@ public class RiskCopierTests : IDisposable
         // A copied trade whose stop the follower's market has already passed: latency and pending lines.
         Call(f, "PollMt5Symbol");
         Call(f, "ToggleArmed");
-        Get<NumericUpDown>(f, "_nudSL").Value = 10;
+        Get<NumericUpDown>(f, "_nudSL").Value = 100;
         ClickCard(f, 1);
         Assert.True(Wait(() => status.Text.Contains("FILLED") && status.Text.Contains("waiting since")));
 
         F<Button>(c, "_btnOnOff").PerformClick();
         Assert.Contains("enabled=0", Read(CopierConfig.CommonCopierDir, "control.txt"));
-        Answer(d =>
+        using var a2 = Answer(d =>
         {
             d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
             return true;
         });
         c.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.kill")).PerformClick();
         Assert.Contains("kill_seq=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
-        c.Dispose();
     }
 }

@@ -22,7 +22,13 @@ public class TradingTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var f in _forms) f.Dispose();
+        foreach (var f in _forms)
+        {
+            // A disposed form's timers would go on ticking into the next test.
+            Get<System.Windows.Forms.Timer>(f, "_symTimer")?.Stop();
+            Get<System.Windows.Forms.Timer>(f, "_firebaseTimer")?.Stop();
+            f.Dispose();
+        }
         foreach (var (login, proc) in _terminals) { Mt5("stop", login); proc.WaitForExit(5000); }
     }
 
@@ -177,3 +183,4 @@ public class TradingTests : IDisposable
         Assert.Equal(Get<NumericUpDown>(f, "_nudLot").Value * 2, (decimal)(double)JArray.Parse(File.ReadAllText(trades)).Single()["volume"]);
     }
 }
+
