@@ -34,4 +34,6 @@ stubs/mt5/start.sh & pids+=($!)
 sleep 2
 
 DISPLAY=$display CYBENO_EMULATOR_HOST=127.0.0.1:$port LD_LIBRARY_PATH=$PWD/stubs/user32 MONO_IOMAP=all \
-    mono src/bin/Debug/net48/CybeNo.exe
+    mono src/bin/Debug/net48/CybeNo.exe || true
+# A language switch or a sign-out restarts the program as a new process: stay up while it runs.
+while pgrep -f "net48/CybeNo.exe" >/dev/null; do sleep 1; done
