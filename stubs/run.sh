@@ -28,6 +28,7 @@ JSON
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+trap exit INT TERM
 Xvfb "$display" -screen 0 1400x1000x24 -nolisten tcp & pids+=($!)
 stubs/firebase/bin/Debug/net10.0/firebasestub --port "$port" --data "$data" & pids+=($!)
 stubs/mt5/start.sh & pids+=($!)
