@@ -44,8 +44,8 @@ internal sealed partial class JournalForm : Form
 
             if (doc.fields.ladder_entries != null && doc.fields.ladder_entries.arrayValue != null && doc.fields.ladder_entries.arrayValue.values != null)
             {
-                // Rows are cleared only when a trades array is present, so a document without one
-                // keeps whatever rows the grid already holds.
+                // Rows are cleared only when a ladder_entries array is present, so a document
+                // without one keeps whatever rows the grid already holds.
                 _grid.Rows.Clear();
                 foreach (var tradeWrapper in doc.fields.ladder_entries.arrayValue.values)
                 {

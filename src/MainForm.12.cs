@@ -262,8 +262,9 @@ internal partial class MainForm : Form
     {
         AttachClickRecursive(card, (sender, e) =>
         {
-            // While disarmed, a click does nothing at all: no flash and no log entry.
-            if (!_armed) return;
+            // While disarmed, a click does nothing at all: no flash and no log entry. Click fires
+            // for every button; the right click belongs to the hotkey dialog.
+            if (!_armed || e is MouseEventArgs { Button: not MouseButtons.Left }) return;
 
             var (activeHandle, _, isTerminal) = GetFocusedTerminal();
             string targetHandle = activeHandle;

@@ -1602,6 +1602,9 @@ static class Program
         }
 
         using var login = new AppLoginForm();
-        return login.ShowDialog() == DialogResult.OK ? login.TrialDaysLeft : (int?)null;
+        if (login.ShowDialog() != DialogResult.OK) return null;
+        // OK comes only after the licence validated: the trial can no longer be started afresh.
+        TrialManager.MarkUsedInRegistry();
+        return login.TrialDaysLeft;
     }
 }

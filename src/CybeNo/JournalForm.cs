@@ -61,9 +61,9 @@ internal sealed partial class JournalForm : Form
         BuildBody();
         ResumeLayout(false);
         PerformLayout();
-        // Loading waits until the form is shown. _loading stays true for the whole await, so
-        // handlers that check it can tell loaded values apart from user edits; once the await
-        // ends, changes count as edits again.
+        // Loading waits until the form is shown. _loading is true while the stored values are
+        // filled in, so handlers that check it can tell them apart from user edits; the load
+        // clears it before its status updates, and changes count as edits again.
         Shown += async (_, _) =>
         {
             _loading = true;

@@ -6,10 +6,10 @@
 //   firebasestub --port 9400 --data DIR [--parent PID]   (--parent: exit when that process ends)
 // DIR/users.json (the seed; read on every request, so users can be added while it runs):
 //   [{"email":"a@b.c","password":"pw","disabled":false,"totp_secret":"BASE32","backup_codes":["ABCDEF-123456"],
-//     "created":"2026-12-01T00:00:00Z","subscription":"active"}]
-//   "created" missing: set to the first time the stand-in sees the user. "subscription":"active" is
-//   written only by a test; without it the subscription is unpaid: trial for 7 days after "created",
-//   then expired. The licence function always refuses (no_subscription).
+//     "created":"2026-12-01T00:00:00Z"}]
+//   "created" missing: set to the first time the stand-in sees the user; one later than now counts
+//   as now. The subscription is unpaid: trial for 7 days after "created", then expired. The
+//   licence function always refuses (no_subscription).
 // DIR/docs/<document path>.json: Firestore documents ({"name","fields","createTime","updateTime"}).
 // DIR/tokens.json: issued ID and refresh tokens.
 using System.Net;
@@ -98,7 +98,6 @@ app.MapMethods("/v1/projects/{project}/databases/{db}/documents/{**path}", new[]
     {
         var doc = store.Doc(path);
         if (req.Query["currentDocument.exists"] == "true" && doc == null) return NotFound(path);
-        if (req.Query["currentDocument.exists"] == "false" && doc != null) return Error(409, "ALREADY_EXISTS");
         string now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff'Z'");
         var merged = mask.Count > 0 ? (doc?["fields"]?.DeepClone().AsObject() ?? new JsonObject()) : new JsonObject();
         foreach (var name in mask.Count > 0 ? mask : fields.Select(kv => kv.Key).ToList())
@@ -127,8 +126,9 @@ app.MapPost("/subscriptionStatus", (HttpRequest req) =>
 {
     var u = store.Caller(req);
     if (u == null) return Error(401, "UNAUTHENTICATED");
-    DateTime trialEnd = DateTime.Parse((string)u["created"], null, System.Globalization.DateTimeStyles.AdjustToUniversal).AddDays(7);
-    string status = (string)u["subscription"] == "active" ? "active" : DateTime.UtcNow < trialEnd ? "trial" : "expired";
+    DateTime created = DateTime.Parse((string)u["created"], null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+    DateTime trialEnd = (created > DateTime.UtcNow ? DateTime.UtcNow : created).AddDays(7);
+    string status = DateTime.UtcNow < trialEnd ? "trial" : "expired";
     return Json(new JsonObject { ["status"] = status, ["trialEnd"] = trialEnd.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") });
 });
 

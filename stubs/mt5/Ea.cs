@@ -35,6 +35,7 @@ sealed class Ea
     readonly Dictionary<string, List<(DateTime t, double bid, double ask)>> _history = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> _written = new();
     DateTime _symbolsTime;
+    bool _appHalt;
     static readonly JsonSerializerOptions Opt = new() { IncludeFields = true };
     static string Now => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -62,6 +63,14 @@ sealed class Ea
             Acc.Date = today; Acc.DailyPnl = Acc.PeakPnl = 0; Acc.Trades = 0; Acc.Halted = false;
             Acc.Closed.Clear();
         }
+        // The app's RESET HALT turns this login's line of hkb_risk_halt.txt to false: the halt is lifted.
+        bool appHalt = AppHalted();
+        if (_appHalt && !appHalt && Acc.Halted)
+        {
+            Acc.Halted = false; Acc.HaltReason = "";
+            Console.WriteLine($"[ea {Login}] halt reset by the app");
+        }
+        _appHalt = appHalt;
         ProcessCommand();
         ManagePositions();
         CheckRisk();
@@ -141,14 +150,15 @@ sealed class Ea
         return $"REJECTED|{act}|{sym}|0|0|unknown command";
     }
 
+    bool AppHalted() => File.Exists(Path.Combine(Bridge, "hkb_risk_halt.txt"))
+        && File.ReadAllLines(Path.Combine(Bridge, "hkb_risk_halt.txt")).Contains($"{Login}:true");
+
     static bool Same(string a, string b) => a.Equals(b, StringComparison.OrdinalIgnoreCase);
 
     string Open(string act, string sym, Func<int, double> num)
     {
         string type = act.EndsWith("BUY") ? "BUY" : "SELL";
-        bool appHalt = File.Exists(Path.Combine(Bridge, "hkb_risk_halt.txt"))
-            && File.ReadAllLines(Path.Combine(Bridge, "hkb_risk_halt.txt")).Contains($"{Login}:true");
-        if (Acc.Halted || appHalt) return $"BLOCKED|{act}|{sym}|risk halted";
+        if (Acc.Halted || AppHalted()) return $"BLOCKED|{act}|{sym}|risk halted";
         var s = RiskSettings();
         if (Flag(s, "max_trades_enabled") && Acc.Trades >= Val(s, "max_trades_per_day", 20))
         {

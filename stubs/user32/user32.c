@@ -1,7 +1,7 @@
-/* Stand-in for Windows' user32.dll: the six functions that MainForm imports with
+/* Stand-in for Windows' user32.dll: the functions that MainForm calls through
  * [DllImport("user32.dll")] (GetForegroundWindow, GetWindowThreadProcessId, GetWindowText,
- * SetForegroundWindow, RegisterHotKey, UnregisterHotKey), built as libuser32.so, which Mono
- * finds for "user32.dll" beside the exe or on LD_LIBRARY_PATH.
+ * RegisterHotKey, UnregisterHotKey), built as libuser32.so, which Mono finds for "user32.dll"
+ * beside the exe or on LD_LIBRARY_PATH.
  *
  * The windows are the charts of the MT5 terminal stand-in (stubs/mt5). It keeps its state in
  * $MT5STUB_DIR (default $XDG_CONFIG_HOME/mt5stub, else ~/.config/mt5stub):
@@ -9,7 +9,10 @@
  *   foreground    the pid whose window has the focus (no file or 0: another application).
  * A window handle is the terminal's pid. The hotkey table is kept in the same folder
  * ("hotkeys": one "pid hwnd id modifiers vk" line per registration), global like Windows' own.
- * Build: gcc -shared -fPIC -o libuser32.so user32.c
+ * A registered hotkey is also grabbed on the root window of $DISPLAY, and a thread of the
+ * library turns each press into WM_HOTKEY for the registering window, posted the way Mono's
+ * WinForms posts its own messages (a ClientMessage of type _SWF_PostMessageAtom).
+ * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lpthread
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -18,6 +21,11 @@
 #include <unistd.h>
 #include <signal.h>
 #include <sys/types.h>
+#include <poll.h>
+#include <pthread.h>
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
+#include <X11/XKBlib.h>
 
 static void state_path(char *out, size_t n, const char *name)
 {
@@ -93,20 +101,121 @@ int GetWindowText(intptr_t hwnd, uint16_t *out, int max)
     return n;
 }
 
-int SetForegroundWindow(intptr_t hwnd)
+#define MAX_HK 256
+struct hk { long pid, hwnd; int id; unsigned mods, vk; };
+
+/* The X side: one connection of this process, whose grabs deliver the key presses to it. */
+static Display *dpy;
+static pthread_mutex_t x_lock = PTHREAD_MUTEX_INITIALIZER;
+/* held: the key is down, so with MOD_NOREPEAT its auto-repeat fires nothing. */
+static struct grab { long hwnd; int id; KeyCode code; unsigned xmods, norepeat, held; } grabs[MAX_HK];
+static int ngrabs, grab_failed;
+static int (*prev_handler)(Display *, XErrorEvent *);
+/* NumLock (Mod2) and CapsLock do not change a combination. */
+static const unsigned lock_mods[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+#define KEY_MODS (ControlMask | Mod1Mask | ShiftMask)
+
+static int on_x_error(Display *d, XErrorEvent *e)
 {
-    char t[1024], p[4096];
-    if (hwnd == 0 || read_title(hwnd, t, sizeof t) < 0) return 0;
-    state_path(p, sizeof p, "foreground");
-    FILE *f = fopen(p, "w");
-    if (!f) return 0;
-    fprintf(f, "%ld\n", (long)hwnd);
-    fclose(f);
+    if (d == dpy) { grab_failed = 1; return 0; }   /* BadAccess: another client holds the keys */
+    return prev_handler ? prev_handler(d, e) : 0;
+}
+
+/* The virtual keys HotkeyDialog takes: letters, digits, numpad digits, F1-F24. */
+static KeySym vk_keysym(unsigned vk)
+{
+    if (vk >= 0x41 && vk <= 0x5A) return XK_a + (vk - 0x41);
+    if (vk >= 0x30 && vk <= 0x39) return XK_0 + (vk - 0x30);
+    if (vk >= 0x60 && vk <= 0x69) return XK_KP_0 + (vk - 0x60);
+    if (vk >= 0x70 && vk <= 0x87) return XK_F1 + (vk - 0x70);
+    return NoSymbol;
+}
+
+static int key_down(KeyCode code)
+{
+    char keys[32];
+    XQueryKeymap(dpy, keys);
+    return keys[code / 8] >> (code % 8) & 1;
+}
+
+static void *post_hotkeys(void *arg)
+{
+    (void)arg;
+    Atom post = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    struct pollfd p = { ConnectionNumber(dpy), POLLIN, 0 };
+    for (;;) {
+        poll(&p, 1, 100);
+        pthread_mutex_lock(&x_lock);
+        /* A key let go while another window had the keyboard sends no release here. */
+        for (int i = 0; i < ngrabs; i++)
+            if (grabs[i].held && !key_down(grabs[i].code)) grabs[i].held = 0;
+        while (XPending(dpy)) {
+            XEvent ev;
+            XNextEvent(dpy, &ev);
+            for (int i = 0; ev.type == KeyRelease && i < ngrabs; i++)
+                if (grabs[i].code == ev.xkey.keycode) grabs[i].held = 0;
+            if (ev.type != KeyPress) continue;
+            for (int i = 0; i < ngrabs; i++) {
+                if (grabs[i].code != ev.xkey.keycode || grabs[i].xmods != (ev.xkey.state & KEY_MODS)) continue;
+                int repeat = grabs[i].held && grabs[i].norepeat;
+                grabs[i].held = 1;
+                if (repeat) continue;
+                XEvent m = { 0 };
+                m.xclient.type = ClientMessage;
+                m.xclient.window = (Window)grabs[i].hwnd;
+                m.xclient.message_type = post;
+                m.xclient.format = 32;
+                m.xclient.data.l[0] = grabs[i].hwnd;
+                m.xclient.data.l[1] = 0x0312;   /* WM_HOTKEY, wParam = the id */
+                m.xclient.data.l[2] = grabs[i].id;
+                XSendEvent(dpy, (Window)grabs[i].hwnd, False, 0, &m);
+            }
+            XFlush(dpy);
+        }
+        pthread_mutex_unlock(&x_lock);
+    }
+    return NULL;
+}
+
+/* Called with x_lock held; no display means the table alone. */
+static int x_open(void)
+{
+    if (dpy) return 1;
+    if (!getenv("DISPLAY") || !(dpy = XOpenDisplay(NULL))) return 0;
+    prev_handler = XSetErrorHandler(on_x_error);
+    XkbSetDetectableAutoRepeat(dpy, True, NULL);   /* a held key repeats its press, not release + press */
+    pthread_t t;
+    pthread_create(&t, NULL, post_hotkeys, NULL);
+    pthread_detach(t);
     return 1;
 }
 
-#define MAX_HK 256
-struct hk { long pid, hwnd; int id; unsigned mods, vk; };
+static void x_ungrab(long hwnd, int id)
+{
+    for (int i = 0; i < ngrabs; i++) {
+        if (grabs[i].hwnd != hwnd || grabs[i].id != id) continue;
+        for (int l = 0; l < 4; l++)
+            XUngrabKey(dpy, grabs[i].code, grabs[i].xmods | lock_mods[l], DefaultRootWindow(dpy));
+        XSync(dpy, False);
+        grabs[i--] = grabs[--ngrabs];
+    }
+}
+
+/* Fails when another X client holds the combination; a key the keyboard lacks has nothing to grab. */
+static int x_grab(long hwnd, int id, unsigned mods, unsigned vk)
+{
+    KeyCode code = vk_keysym(vk) == NoSymbol ? 0 : XKeysymToKeycode(dpy, vk_keysym(vk));
+    if (code == 0) return 1;
+    if (ngrabs == MAX_HK) return 0;
+    unsigned xmods = (mods & 2 ? ControlMask : 0) | (mods & 1 ? Mod1Mask : 0) | (mods & 4 ? ShiftMask : 0);
+    grab_failed = 0;
+    for (int l = 0; l < 4; l++)
+        XGrabKey(dpy, code, xmods | lock_mods[l], DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
+    XSync(dpy, False);
+    grabs[ngrabs++] = (struct grab){ hwnd, id, code, xmods, (mods & 0x4000) != 0, key_down(code) };
+    if (grab_failed) x_ungrab(hwnd, id);
+    return !grab_failed;
+}
 
 static int load_hk(struct hk *t)
 {
@@ -144,6 +253,14 @@ int RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk)
         if ((t[i].mods & ~0x4000u) == (mods & ~0x4000u) && t[i].vk == vk) return 0;
     }
     if (self < 0) { if (n == MAX_HK) return 0; self = n++; }
+    pthread_mutex_lock(&x_lock);
+    int grabbed = 1;
+    if (x_open()) {
+        x_ungrab((long)hwnd, id);
+        grabbed = x_grab((long)hwnd, id, mods, vk);
+    }
+    pthread_mutex_unlock(&x_lock);
+    if (!grabbed) return 0;
     t[self] = (struct hk){ (long)getpid(), (long)hwnd, id, mods, vk };
     return save_hk(t, n);
 }
@@ -156,5 +273,8 @@ int UnregisterHotKey(intptr_t hwnd, int id)
         if (t[i].pid == (long)getpid() && t[i].hwnd == (long)hwnd && t[i].id == id) { found = 1; continue; }
         t[m++] = t[i];
     }
+    pthread_mutex_lock(&x_lock);
+    if (dpy) x_ungrab((long)hwnd, id);
+    pthread_mutex_unlock(&x_lock);
     return found && save_hk(t, m);
 }

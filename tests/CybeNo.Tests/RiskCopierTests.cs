@@ -3,7 +3,7 @@ using System.Reflection;
 using Newtonsoft.Json.Linq;
 using static TradingTests;
 
-// Issue 5, the risk manager, the risk monitoring of the sync pass (signed in to the Firebase
+// The risk manager, the risk monitoring of the sync pass (signed in to the Firebase
 // stand-in) and the copier window, from MainForm as Program.Main opens it, against the MT5 stand-ins.
 [Collection("firebase")]
 public class RiskCopierTests : IDisposable

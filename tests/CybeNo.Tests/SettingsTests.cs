@@ -1,7 +1,7 @@
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 
-// Issue 5, the settings jobs from the program's start (TradingTests' stand-ins and helpers):
+// The settings jobs from the program's start (TradingTests' stand-ins and helpers):
 // per-symbol lot/SL/TP and AUTO SL/TP, hotkey rebinding, auto size / click SL, symbol mapping.
 public class SettingsTests : IDisposable
 {
@@ -66,10 +66,11 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void CardHotkeyRebindIsSavedAndRegistered()
+    public void CardHotkeyRebindIsSavedAndFires()
     {
-        _t.Start("5001", "Alpha Markets");   // the user32 stand-in keeps its table in the terminals' folder
+        _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
         var f = _t.Open();
+        TradingTests.Call(f, "PollMt5Symbol");
         OnDialog<HotkeyDialog>(d =>
         {
             foreach (var k in new[] { Keys.ControlKey, Keys.ShiftKey, Keys.K })
@@ -80,10 +81,17 @@ public class SettingsTests : IDisposable
         var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);
         typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(card, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
-
         Assert.Equal("Ctrl+Shift+K", (string)JObject.Parse(File.ReadAllText(AppFile("hotkeys.json")))["BUY"]);
-        Assert.Contains($"{(long)f.Handle} 1 {0x4006} {(int)Keys.K}",
-            File.ReadAllLines(Path.Combine(TradingTests.AppData, "mt5stub", "hotkeys")).Select(l => l.Substring(l.IndexOf(' ') + 1)));
+
+        // Disarmed, a bound key logs its action as blocked. Presses arrive in order, so once
+        // SELL's line is there, the old BUY keys would have logged theirs.
+        string[] Blocked(string action) => TradingTests.Log(f).Split('\n').Where(l => l.Contains(action) && l.Contains("BLOCKED — disarmed")).ToArray();
+        TradingTests.Press("ctrl+alt+q");
+        TradingTests.Press("ctrl+alt+s");
+        Assert.True(TradingTests.Wait(() => Blocked("SELL").Any()));
+        Assert.Empty(Blocked("BUY"));
+        TradingTests.Press("ctrl+shift+k");
+        Assert.True(TradingTests.Wait(() => Blocked("BUY").Any()));
     }
 
     [Fact]

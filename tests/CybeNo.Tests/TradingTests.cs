@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 
-// Issue 5: the trading jobs from the program's start (MainForm as Program.Main opens it), against
+// The trading jobs from the program's start (MainForm as Program.Main opens it), against
 // the MT5 stand-ins: stubs/mt5 (terminals with the EA and copier) and stubs/user32 (libuser32.so
 // beside CybeNo.exe: the focused chart, the hotkey table).
 public class TradingTests : IDisposable
@@ -68,15 +68,15 @@ public class TradingTests : IDisposable
         (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(o);
     internal static string Log(MainForm f) => Get<RichTextBox>(f, "_rtbLog").Text;
 
-    // A left click on the card of hotkey id, and that hotkey pressed (WM_HOTKEY).
+    // A left click on the card of hotkey id.
     internal static void ClickCard(MainForm f, int id)
     {
         var entry = ((System.Collections.IDictionary)Get<object>(f, "_hotkeyCards"))[id];
         var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, new object[] { EventArgs.Empty });
     }
-    static void PressHotkey(MainForm f, int id) =>
-        Call(f, "WndProc", Message.Create(f.Handle, 0x0312, (IntPtr)id, IntPtr.Zero));
+    // Keys pressed on the test's display, as xdotool names them (ctrl+alt+q).
+    internal static void Press(string keys) => Process.Start("xdotool", "key " + keys).WaitForExit();
 
     [Fact]
     public void TerminalsAreDetectedWithTheFocusedChart()
@@ -111,8 +111,8 @@ public class TradingTests : IDisposable
         // The cards' default hotkeys are in the (stand-in) system table.
         Assert.Equal(6, File.ReadAllLines(Path.Combine(AppData, "mt5stub", "hotkeys")).Length);
 
-        PressHotkey(f, 2);
-        Assert.Contains("BLOCKED — disarmed", Log(f));
+        Press("ctrl+alt+s");
+        Assert.True(Wait(() => Log(f).Contains("BLOCKED — disarmed")));
         Call(f, "ToggleArmed");
         Get<NumericUpDown>(f, "_nudLot").Value = 0.2m;
         ClickCard(f, 1);
@@ -122,8 +122,8 @@ public class TradingTests : IDisposable
 
         Mt5("chart", "5001", "XAUUSD", "H1");
         Call(f, "PollMt5Symbol");
-        PressHotkey(f, 1);
-        Assert.Contains("XAUUSD is on your restricted list", Log(f));
+        Press("ctrl+alt+q");
+        Assert.True(Wait(() => Log(f).Contains("XAUUSD is on your restricted list")));
     }
 
     [Fact]

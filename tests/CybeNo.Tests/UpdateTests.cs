@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 
-// Issue 6: a newer version in the stand-in's app_config/latest_version brings up the update notice
+// A newer version in the stand-in's app_config/latest_version brings up the update notice
 // of the main window; UPDATE NOW downloads the installer, checks its SHA-256, then its signature,
 // which fails here (no wintrust.dll): the error is shown and logged and nothing is started.
 [Collection("firebase")]
