@@ -35,7 +35,7 @@ sealed class Ea
     readonly Dictionary<string, List<(DateTime t, double bid, double ask)>> _history = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> _written = new();
     DateTime _symbolsTime;
-    bool _appHalt;
+    DateTime _haltTime = DateTime.UtcNow;   // the EA's last halt, or its start
     static readonly JsonSerializerOptions Opt = new() { IncludeFields = true };
     static string Now => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -63,14 +63,15 @@ sealed class Ea
             Acc.Date = today; Acc.DailyPnl = Acc.PeakPnl = 0; Acc.Trades = 0; Acc.Halted = false;
             Acc.Closed.Clear();
         }
-        // The app's RESET HALT turns this login's line of hkb_risk_halt.txt to false: the halt is lifted.
-        bool appHalt = AppHalted();
-        if (_appHalt && !appHalt && Acc.Halted)
+        // The app's RESET HALT writes this login's line of hkb_risk_halt.txt as false: a line
+        // written so after the halt lifts it.
+        string haltFile = Path.Combine(Bridge, "hkb_risk_halt.txt");
+        if (Acc.Halted && File.Exists(haltFile) && File.GetLastWriteTimeUtc(haltFile) > _haltTime
+            && File.ReadAllLines(haltFile).Contains($"{Login}:false"))
         {
             Acc.Halted = false; Acc.HaltReason = "";
             Console.WriteLine($"[ea {Login}] halt reset by the app");
         }
-        _appHalt = appHalt;
         ProcessCommand();
         ManagePositions();
         CheckRisk();
@@ -285,6 +286,7 @@ sealed class Ea
         if (close) foreach (var p in Acc.Open.ToList()) ClosePosition(p, p.Lots);
         if (Acc.Halted) return;
         Acc.Halted = true; Acc.HaltedAt = Now; Acc.HaltReason = reason;
+        _haltTime = DateTime.UtcNow;
         Console.WriteLine($"[ea {Login}] HALT: {reason}");
     }
 

@@ -21,6 +21,7 @@
 #include <unistd.h>
 #include <signal.h>
 #include <sys/types.h>
+#include <sys/stat.h>
 #include <poll.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
@@ -233,6 +234,8 @@ static int load_hk(struct hk *t)
 static int save_hk(struct hk *t, int n)
 {
     char p[4096];
+    state_path(p, sizeof p, "");
+    mkdir(p, 0755);   /* the state folder may not exist before a terminal has started */
     state_path(p, sizeof p, "hotkeys");
     FILE *f = fopen(p, "w");
     if (!f) return 0;

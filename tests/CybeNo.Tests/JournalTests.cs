@@ -1,7 +1,8 @@
 using System.Reflection;
 
 // The journal as the dashboard opens it, against the Firebase stand-in: what SaveJournal stores is
-// what LoadJournal reads back into the controls, and the streak counts on from the earlier days.
+// what LoadJournal reads back into the controls, the streak counts on from the earlier days, and
+// the main window's ARM waits for today's pre-session when the risk manager asks for it.
 [Collection("firebase")]
 public class JournalTests
 {
@@ -75,6 +76,46 @@ public class JournalTests
         Assert.Equal(3, SaveDay("2025-04-10", false));   // a day without a journal is skipped
         Assert.Equal(0, SaveDay("2025-04-11", true));
         Assert.Equal(1, SaveDay("2025-04-14", false));   // after a failed day it starts again
+        FirebaseService.SignOut();
+    }
+
+    [Fact]
+    public void ArmWaitsForTodaysPreSessionWhenTheRiskManagerRequiresIt()
+    {
+        using var t = new TradingTests();
+        SignIn();
+        t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
+        var f = t.Open();
+        T Of<T>(object o, string name) => (T)o.GetType().GetField(name, Priv).GetValue(o);
+        TradingTests.Call(f, "OpenRiskManager");
+        var rm = TradingTests.Get<RiskManagerForm>(f, "_riskManagerForm");
+        Of<CheckBox>(rm, "_chkRequireJournal").Checked = true;
+        Of<Button>(rm, "_btnSave").PerformClick();
+        rm.Close();
+        // The sync pass learns the account and its broker date.
+        RiskCopierTests.Sync(f);
+
+        // Each refusal is answered Yes (open the journal).
+        string asked = null;
+        using var yes = RiskCopierTests.Answer(d =>
+        {
+            asked = d.Text;
+            d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+            return false;
+        });
+        TradingTests.Get<Button>(f, "_btnToggle").PerformClick();
+        Assert.Equal(Loc.T("gate.journal_required_title"), asked);
+        Assert.False(TradingTests.Get<bool>(f, "_armed"));
+
+        // Yes opened today's journal: the pre-session, ticked and signed, is saved.
+        var j = Application.OpenForms.OfType<JournalForm>().Single();
+        Assert.True(TradingTests.Wait(() => !F<bool>(j, "_loading")));
+        foreach (var c in F<CheckBox[]>(j, "_preChecks")) c.Checked = true;
+        F<TextBox>(j, "_txtSignature").Text = "J. Trader";
+        F<Button>(j, "_btnSave").PerformClick();
+        Assert.True(TradingTests.Wait(() => F<Label>(j, "_lblStatus").Text.StartsWith("✓")));
+        TradingTests.Get<Button>(f, "_btnToggle").PerformClick();
+        Assert.True(TradingTests.Get<bool>(f, "_armed"));
         FirebaseService.SignOut();
     }
 }

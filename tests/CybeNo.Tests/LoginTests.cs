@@ -1,49 +1,120 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 
-// Sign-in as AppLoginForm and FirebaseLoginForm run it, against the stand-in of stubs/firebase.
+// Sign-in as Program shows it after the trial gate: AppLoginForm's fields and LOG IN, the second
+// step in MfaCodeForm and the FrozenForm of each refusal, against the stand-in of stubs/firebase.
 [Collection("firebase")]
 public class LoginTests
 {
-    [Fact]
-    public async Task PasswordSignInThenTheLicenceCheckRefuses()
+    static T F<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static TForm Shown<TForm>() where TForm : Form => Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
+
+    // Plays the user's steps once the form's ShowDialog shows it: each step goes on when the
+    // condition it yields holds. A second timer closes every window when a step still waits
+    // after 20 s, even from inside a dialog that a step's click opened.
+    static bool Drive(Form form, IEnumerable<Func<bool>> steps)
     {
-        FirebaseStandIn.Users("""[{"email":"t@x.io","password":"pw1"},{"email":"off@x.io","password":"pw1","disabled":true}]""");
-
-        Assert.Equal("Wrong e-mail or password.", (await FirebaseService.SignInWithEmail("t@x.io", "nope")).err);
-        Assert.Equal("USER_DISABLED", (await FirebaseService.SignInWithEmail("off@x.io", "pw1")).err);
-        Assert.False(FirebaseService.IsSignedIn);
-
-        Assert.True((await FirebaseService.SignInWithEmail("t@x.io", "pw1")).ok);
-        Assert.True(FirebaseService.IsEmailSignedIn);
-        Assert.Equal("t@x.io", FirebaseService.ConnectedEmail);
-        var licence = await FirebaseService.ValidateLicense(LicenseForm.GetHardwareIdLegacy(), Environment.MachineName);
-        Assert.False(licence.Valid);
-        Assert.Equal("no_subscription", licence.Reason);
-        FirebaseService.SignOut();
+        var step = steps.Prepend(() => form.Visible).GetEnumerator();
+        bool done = !step.MoveNext(), stuck = false;
+        var sw = Stopwatch.StartNew();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        using var guard = new System.Windows.Forms.Timer { Interval = 1000 };
+        timer.Tick += (_, _) =>
+        {
+            if (done || !step.Current()) return;
+            sw.Restart();
+            if (done = !step.MoveNext()) form.Close();
+        };
+        guard.Tick += (_, _) =>
+        {
+            if (sw.ElapsedMilliseconds < 20000) return;
+            stuck = true;
+            foreach (var f in Application.OpenForms.Cast<Form>().Reverse().ToList()) f.Close();
+        };
+        timer.Start();
+        guard.Start();
+        form.ShowDialog();
+        return done && !stuck;
     }
 
     [Fact]
-    public async Task TotpAndSingleUseBackupCodeFinishTheSecondStep()
+    public void LoginEndsAtTheLicenceRefusal()
     {
+        Loc.Init();
         // Base32 of the RFC 6238 test key "12345678901234567890".
-        FirebaseStandIn.Users("""[{"email":"m@x.io","password":"pw1","totp_secret":"GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ","backup_codes":["AAAAAA-111111"]}]""");
+        FirebaseStandIn.Users("""
+            [{"email":"t@x.io","password":"pw1"},{"email":"off@x.io","password":"pw1","disabled":true},
+             {"email":"m@x.io","password":"pw1","totp_secret":"GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ","backup_codes":["AAAAAA-111111"]}]
+            """);
+        using var login = new AppLoginForm();
+        var seen = new List<string>();
+        string Frozen()
+        {
+            var f = Shown<FrozenForm>();
+            f.Close();
+            return string.Join("|", f.Controls.OfType<Label>().Select(l => l.Text));
+        }
+        IEnumerable<Func<bool>> User()
+        {
+            var logIn = F<Button>(login, "_btnLogin");
+            void LogIn(string email, string password)
+            {
+                F<TextBox>(login, "_txtEmail").Text = email;
+                F<TextBox>(login, "_txtPassword").Text = password;
+                // Clicked from the message loop, as a user's click is: a sign-in answered at once
+                // opens its dialog there, not inside the timer's tick.
+                login.BeginInvoke(new Action(logIn.PerformClick));
+            }
+            LogIn("t@x.io", "nope");
+            yield return () => F<Label>(login, "_lblStatus").Visible && logIn.Enabled;
+            seen.Add(F<Label>(login, "_lblStatus").Text);
 
-        Assert.Equal("MFA_REQUIRED", (await FirebaseService.SignInWithEmail("m@x.io", "pw1")).err);
-        var p = FirebaseService.LastMfaPending;
-        var wrong = await FirebaseService.FinalizeMfaSignIn(p.PendingCredential, p.EnrollmentId, "000000", p.LocalId, p.Email);
-        Assert.False(wrong.ok);
-        Assert.NotEqual("EXPIRED", wrong.error);
-        Assert.True((await FirebaseService.FinalizeMfaSignIn(p.PendingCredential, p.EnrollmentId, Totp(), p.LocalId, p.Email)).ok);
-        Assert.True(FirebaseService.IsSignedIn);
-        FirebaseService.SignOut();
+            LogIn("off@x.io", "pw1");
+            yield return () => Shown<FrozenForm>() != null;
+            seen.Add(Frozen());
 
-        Assert.True((await FirebaseService.RedeemBackupCodeAtLogin("m@x.io", "AAAAAA-111111")).ok);
-        Assert.Equal("m@x.io", FirebaseService.ConnectedEmail);
-        Assert.Equal("INVALID_CODE", (await FirebaseService.RedeemBackupCodeAtLogin("m@x.io", "AAAAAA-111111")).error);
-        FirebaseService.SignOut();
+            // The second step: a wrong code, then the authenticator's.
+            LogIn("m@x.io", "pw1");
+            yield return () => Shown<MfaCodeForm>() != null;
+            var mfa = Shown<MfaCodeForm>();
+            F<TextBox>(mfa, "_txtCode").Text = "000000";
+            yield return () => F<Label>(mfa, "_lblError").Visible;
+            seen.Add(F<Label>(mfa, "_lblError").Text);
+            F<TextBox>(mfa, "_txtCode").Text = Totp();
+            yield return () => Shown<FrozenForm>() != null;
+            seen.Add(Frozen());
+
+            // A backup code signs in once.
+            for (int i = 0; i < 2; i++)
+            {
+                LogIn("m@x.io", "pw1");
+                yield return () => Shown<MfaCodeForm>() != null;
+                mfa = Shown<MfaCodeForm>();
+                var all = mfa.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).ToList();
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(all.OfType<Label>().Single(l => l.Text == Loc.T("mfa.switch_backup")), new object[] { EventArgs.Empty });
+                F<TextBox>(mfa, "_txtBackup").Text = "AAAAAA-111111";
+                all.OfType<Button>().Single(b => b.Text == Loc.T("mfa.btn_verify_backup")).PerformClick();
+                yield return () => Shown<FrozenForm>() != null || F<Label>(mfa, "_lblError").Visible;
+                if (Shown<FrozenForm>() != null) seen.Add(Frozen());
+                else { seen.Add(F<Label>(mfa, "_lblError").Text); mfa.Close(); }
+            }
+            yield return () => logIn.Enabled && Shown<MfaCodeForm>() == null;
+        }
+
+        Assert.True(Drive(login, User()));
+        Assert.NotEqual(DialogResult.OK, login.DialogResult);
+        Assert.Equal(6, seen.Count);
+        Assert.Equal("Wrong e-mail or password.", seen[0]);
+        Assert.Contains(Loc.T("login.frozen_disabled_title"), seen[1]);
+        Assert.Equal(Loc.T("mfa.err_invalid"), seen[2]);
+        Assert.Contains(Loc.T("login.frozen_nosub_title"), seen[3]);
+        Assert.Contains(Loc.T("login.frozen_nosub_title"), seen[4]);
+        Assert.Equal(Loc.T("mfa.err_invalid_backup"), seen[5]);
     }
 
     static string Totp()

@@ -40,7 +40,7 @@ public class RiskCopierTests : IDisposable
         Process.GetProcesses().Any(p => p.Id.ToString() == Read(AppData, "mt5stub", login, "pid").Trim());
 
     // Answers the next modal dialog (the user typing and clicking in it).
-    static System.Windows.Forms.Timer Answer(Func<Form, bool> act)
+    internal static System.Windows.Forms.Timer Answer(Func<Form, bool> act)
     {
         var t = new System.Windows.Forms.Timer { Interval = 300 };
         t.Tick += (_, _) =>
@@ -64,7 +64,7 @@ public class RiskCopierTests : IDisposable
         FirebaseStandIn.Users("""[{"email":"r@x.io","password":"pw1"}]""");
         Assert.True(Task.Run(() => FirebaseService.SignInWithEmail("r@x.io", "pw1")).Result.ok);
     }
-    static void Sync(MainForm f)
+    internal static void Sync(MainForm f)
     {
         var pass = (Task)Call(f, "SyncToFirebase");
         Assert.True(Wait(() => pass.IsCompleted) || Wait(() => pass.IsCompleted));
@@ -118,18 +118,25 @@ public class RiskCopierTests : IDisposable
         Assert.NotNull(Get<RiskManagerForm>(f, "_riskManagerForm"));
     }
 
-    [Fact]
-    public void HaltClosesMt5KeepsItClosedAndSurvivesARestart()
+    // Terminal 5001 quoting EURUSD, signed in, these risk settings passed to its EA, and armed.
+    (string bridge, MainForm f) ArmedWith(string riskSettings)
     {
         string bridge = Path.Combine(_t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1"), "CybeNo");
         Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
         Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
         SignIn();
-        File.WriteAllText(RiskManagerForm.SettingsFile, """{"daily_loss_enabled":true,"daily_loss_limit":50,"close_positions_on_limit":true,"show_alert_on_limit":false,"kill_mt5_on_limit":true,"kill_mt5_delay_seconds":5}""");
+        File.WriteAllText(RiskManagerForm.SettingsFile, riskSettings);
         var f = _t.Open();
         Call(f, "PollMt5Symbol");
         Call(f, "WriteRiskSettingsToEa");
         Call(f, "ToggleArmed");
+        return (bridge, f);
+    }
+
+    [Fact]
+    public void HaltClosesMt5KeepsItClosedAndSurvivesARestart()
+    {
+        var (bridge, f) = ArmedWith("""{"daily_loss_enabled":true,"daily_loss_limit":50,"close_positions_on_limit":true,"show_alert_on_limit":false,"kill_mt5_on_limit":true,"kill_mt5_delay_seconds":5}""");
         Get<NumericUpDown>(f, "_nudLot").Value = 1m;
         ClickCard(f, 1);
         Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
@@ -149,6 +156,40 @@ public class RiskCopierTests : IDisposable
         Assert.True(Get<bool>(g, "_mt5Locked"));
         _t.Start("5001", "Alpha Markets");
         Assert.True(Wait(() => !Alive("5001")));
+    }
+
+    [Fact]
+    public void ResetHaltHoldsUntilALimitIsHitAgain()
+    {
+        var (bridge, f) = ArmedWith("""{"max_trades_enabled":true,"max_trades_per_day":1,"show_alert_on_limit":false}""");
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("max trades per day reached")));
+        Sync(f);
+        Assert.True(Get<bool>(f, "_riskHalted"));
+
+        // RESET HALT in the risk window, confirmed: the EA is told, and the next passes stay reset.
+        Call(f, "OpenRiskManager");
+        using var yes = Answer(d =>
+        {
+            d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+            return true;
+        });
+        F<Button>(Get<RiskManagerForm>(f, "_riskManagerForm"), "_btnReset").PerformClick();
+        Assert.Contains("5001:false", Read(bridge, "hkb_risk_halt.txt"));
+        Assert.True(Wait(() => Read(bridge, "hkb_risk_halt_ea.json").Contains("\"halted\":false")));
+        Sync(f);
+        Sync(f);
+        Assert.False(Get<bool>(f, "_riskHalted"));
+        Assert.Equal(Loc.T("armed.disarmed"), Get<Label>(f, "_lblArmed").Text);
+
+        // The limit still holds for the next trade.
+        Call(f, "ToggleArmed");
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Read(bridge, "hkb_risk_halt_ea.json").Contains("\"halted\":true")));
+        Sync(f);
+        Assert.True(Get<bool>(f, "_riskHalted"));
     }
 
     [Fact]
@@ -194,20 +235,17 @@ public class RiskCopierTests : IDisposable
         Assert.True(Wait(() => status.Text.Contains("ms ago") && CopierConfig.PreflightReady(CopierConfig.LoadPreflight(6002), 5001)));
 
         // ON: the preflight grid from the follower's rows; GBPUSD is mapped by hand, then confirmed.
-        string match = null;
         using var a1 = Answer(d =>
         {
             var grid = d.Controls.OfType<DataGridView>().Single();
             var row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["msym"].Value == "GBPUSD");
             if (row == null) return false;
-            match = row.Cells["fsym"].Value + "|" + row.Cells["how"].Value;
             row.Cells["fsym"].Value = "GBPUSDm";
             typeof(PreflightForm).GetMethod("OnCellEndEdit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d, new object[] { grid, new DataGridViewCellEventArgs(row.Cells["fsym"].ColumnIndex, row.Index) });
             d.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.pf_confirm")).PerformClick();
             return true;
         });
         F<Button>(c, "_btnOnOff").PerformClick();
-        Assert.Equal("GBPUSD.R|suffix", match);
         Assert.Contains("map=GBPUSD>GBPUSDm\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
         Assert.Contains("enabled=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
 

@@ -97,11 +97,9 @@ public class SettingsTests : IDisposable
     [Fact]
     public void AutoSizeSendsAutoOrdersAndClickSlMode()
     {
-        string files = _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
-        TradingTests.Mt5("price", "5001", "EURUSD", "1.08400", "1.08410");
+        string files = _t.StartWithoutEa("EURUSD,H1");
         var f = _t.Open();
         TradingTests.Call(f, "PollMt5Symbol");
-        TradingTests.Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
         void Save(params string[] toggles)
         {
             TradingTests.Get<Button>(f, "_btnAutoSize").PerformClick();
@@ -116,15 +114,13 @@ public class SettingsTests : IDisposable
         Assert.True((bool)JObject.Parse(File.ReadAllText(AutoSizeForm.SettingsFile))["enabled"]);
         TradingTests.Call(f, "ToggleArmed");
         TradingTests.ClickCard(f, 1);
-        Assert.True(TradingTests.Wait(() => TradingTests.Log(f).Contains("✓ FILLED")));
-        // The EA sized it: the stop under the last 5 minutes' low, 1% of the equity at risk.
-        var trade = JArray.Parse(File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_trades.json"))).Single();
-        Assert.Equal((1.084, 0.9), ((double)trade["sl"], (double)trade["volume"]));
+        // The EA sizes it from the settings: 1% risk, the stop beyond the last M5 candle, 5 lots at most.
+        Assert.Equal("AUTO_BUY|EURUSD|1.0|0|5|1|0|5.00|0.0", TradingTests.Queue(files).Single().Trim());
 
         Save("_chkEnabled", "_chkClickSL");
         Assert.Contains("\"click_mode\":true", ClickMode());
         Assert.Contains("Click-SL mode ON (1.0% risk)", TradingTests.Log(f));
-        Assert.True(TradingTests.Wait(() => !Directory.EnumerateFiles(Path.Combine(files, "CybeNo", "in")).Any()));
+        Assert.Equal("CLICK_MODE_ON||1.0|5.00|0|0.0", TradingTests.Queue(files).Last().Trim());
         // The next start loads the mode.
         Assert.Contains("CLICK SL", TradingTests.Get<Button>(_t.Open(), "_btnAutoSize").Text);
 

@@ -1,81 +1,83 @@
-using System.Diagnostics;
-using System.Reflection;
+using Newtonsoft.Json.Linq;
+using static TradingTests;
 
-// The dashboard side while signed in: the session outlives a restart, a sync pass (the calls of
-// MainForm.SyncToFirebase) uploads a bridge folder's files and stops for an account deleted from
-// the dashboard, and the subscription answers that CheckSubscriptionPeriodic acts on.
+// The dashboard side while signed in, through MainForm's own sync pass (what its 15 s timer runs)
+// against the Firebase and MT5 stand-ins: a bridge folder's files reach the dashboard's documents
+// and an account deleted there stays stopped; the session outlives a restart, and an offline
+// cache holds only while fresh.
 [Collection("firebase")]
-public class SyncTests
+public class SyncTests : IDisposable
 {
-    const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-    [Fact]
-    public async Task DashboardSessionOutlivesARestart()
+    readonly TradingTests _t = new();
+    public void Dispose()
     {
-        FirebaseStandIn.Users("""[{"email":"s@x.io","password":"pw1"}]""");
-        Assert.True((await FirebaseService.SignInWithEmail("s@x.io", "pw1")).ok);
-        // What a new process reads at start.
-        object LoadSession() => typeof(FirebaseService).GetMethod("LoadSession", Private).Invoke(null, null);
-        Assert.Equal("s@x.io", LoadSession()?.GetType().GetProperty("Email").GetValue(LoadSession()));
+        _t.Dispose();
         FirebaseService.SignOut();
-        Assert.Null(LoadSession());
     }
 
+    // Off the UI thread: an await in the test would move it (and its windows) to another thread.
+    internal static void SignIn(string email) =>
+        Assert.True(Task.Run(() => FirebaseService.SignInWithEmail(email, "pw1")).Result.ok);
+
     [Fact]
-    public async Task SyncPassUploadsTheBridgeFilesAndStopsForADeletedAccount()
+    public void SyncPassUploadsTheBridgeFilesAndStopsForADeletedAccount()
     {
         FirebaseStandIn.Users("""[{"email":"s@x.io","password":"pw1"}]""");
-        Assert.True((await FirebaseService.SignInWithEmail("s@x.io", "pw1")).ok);
-        string account = new Random().Next(10000000, 99999999).ToString();
-        string bridge = Path.Combine(Path.GetTempPath(), "cybeno-sync-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(bridge, "pending"));
-        Directory.CreateDirectory(Path.Combine(bridge, "history"));
-        string stats = $$"""{"account":"{{account}}","date":"2026-12-13","daily_pnl":-5,"total_trades":1,"consecutive_losses":1,"balance":995.5}""";
-        string trade = $$"""{"account":"{{account}}","ticket":7,"symbol":"EURUSD","profit":-5,"initial_sl":1.08,"mae_price":1.07,"mfe_price":1.09}""";
-        File.WriteAllText(Path.Combine(bridge, "pending", "trade_8.json"), $$"""{"account":"{{account}}","ticket":8,"symbol":"GBPUSD","profit":2}""");
-        File.WriteAllText(Path.Combine(bridge, "history", "2026-12-12.json"), $$"""{"account":"{{account}}","date":"2026-12-12","balance":1000}""");
+        SignIn("s@x.io");
+        string bridge = Path.Combine(_t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1"), "CybeNo");
+        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
+        var f = _t.Open();
+        Call(f, "PollMt5Symbol");
+        Call(f, "ToggleArmed");
+        ClickCard(f, 1);
+        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
+        // FLATTEN ALL: the closed trade waits in pending\ for its upload.
+        ClickCard(f, 6);
+        string pending = Path.Combine(bridge, "pending");
+        Assert.True(Wait(() => Directory.Exists(pending) && Directory.GetFiles(pending, "trade_*.json").Any()));
+        string ticket = (string)JObject.Parse(File.ReadAllText(Directory.GetFiles(pending, "trade_*.json").Single()))["ticket"];
 
-        // One pass of MainForm.SyncToFirebase for this bridge folder.
-        string done = null;
-        await FirebaseService.CheckAndUploadHistorySync(bridge, m => done = m);
-        await FirebaseService.UploadAccountInfo(stats);
-        await FirebaseService.UploadDailyStats(stats);
-        await FirebaseService.UploadPendingTrades(bridge);
-        await FirebaseService.UploadTrade(trade);
-        Assert.True(await FirebaseService.CheckAccountExistsInFirebase(account));
-
+        RiskCopierTests.Sync(f);
         string docs = Path.Combine(FirebaseStandIn.Data, "docs", "users", FirebaseService.UserId, "accounts");
-        Assert.Equal("History sync complete", done);
-        Assert.True(File.Exists(Path.Combine(docs, account, "history", "2026-12-12.json")));
-        Assert.Contains("\"balance\":{\"doubleValue\":995.5}", File.ReadAllText(Path.Combine(docs, account + ".json")));
-        Assert.True(File.Exists(Path.Combine(docs, account, "daily_stats", "2026-12-13.json")));
-        Assert.Contains("\"mfe_price\":{\"doubleValue\":1.09}", File.ReadAllText(Path.Combine(docs, account, "trades", "7.json")));
-        Assert.True(File.Exists(Path.Combine(docs, account, "trades", "8.json")));
-        Assert.False(File.Exists(Path.Combine(bridge, "pending", "trade_8.json")));
+        var stats = JObject.Parse(File.ReadAllText(Path.Combine(bridge, "hkb_daily_stats.json")));
+        Assert.Contains($"\"balance\":{{\"doubleValue\":{stats["balance"]}}}", File.ReadAllText(Path.Combine(docs, "5001.json")));
+        Assert.True(File.Exists(Path.Combine(docs, "5001", "daily_stats", stats["date"] + ".json")));
+        Assert.True(File.Exists(Path.Combine(docs, "5001", "history", stats["date"] + ".json")));
+        Assert.Contains("\"initial_sl\"", File.ReadAllText(Path.Combine(docs, "5001", "trades", ticket + ".json")));
+        Assert.Empty(Directory.GetFiles(pending));
+        Assert.Equal("↑ Synced " + DateTime.Now.ToString("HH:mm"), Get<Label>(f, "_lblSyncStatus").Text);
 
-        // Deleted from the dashboard: the next pass does not bring the account back.
-        File.Delete(Path.Combine(docs, account + ".json"));
-        await FirebaseService.UploadAccountInfo(stats);
-        Assert.False(await FirebaseService.CheckAccountExistsInFirebase(account));
-        FirebaseService.AddDeletedAccount(account);
-        File.Delete(Path.Combine(docs, account, "trades", "7.json"));
-        await FirebaseService.UploadTrade(trade);
-        Assert.False(File.Exists(Path.Combine(docs, account, "trades", "7.json")));
-        FirebaseService.SignOut();
-        Directory.Delete(bridge, true);
+        // Deleted from the dashboard: that pass stops, and the next one brings nothing back.
+        File.Delete(Path.Combine(docs, "5001.json"));
+        Directory.Delete(Path.Combine(docs, "5001"), true);
+        RiskCopierTests.Sync(f);
+        Assert.Contains("Account 5001 deleted from dashboard", Log(f));
+        Directory.Delete(Path.Combine(docs, "5001"), true);
+        RiskCopierTests.Sync(f);
+        Assert.False(File.Exists(Path.Combine(docs, "5001.json")));
+        Assert.False(Directory.Exists(Path.Combine(docs, "5001")));
     }
 
     [Fact]
-    public async Task UnpaidSubscriptionIsATrialForSevenDaysThenExpired()
+    public void DashboardSessionOutlivesARestart()
     {
-        FirebaseStandIn.Users($$"""[{"email":"new@x.io","password":"pw1"},{"email":"old@x.io","password":"pw1","created":"{{DateTime.UtcNow.AddDays(-8):o}}"}]""");
-        await FirebaseService.SignInWithEmail("new@x.io", "pw1");
-        var info = await FirebaseService.CheckSubscriptionStatus();
-        Assert.Equal("trial", info.Status);
-        Assert.Equal(DateTime.Today.AddDays(7), info.TrialEnd.Value.Date);
-        await FirebaseService.SignInWithEmail("old@x.io", "pw1");
-        Assert.Equal("expired", (await FirebaseService.CheckSubscriptionStatus()).Status);
+        FirebaseStandIn.Users("""[{"email":"s@x.io","password":"pw1"}]""");
+        SignIn("s@x.io");
+        // A restart as far as the program's statics go: a new application domain loads
+        // FirebaseService afresh, from what the first one left on disk.
+        string EmailAfterRestart()
+        {
+            var domain = AppDomain.CreateDomain("restart", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("email", FirebaseService.ConnectedEmail));
+                return (string)domain.GetData("email");
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+        Assert.Equal("s@x.io", EmailAfterRestart());
         FirebaseService.SignOut();
+        Assert.Equal("", EmailAfterRestart());
     }
 
     [Fact]
@@ -86,12 +88,5 @@ public class SyncTests
         CachedStatus.Save(new CachedStatus { Status = "trial", CachedAt = DateTime.UtcNow.AddHours(-5) });
         Assert.False(CachedStatus.Load().IsGraceWindowValid(0.167));
         CachedStatus.Clear();
-    }
-
-    internal static void Pump(Func<bool> done)
-    {
-        for (var sw = Stopwatch.StartNew(); !done() && sw.ElapsedMilliseconds < 30000; Thread.Sleep(10))
-            Application.DoEvents();
-        Assert.True(done());
     }
 }

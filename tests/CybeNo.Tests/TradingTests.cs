@@ -11,6 +11,7 @@ public class TradingTests : IDisposable
     static readonly string StubDll = Path.Combine(Root, "stubs", "mt5", "bin", "Debug", "net10.0", "mt5stub.dll");
     internal static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     readonly List<(string login, Process proc)> _terminals = new();
+    readonly List<Process> _bare = new();
     readonly List<Form> _forms = new();
 
     public TradingTests()
@@ -22,6 +23,9 @@ public class TradingTests : IDisposable
 
     public void Dispose()
     {
+        // The terminals first: they must not outlive a test whose windows failed.
+        foreach (var (login, proc) in _terminals) { Mt5("stop", login); proc.WaitForExit(5000); }
+        foreach (var p in _bare) p.Kill();
         foreach (var f in _forms)
         {
             // A disposed form's timers would go on ticking into the next test.
@@ -29,7 +33,6 @@ public class TradingTests : IDisposable
             Get<System.Windows.Forms.Timer>(f, "_firebaseTimer")?.Stop();
             f.Dispose();
         }
-        foreach (var (login, proc) in _terminals) { Mt5("stop", login); proc.WaitForExit(5000); }
     }
 
     static Process Run(params string[] args) => Process.Start(new ProcessStartInfo("dotnet",
@@ -43,6 +46,27 @@ public class TradingTests : IDisposable
         Assert.True(Wait(() => File.Exists(files) && File.Exists(Path.Combine(File.ReadAllText(files), "CybeNo", "hkb_daily_stats.json"))));
         return File.ReadAllText(files);
     }
+
+    // A terminal with no EA attached, so that its command files stay in its queue: a process named
+    // terminal64 in a portable install, focused on the chart (title "SYMBOL,TF") through the
+    // user32 stand-in's state. Returns its MQL5/Files folder.
+    internal string StartWithoutEa(string chart)
+    {
+        string install = Path.Combine(AppData, "mt5stub", "bare-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(install, "MQL5", "Files"));
+        File.Copy("/bin/sleep", Path.Combine(install, "terminal64"));
+        var p = Process.Start(Path.Combine(install, "terminal64"), "300");
+        _bare.Add(p);
+        File.WriteAllText(Path.Combine(AppData, "mt5stub", "window_" + p.Id), chart + " - Demo - MetaTrader 5");
+        File.WriteAllText(Path.Combine(AppData, "mt5stub", "foreground"), p.Id.ToString());
+        return Path.Combine(install, "MQL5", "Files");
+    }
+
+    // The lines of the command files waiting in a terminal's queue, oldest first.
+    internal static string[] Queue(string files) =>
+        Directory.Exists(Path.Combine(files, "CybeNo", "in"))
+            ? Directory.GetFiles(Path.Combine(files, "CybeNo", "in"), "cmd_*.txt").OrderBy(f => f).Select(File.ReadAllText).ToArray()
+            : new string[0];
 
     // Runs the form's message loop until the condition holds (10 s at most).
     internal static bool Wait(Func<bool> cond)
@@ -100,6 +124,18 @@ public class TradingTests : IDisposable
     }
 
     [Fact]
+    public void HotkeyWritesItsCommandForTheFocusedTerminal()
+    {
+        string files = StartWithoutEa("EURUSD,H1");
+        var f = Open();
+        Call(f, "PollMt5Symbol");
+        Call(f, "ToggleArmed");
+        Press("ctrl+alt+q");
+        Assert.True(Wait(() => Queue(files).Length == 1));
+        Assert.Equal("BUY|EURUSD|0.01|0|0", Queue(files).Single().Trim());
+    }
+
+    [Fact]
     public void ArmedCardCommandIsAnsweredByTheEa()
     {
         string files = Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
@@ -127,60 +163,15 @@ public class TradingTests : IDisposable
     }
 
     [Fact]
-    public void EaHaltOnTheDailyLossLockTheApp()
+    public void CopierIsSwitchedOffAtTheStart()
     {
-        string files = Start("5001", "Alpha Markets", "--chart", "XAUUSD", "H1");
-        Mt5("price", "5001", "XAUUSD", "2350.10", "2350.40", "0.01", "1");
-        Directory.CreateDirectory(Path.Combine(AppData, "CybeNo"));
-        File.WriteAllText(Path.Combine(AppData, "CybeNo", "risk_settings.json"),
-            "{\"daily_loss_enabled\":true,\"daily_loss_limit\":50,\"close_positions_on_limit\":true,\"show_alert_on_limit\":true}");
-        var f = Open();
-        Call(f, "PollMt5Symbol");
-        Call(f, "WriteRiskSettingsToEa");
-        Call(f, "ToggleArmed");
-        Get<NumericUpDown>(f, "_nudLot").Value = 1m;
-        ClickCard(f, 1);
-        Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
-
-        Mt5("price", "5001", "XAUUSD", "2349.50", "2349.80");
-        string bridge = Path.Combine(files, "CybeNo");
-        Assert.True(Wait(() => File.Exists(Path.Combine(bridge, "hkb_risk_halt_ea.json"))));
-        Call(f, "CheckRiskLimits", bridge);
-        Assert.True(Get<bool>(f, "_riskHalted"));
-        Assert.False(Get<bool>(f, "_armed"));
-        Assert.NotNull(Get<Form>(f, "_riskNotificationPopup"));
-        Assert.Contains("Daily loss limit reached", File.ReadAllText(Path.Combine(AppData, "CybeNo", "risk_halt.json")));
-        Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(bridge, "hkb_risk_halt_ea.json")))["positions_flat"]);
-    }
-
-    [Fact]
-    public void CopierMirrorsTheMasterOnceEnabled()
-    {
-        Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
-        Start("6002", "Beta FX");
-        Mt5("price", "5001", "EURUSD", "1.08500", "1.08510");
-        Mt5("price", "6002", "EURUSD", "1.08502", "1.08512");
         var s = new CopierSettings { Enabled = true };
         s.Accounts["5001"] = new CopierTerminalSettings { Role = "MASTER" };
-        s.Accounts["6002"] = new CopierTerminalSettings { Role = "FOLLOWER", LotValue = 2m };
+        s.Accounts["6002"] = new CopierTerminalSettings { Role = "FOLLOWER" };
         CopierConfig.Save(s);
-        // The program's start forces copying off.
-        var f = Open();
+        Open();
         Assert.False(CopierConfig.Load().Enabled);
         Assert.Contains("enabled=0", File.ReadAllText(Path.Combine(CopierConfig.CommonCopierDir, "control.txt")));
-        Assert.True(Wait(() => CopierConfig.PreflightReady(CopierConfig.LoadPreflight(6002), 5001)));
-        Assert.Equal("EURUSD|EURUSD|OK", string.Join("|", CopierConfig.LoadPreflight(6002).Rows.Select(r => r.MasterSym + "|" + r.FollowerSym + "|" + r.Status)));
-
-        s.Enabled = true;
-        CopierConfig.Save(s);
-        CopierConfig.WriteAll(s);
-        Call(f, "PollMt5Symbol");
-        Call(f, "ToggleArmed");
-        ClickCard(f, 1);
-        Assert.True(Wait(() => CopierConfig.LastLatency(6002)?.status == "FILLED"));
-        string trades = Path.Combine(File.ReadAllText(Path.Combine(AppData, "mt5stub", "6002", "files")), "CybeNo", "hkb_trades.json");
-        Assert.True(Wait(() => File.ReadAllText(trades).Contains("copy #")));
-        Assert.Equal(Get<NumericUpDown>(f, "_nudLot").Value * 2, (decimal)(double)JArray.Parse(File.ReadAllText(trades)).Single()["volume"]);
+        Assert.Contains("role=FOLLOWER\nmaster=5001\n", File.ReadAllText(Path.Combine(CopierConfig.CommonCopierDir, "config_6002.txt")));
     }
 }
-

@@ -49,10 +49,10 @@ public class UpdateTests
             using var form = new MainForm(7);
             form.Show();
             T Get<T>(string name) => (T)typeof(MainForm).GetField(name, Private).GetValue(form);
-            SyncTests.Pump(() => Get<Panel>("_updateBanner") != null);
+            Pump(() => Get<Panel>("_updateBanner") != null);
             closer.Start();
             Get<Panel>("_updateBanner").Controls.OfType<Button>().First(b => b.Text == Loc.T("update.btn_now")).PerformClick();
-            SyncTests.Pump(() => shown != null);
+            Pump(() => shown != null);
 
             Assert.Equal("CybeNo", shown);
             Assert.Contains("wintrust", Get<RichTextBox>("_rtbLog").Text);
@@ -63,7 +63,7 @@ public class UpdateTests
             // A download that does not match the published hash stops before the signature check.
             shown = null;
             var wrong = (Task)typeof(MainForm).GetMethod("DownloadAndLaunchUpdate", Private).Invoke(form, new object[] { url + "setup.exe", new string('0', 64), "99.0" });
-            SyncTests.Pump(() => wrong.IsCompleted);
+            Pump(() => wrong.IsCompleted);
             Assert.Contains("✗ SHA-256 mismatch", Get<RichTextBox>("_rtbLog").Text);
         }
         finally
@@ -71,5 +71,12 @@ public class UpdateTests
             SynchronizationContext.SetSynchronizationContext(context);
             File.Delete(doc);
         }
+    }
+
+    static void Pump(Func<bool> done)
+    {
+        for (var sw = System.Diagnostics.Stopwatch.StartNew(); !done() && sw.ElapsedMilliseconds < 30000; Thread.Sleep(10))
+            Application.DoEvents();
+        Assert.True(done());
     }
 }
