@@ -151,15 +151,14 @@ sealed class Ea
         return $"REJECTED|{act}|{sym}|0|0|unknown command";
     }
 
-    bool AppHalted() => File.Exists(Path.Combine(Bridge, "hkb_risk_halt.txt"))
-        && File.ReadAllLines(Path.Combine(Bridge, "hkb_risk_halt.txt")).Contains($"{Login}:true");
-
     static bool Same(string a, string b) => a.Equals(b, StringComparison.OrdinalIgnoreCase);
 
     string Open(string act, string sym, Func<int, double> num)
     {
         string type = act.EndsWith("BUY") ? "BUY" : "SELL";
-        if (Acc.Halted || AppHalted()) return $"BLOCKED|{act}|{sym}|risk halted";
+        bool appHalt = File.Exists(Path.Combine(Bridge, "hkb_risk_halt.txt"))
+            && File.ReadAllLines(Path.Combine(Bridge, "hkb_risk_halt.txt")).Contains($"{Login}:true");
+        if (Acc.Halted || appHalt) return $"BLOCKED|{act}|{sym}|risk halted";
         var s = RiskSettings();
         if (Flag(s, "max_trades_enabled") && Acc.Trades >= Val(s, "max_trades_per_day", 20))
         {
