@@ -1,4 +1,5 @@
 using System.Reflection;
+using static TradingTests;
 
 // The journal as the dashboard opens it, against the Firebase stand-in: what SaveJournal stores is
 // what LoadJournal reads back into the controls, the streak counts on from the earlier days, and
@@ -12,10 +13,9 @@ public class JournalTests
     static void SignIn()
     {
         FirebaseStandIn.Users("""[{"email":"j@x.io","password":"pw1"}]""");
-        Assert.True(Task.Run(() => FirebaseService.SignInWithEmail("j@x.io", "pw1")).Result.ok);
+        SyncTests.SignIn("j@x.io");
     }
 
-    static T F<T>(JournalForm f, string name) => (T)typeof(JournalForm).GetField(name, Priv).GetValue(f);
 
     // Run off the test thread, whose WinForms context has no message loop to continue the awaits on.
     static void Run(JournalForm f, string method) =>
@@ -29,32 +29,32 @@ public class JournalTests
         string[] numbers = { "_txt1R", "_txtMaxRisk", "_txtSoftStop", "_txtHardStop", "_txtMaxAttempts", "_txtEmotion",
                              "_txtNetR", "_txtValidX", "_txtValidY" };
         string[] values  = { "100", "250", "300", "500", "3", "7", "2.5", "1", "2" };
-        for (int i = 0; i < numbers.Length; i++) F<TextBox>(a, numbers[i]).Text = values[i];
-        foreach (var c in F<CheckBox[]>(a, "_preChecks")) c.Checked = true;
-        F<TextBox>(a, "_txtSignature").Text = "J. Trader";
-        F<DataGridView>(a, "_grid").Rows.Add("1", "09:30", "BOS", "15M", "2.5", "3", "Y", "Y", "clean");
-        F<DataGridView>(a, "_grid").Rows.Add("3", "10:05", "FVG", "5M", "-1", "6", "N", "N", "");
-        F<CheckBox[]>(a, "_violations")[2].Checked = true;
+        for (int i = 0; i < numbers.Length; i++) Field<TextBox>(a, numbers[i]).Text = values[i];
+        foreach (var c in Field<CheckBox[]>(a, "_preChecks")) c.Checked = true;
+        Field<TextBox>(a, "_txtSignature").Text = "J. Trader";
+        Field<DataGridView>(a, "_grid").Rows.Add("1", "09:30", "BOS", "15M", "2.5", "3", "Y", "Y", "clean");
+        Field<DataGridView>(a, "_grid").Rows.Add("3", "10:05", "FVG", "5M", "-1", "6", "N", "N", "");
+        Field<CheckBox[]>(a, "_violations")[2].Checked = true;
         typeof(JournalForm).GetMethod("SelectGrade", Priv).Invoke(a, new object[] { "B", 1 });
-        F<TextBox>(a, "_txtChangeTomorrow").Text = "Wait for the open";
+        Field<TextBox>(a, "_txtChangeTomorrow").Text = "Wait for the open";
         Run(a, "SaveJournal");
-        Assert.StartsWith("✓", F<Label>(a, "_lblStatus").Text);
+        Assert.StartsWith("✓", Field<Label>(a, "_lblStatus").Text);
 
         var b = new JournalForm("2025-03-12", _account, null);
         // Not shown: LoadJournal runs as the Shown handler runs it.
         typeof(JournalForm).GetField("_loading", Priv).SetValue(b, true);
         Run(b, "LoadJournal");
-        for (int i = 0; i < numbers.Length; i++) Assert.Equal(values[i], F<TextBox>(b, numbers[i]).Text);
-        Assert.All(F<CheckBox[]>(b, "_preChecks"), c => Assert.True(c.Checked));
-        Assert.Equal("J. Trader", F<TextBox>(b, "_txtSignature").Text);
-        var rows = F<DataGridView>(b, "_grid").Rows.Cast<DataGridViewRow>()
+        for (int i = 0; i < numbers.Length; i++) Assert.Equal(values[i], Field<TextBox>(b, numbers[i]).Text);
+        Assert.All(Field<CheckBox[]>(b, "_preChecks"), c => Assert.True(c.Checked));
+        Assert.Equal("J. Trader", Field<TextBox>(b, "_txtSignature").Text);
+        var rows = Field<DataGridView>(b, "_grid").Rows.Cast<DataGridViewRow>()
                    .Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToArray();
         Assert.Equal(new[] { "1|09:30|BOS|15M|2.5|3|Y|Y|clean", "3|10:05|FVG|5M|-1|6|N|N|" }, rows);
-        Assert.Equal(new[] { 2 }, F<CheckBox[]>(b, "_violations").Select((c, i) => c.Checked ? i : -1).Where(i => i >= 0));
-        Assert.Equal("B", F<string>(b, "_selectedGrade"));
-        Assert.Equal("Wait for the open", F<TextBox>(b, "_txtChangeTomorrow").Text);
-        Assert.Equal(Loc.T("journal.pre_complete"), F<Label>(b, "_lblPreStatus").Text);
-        Assert.Equal("✕ " + Loc.T("journal.fail"), F<Label>(b, "_lblResult").Text);
+        Assert.Equal(new[] { 2 }, Field<CheckBox[]>(b, "_violations").Select((c, i) => c.Checked ? i : -1).Where(i => i >= 0));
+        Assert.Equal("B", Field<string>(b, "_selectedGrade"));
+        Assert.Equal("Wait for the open", Field<TextBox>(b, "_txtChangeTomorrow").Text);
+        Assert.Equal(Loc.T("journal.pre_complete"), Field<Label>(b, "_lblPreStatus").Text);
+        Assert.Equal("✕ " + Loc.T("journal.fail"), Field<Label>(b, "_lblResult").Text);
         FirebaseService.SignOut();
     }
 
@@ -67,9 +67,9 @@ public class JournalTests
         {
             var f = new JournalForm(date, _account, null);
             typeof(JournalForm).GetField("_activeTab", Priv).SetValue(f, 1);
-            F<CheckBox[]>(f, "_violations")[0].Checked = violation;
+            Field<CheckBox[]>(f, "_violations")[0].Checked = violation;
             Run(f, "SaveJournal");
-            return F<int>(f, "_streakValue");
+            return Field<int>(f, "_streakValue");
         }
         Assert.Equal(1, SaveDay("2025-04-07", false));
         Assert.Equal(2, SaveDay("2025-04-08", false));
@@ -86,11 +86,10 @@ public class JournalTests
         SignIn();
         t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
         var f = t.Open();
-        T Of<T>(object o, string name) => (T)o.GetType().GetField(name, Priv).GetValue(o);
         TradingTests.Call(f, "OpenRiskManager");
         var rm = TradingTests.Get<RiskManagerForm>(f, "_riskManagerForm");
-        Of<CheckBox>(rm, "_chkRequireJournal").Checked = true;
-        Of<Button>(rm, "_btnSave").PerformClick();
+        Field<CheckBox>(rm, "_chkRequireJournal").Checked = true;
+        Field<Button>(rm, "_btnSave").PerformClick();
         rm.Close();
         // The sync pass learns the account and its broker date.
         RiskCopierTests.Sync(f);
@@ -109,11 +108,11 @@ public class JournalTests
 
         // Yes opened today's journal: the pre-session, ticked and signed, is saved.
         var j = Application.OpenForms.OfType<JournalForm>().Single();
-        Assert.True(TradingTests.Wait(() => !F<bool>(j, "_loading")));
-        foreach (var c in F<CheckBox[]>(j, "_preChecks")) c.Checked = true;
-        F<TextBox>(j, "_txtSignature").Text = "J. Trader";
-        F<Button>(j, "_btnSave").PerformClick();
-        Assert.True(TradingTests.Wait(() => F<Label>(j, "_lblStatus").Text.StartsWith("✓")));
+        Assert.True(TradingTests.Wait(() => !Field<bool>(j, "_loading")));
+        foreach (var c in Field<CheckBox[]>(j, "_preChecks")) c.Checked = true;
+        Field<TextBox>(j, "_txtSignature").Text = "J. Trader";
+        Field<Button>(j, "_btnSave").PerformClick();
+        Assert.True(TradingTests.Wait(() => Field<Label>(j, "_lblStatus").Text.StartsWith("✓")));
         TradingTests.Get<Button>(f, "_btnToggle").PerformClick();
         Assert.True(TradingTests.Get<bool>(f, "_armed"));
         FirebaseService.SignOut();

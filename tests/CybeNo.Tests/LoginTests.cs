@@ -3,14 +3,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
+using static TradingTests;
 
 // Sign-in as Program shows it after the trial gate: AppLoginForm's fields and LOG IN, the second
 // step in MfaCodeForm and the FrozenForm of each refusal, against the stand-in of stubs/firebase.
 [Collection("firebase")]
 public class LoginTests
 {
-    static T F<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     static TForm Shown<TForm>() where TForm : Form => Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
 
     // Plays the user's steps once the form's ShowDialog shows it: each step goes on when the
@@ -60,18 +59,18 @@ public class LoginTests
         }
         IEnumerable<Func<bool>> User()
         {
-            var logIn = F<Button>(login, "_btnLogin");
+            var logIn = Field<Button>(login, "_btnLogin");
             void LogIn(string email, string password)
             {
-                F<TextBox>(login, "_txtEmail").Text = email;
-                F<TextBox>(login, "_txtPassword").Text = password;
+                Field<TextBox>(login, "_txtEmail").Text = email;
+                Field<TextBox>(login, "_txtPassword").Text = password;
                 // Clicked from the message loop, as a user's click is: a sign-in answered at once
                 // opens its dialog there, not inside the timer's tick.
                 login.BeginInvoke(new Action(logIn.PerformClick));
             }
             LogIn("t@x.io", "nope");
-            yield return () => F<Label>(login, "_lblStatus").Visible && logIn.Enabled;
-            seen.Add(F<Label>(login, "_lblStatus").Text);
+            yield return () => Field<Label>(login, "_lblStatus").Visible && logIn.Enabled;
+            seen.Add(Field<Label>(login, "_lblStatus").Text);
 
             LogIn("off@x.io", "pw1");
             yield return () => Shown<FrozenForm>() != null;
@@ -81,10 +80,10 @@ public class LoginTests
             LogIn("m@x.io", "pw1");
             yield return () => Shown<MfaCodeForm>() != null;
             var mfa = Shown<MfaCodeForm>();
-            F<TextBox>(mfa, "_txtCode").Text = "000000";
-            yield return () => F<Label>(mfa, "_lblError").Visible;
-            seen.Add(F<Label>(mfa, "_lblError").Text);
-            F<TextBox>(mfa, "_txtCode").Text = Totp();
+            Field<TextBox>(mfa, "_txtCode").Text = "000000";
+            yield return () => Field<Label>(mfa, "_lblError").Visible;
+            seen.Add(Field<Label>(mfa, "_lblError").Text);
+            Field<TextBox>(mfa, "_txtCode").Text = Totp();
             yield return () => Shown<FrozenForm>() != null;
             seen.Add(Frozen());
 
@@ -97,11 +96,11 @@ public class LoginTests
                 var all = mfa.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).ToList();
                 typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(all.OfType<Label>().Single(l => l.Text == Loc.T("mfa.switch_backup")), new object[] { EventArgs.Empty });
-                F<TextBox>(mfa, "_txtBackup").Text = "AAAAAA-111111";
+                Field<TextBox>(mfa, "_txtBackup").Text = "AAAAAA-111111";
                 all.OfType<Button>().Single(b => b.Text == Loc.T("mfa.btn_verify_backup")).PerformClick();
-                yield return () => Shown<FrozenForm>() != null || F<Label>(mfa, "_lblError").Visible;
+                yield return () => Shown<FrozenForm>() != null || Field<Label>(mfa, "_lblError").Visible;
                 if (Shown<FrozenForm>() != null) seen.Add(Frozen());
-                else { seen.Add(F<Label>(mfa, "_lblError").Text); mfa.Close(); }
+                else { seen.Add(Field<Label>(mfa, "_lblError").Text); mfa.Close(); }
             }
             yield return () => logIn.Enabled && Shown<MfaCodeForm>() == null;
         }

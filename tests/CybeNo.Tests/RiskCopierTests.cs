@@ -33,8 +33,6 @@ public class RiskCopierTests : IDisposable
         Assert.Null(_unanswered);
     }
 
-    static T F<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     static string Read(params string[] path) => File.ReadAllText(Path.Combine(path));
     static bool Alive(string login) =>
         Process.GetProcesses().Any(p => p.Id.ToString() == Read(AppData, "mt5stub", login, "pid").Trim());
@@ -62,7 +60,7 @@ public class RiskCopierTests : IDisposable
     static void SignIn()
     {
         FirebaseStandIn.Users("""[{"email":"r@x.io","password":"pw1"}]""");
-        Assert.True(Task.Run(() => FirebaseService.SignInWithEmail("r@x.io", "pw1")).Result.ok);
+        SyncTests.SignIn("r@x.io");
     }
     internal static void Sync(MainForm f)
     {
@@ -79,12 +77,12 @@ public class RiskCopierTests : IDisposable
         Call(f, "PollMt5Symbol");
         Call(f, "OpenRiskManager");
         var rm = Get<RiskManagerForm>(f, "_riskManagerForm");
-        Assert.True(Wait(() => F<System.Windows.Forms.Timer>(rm, "_refreshTimer") != null));
-        F<TextBox>(rm, "_txtLoss").Text = "50";
-        F<CheckBox>(rm, "_chkLoss").Checked = true;
-        F<TextBox>(rm, "_txtBlockedAdd").Text = "nas100.cash";
-        F<Button>(rm, "_btnBlockedAdd").PerformClick();
-        F<Button>(rm, "_btnSave").PerformClick();
+        Assert.True(Wait(() => Field<System.Windows.Forms.Timer>(rm, "_refreshTimer") != null));
+        Field<TextBox>(rm, "_txtLoss").Text = "50";
+        Field<CheckBox>(rm, "_chkLoss").Checked = true;
+        Field<TextBox>(rm, "_txtBlockedAdd").Text = "nas100.cash";
+        Field<Button>(rm, "_btnBlockedAdd").PerformClick();
+        Field<Button>(rm, "_btnSave").PerformClick();
         var saved = JObject.Parse(Read(RiskManagerForm.SettingsFile));
         Assert.Equal((50.0, true, "NAS100"), ((double)saved["daily_loss_limit"], (bool)saved["daily_loss_enabled"], (string)saved["blocked_symbols_csv"]));
         Assert.Equal(Read(RiskManagerForm.SettingsFile), Read(bridge, "hkb_risk_settings.json"));
@@ -94,7 +92,7 @@ public class RiskCopierTests : IDisposable
         ClickCard(f, 1);
         Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
         Call(f, "CheckRiskLimits", bridge);
-        Assert.Equal("1", F<Label>(rm, "_lblTradesVal").Text);
+        Assert.Equal("1", Field<Label>(rm, "_lblTradesVal").Text);
 
         // Lock for 7 days: pick the days, then type CONFIRM.
         string today = (string)JObject.Parse(Read(bridge, "hkb_daily_stats.json"))["date"];
@@ -105,7 +103,7 @@ public class RiskCopierTests : IDisposable
             ((Button)d.AcceptButton).PerformClick();
             return false;
         });
-        F<Button>(rm, "_btnLock").PerformClick();
+        Field<Button>(rm, "_btnLock").PerformClick();
         Assert.True(rm.IsDisposed);
         Assert.Equal(DateTime.Parse(today).AddDays(7).ToString("yyyy-MM-dd"), (string)JObject.Parse(Read(AppData, "CybeNo", "risk_lock.json"))["locked_until"]);
         Call(f, "OpenRiskManager");
@@ -176,7 +174,7 @@ public class RiskCopierTests : IDisposable
             d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
             return true;
         });
-        F<Button>(Get<RiskManagerForm>(f, "_riskManagerForm"), "_btnReset").PerformClick();
+        Field<Button>(Get<RiskManagerForm>(f, "_riskManagerForm"), "_btnReset").PerformClick();
         Assert.Contains("5001:false", Read(bridge, "hkb_risk_halt.txt"));
         Assert.True(Wait(() => Read(bridge, "hkb_risk_halt_ea.json").Contains("\"halted\":false")));
         Sync(f);
@@ -231,7 +229,7 @@ public class RiskCopierTests : IDisposable
         var acc = CopierConfig.Load().Accounts["6002"];
         Assert.Equal(("FOLLOWER", "FIXED", 0.5m), (acc.Role, acc.LotMode, acc.LotValue));
         Assert.Contains("role=FOLLOWER\nmaster=5001\nlot_mode=FIXED\nlot_value=0.5\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
-        var status = F<Label>(c, "_lblStatus");
+        var status = Field<Label>(c, "_lblStatus");
         Assert.True(Wait(() => status.Text.Contains("ms ago") && CopierConfig.PreflightReady(CopierConfig.LoadPreflight(6002), 5001)));
 
         // ON: the preflight grid from the follower's rows; GBPUSD is mapped by hand, then confirmed.
@@ -245,7 +243,7 @@ public class RiskCopierTests : IDisposable
             d.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.pf_confirm")).PerformClick();
             return true;
         });
-        F<Button>(c, "_btnOnOff").PerformClick();
+        Field<Button>(c, "_btnOnOff").PerformClick();
         Assert.Contains("map=GBPUSD>GBPUSDm\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
         Assert.Contains("enabled=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
 
@@ -256,7 +254,7 @@ public class RiskCopierTests : IDisposable
         ClickCard(f, 1);
         Assert.True(Wait(() => status.Text.Contains("FILLED") && status.Text.Contains("waiting since")));
 
-        F<Button>(c, "_btnOnOff").PerformClick();
+        Field<Button>(c, "_btnOnOff").PerformClick();
         Assert.Contains("enabled=0", Read(CopierConfig.CommonCopierDir, "control.txt"));
         using var a2 = Answer(d =>
         {

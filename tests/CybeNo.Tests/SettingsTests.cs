@@ -1,5 +1,6 @@
 using System.Reflection;
 using Newtonsoft.Json.Linq;
+using static TradingTests;
 
 // The settings jobs from the program's start (TradingTests' stand-ins and helpers):
 // per-symbol lot/SL/TP and AUTO SL/TP, hotkey rebinding, auto size / click SL, symbol mapping.
@@ -9,8 +10,6 @@ public class SettingsTests : IDisposable
     public void Dispose() => _t.Dispose();
 
     static string AppFile(string name) => Path.Combine(TradingTests.AppData, "CybeNo", name);
-    static T Field<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     static void Click(Control c) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
     static Button Btn(Control f, string key) => f.Controls.Cast<Control>()

@@ -90,6 +90,8 @@ public class TradingTests : IDisposable
         typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).Invoke(o, args);
     internal static T Get<T>(object o, string name) =>
         (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(o);
+    internal static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     internal static string Log(MainForm f) => Get<RichTextBox>(f, "_rtbLog").Text;
 
     // A left click on the card of hotkey id.
