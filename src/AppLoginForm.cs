@@ -374,6 +374,13 @@ internal class AppLoginForm : Form
         catch { }
     }
 
+    /// <summary>Deletes the saved credentials file, if any; failures are swallowed like a save's.</summary>
+    static void ForgetCredentials()
+    {
+        try { File.Delete(SavedLoginFile); }
+        catch { }
+    }
+
     /// <summary>
     /// Returns Base64 of DPAPI CurrentUser ciphertext, or "" on any failure. Callers must treat ""
     /// as meaning there is nothing to save.
@@ -407,11 +414,12 @@ internal class AppLoginForm : Form
     /// <summary>
     /// async void is used because this runs straight from UI events; every await resumes on the UI
     /// thread, so controls are touched there. The login button stays disabled while busy, which
-    /// blocks a second click. Enter in either field, however, calls this directly, not through the
-    /// button.
+    /// blocks a second click; Enter in either field calls this directly, so it returns while busy.
     /// </summary>
     async void OnLoginClick()
     {
+        if (!_btnLogin.Enabled) return;
+
         // Only the email is trimmed. Spaces in a password are kept, because they may be part of
         // it.
         string email    = _txtEmail.Text.Trim();
@@ -513,9 +521,11 @@ internal class AppLoginForm : Form
             });
 
             // Credentials are only saved after the licence is confirmed valid, so a rejected
-            // account never leaves a saved password behind.
+            // account never leaves a saved password behind; unticked, the saved ones are forgotten.
             if (_chkRemember.Checked)
                 SaveCredentials(email, password);
+            else
+                ForgetCredentials();
 
             // A full licence always clears TrialDaysLeft to 0.
             TrialDaysLeft = 0;
@@ -534,6 +544,8 @@ internal class AppLoginForm : Form
                     {
                         if (_chkRemember.Checked)
                             SaveCredentials(email, password);
+                        else
+                            ForgetCredentials();
                         TrialDaysLeft = 0;
                         DialogResult  = DialogResult.OK;
                     }

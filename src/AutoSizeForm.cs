@@ -199,9 +199,11 @@ class AutoSizeForm : Form
         footer.Controls.AddRange(new Control[] { btnSave, btnCancel });
         Controls.Add(footer);
 
-        // Scrollable fields panel
+        // Scrollable fields panel. Docking runs from the last control added, so the fill panel is
+        // brought to the front to be docked after the footer and stop above it.
         _scrollPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = BgForm };
         Controls.Add(_scrollPanel);
+        _scrollPanel.BringToFront();
 
         // The running y offset places each section under the last. Every block adds its own height
         // plus one pixel for the divider.
@@ -399,12 +401,16 @@ class AutoSizeForm : Form
         y += 28;
         _scrollPanel.Controls.Add(new Label { Text=Loc.T("autosize.tp_hint"), ForeColor=Dim, BackColor=Color.Transparent, Font=new Font("Courier New",9,FontStyle.Regular,GraphicsUnit.Point), AutoSize=true, Location=new Point(24,y) });
         y += 16;
-        _rbR1  = MakeRadio("1R",  new Point(24,  y));
-        _rbR15 = MakeRadio("1.5R",new Point(80,  y));
-        _rbR2  = MakeRadio("2R",  new Point(140, y));
-        _rbR3  = MakeRadio("3R",  new Point(195, y));
+        // The R presets sit in a panel of their own, so the automatic radio grouping of the
+        // scroll panel does not uncheck the timeframe presets when one is picked.
+        var rPresetPanel = new Panel { BackColor=Color.Transparent, Location=new Point(0,y), Size=new Size(300,26) };
+        _rbR1  = MakeRadio("1R",  new Point(24,  0));
+        _rbR15 = MakeRadio("1.5R",new Point(80,  0));
+        _rbR2  = MakeRadio("2R",  new Point(140, 0));
+        _rbR3  = MakeRadio("3R",  new Point(195, 0));
         _rbR2.Checked = true;
-        _scrollPanel.Controls.AddRange(new Control[]{ _rbR1, _rbR15, _rbR2, _rbR3 });
+        rPresetPanel.Controls.AddRange(new Control[]{ _rbR1, _rbR15, _rbR2, _rbR3 });
+        _scrollPanel.Controls.Add(rPresetPanel);
         y += 26;
         // The custom R radio has its own panel for the same reason as the custom timeframe.
         var rCustomPanel = new Panel { BackColor=Color.Transparent, Location=new Point(24,y), Size=new Size(300,28) };
@@ -712,8 +718,8 @@ class AutoSizeForm : Form
     private void MarkDirty() => _dirty = true;
 
     /// <summary>
-    /// Yes saves and then closes, No closes and discards the edits, and Cancel keeps the dialog
-    /// open.
+    /// Yes saves and then closes (a failed save keeps it open), No closes and discards the edits,
+    /// and Cancel keeps the dialog open.
     /// </summary>
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
@@ -725,7 +731,11 @@ class AutoSizeForm : Form
                 MessageBoxButtons.YesNoCancel,
                 MessageBoxIcon.Question);
             if (result == DialogResult.Yes)
+            {
                 OnSaveClick();
+                // A failed write leaves the form dirty: it stays open with the error in its status.
+                e.Cancel = _dirty;
+            }
             else if (result == DialogResult.Cancel)
                 e.Cancel = true;
         }

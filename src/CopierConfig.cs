@@ -278,6 +278,14 @@ internal static class CopierConfig
     internal static string BuildControlText(CopierSettings s) =>
         $"enabled={(s.Enabled ? "1" : "0")}\nkill_seq={s.KillSeq.ToString(CultureInfo.InvariantCulture)}\n";
 
+    // Write control.txt alone: a stop while the account configs cannot be written.
+    internal static void WriteControl(CopierSettings s, string? dir = null)
+    {
+        dir ??= CommonCopierDir;
+        Directory.CreateDirectory(dir);
+        WriteAtomic(Path.Combine(dir, "control.txt"), BuildControlText(s));
+    }
+
     // Write control.txt + every config_<login>.txt. Returns the count written.
     internal static int WriteAll(CopierSettings s, string? dir = null)
     {

@@ -176,11 +176,26 @@ internal class CopierForm : Form
     private void ApplyAndSave()
     {
         // An invalid config is shown and not saved or written out, leaving the last valid state on
-        // disk.
+        // disk. A stop (OFF, KILL) still goes out: the saved settings take its enabled flag and
+        // kill sequence, and control.txt is rewritten, whatever the roles on screen.
         var err = CopierConfig.Validate(_s);
         _lblError.Text = err;
         UpdateOnOffButton();
-        if (err.Length > 0) return;
+        if (err.Length > 0)
+        {
+            if (!_s.Enabled)
+            {
+                try
+                {
+                    var saved = CopierConfig.Load() ?? new CopierSettings();
+                    (saved.Enabled, saved.KillSeq) = (false, _s.KillSeq);
+                    CopierConfig.Save(saved);
+                    CopierConfig.WriteControl(saved);
+                }
+                catch (Exception ex) { _lblError.Text = "Save failed: " + ex.Message; }
+            }
+            return;
+        }
         // Save persists the settings, WriteAll pushes them out, and listeners are told only after
         // both succeed; any exception is shown instead of thrown.
         try { CopierConfig.Save(_s); CopierConfig.WriteAll(_s); SettingsChanged?.Invoke(); }

@@ -21,11 +21,13 @@ internal partial class FirebaseLoginForm : Form
     }
 
     /// <summary>
-    /// Runs on the UI thread; the button is disabled before the await, so a second click cannot
-    /// start another sign-in. Enter in either box still calls this while one is in flight.
+    /// Runs on the UI thread; the button is disabled before the await and until the window closes
+    /// after a sign-in, so neither a second click nor Enter in either box starts another one.
     /// </summary>
     private async void OnConnectClick(TextBox txtEmail, TextBox txtPassword, Label lblStatus, Button btnConnect)
     {
+        if (!btnConnect.Enabled) return;
+
         // Only the e-mail is trimmed; spaces in a password are kept as typed.
         string email    = txtEmail.Text.Trim();
         string password = txtPassword.Text;
@@ -93,9 +95,7 @@ internal partial class FirebaseLoginForm : Form
         {
             ShowStatus(lblStatus, $"✗ {message}", Color.FromArgb(255, 51, 85));
             btnConnect.Enabled = true;
-            // Unlike the cancel path, this resets to a fixed English label instead of the
-            // "dash.title" text.
-            btnConnect.Text    = "CONNECT TO DASHBOARD";
+            btnConnect.Text    = Loc.T("dash.title");
         }
     }
 

@@ -339,15 +339,13 @@ static class FirebaseService
 
     static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, NoDates);
 
+    /// <summary>The day's document, null when there is none; a request that fails throws.</summary>
     public static async Task<string> GetJournalDoc(string account, string date)
     {
         if (!IsSignedIn) return null;
-        try
-        {
-            var (code, r) = await Send(HttpMethod.Get, DocUrl(UserPath($"accounts/{Seg(account)}/journal/{Seg(date)}")), auth: true);
-            return Ok(code) ? r.ToString(Formatting.None) : null;
-        }
-        catch { return null; }
+        var (code, r) = await Send(HttpMethod.Get, DocUrl(UserPath($"accounts/{Seg(account)}/journal/{Seg(date)}")), auth: true);
+        if (code == HttpStatusCode.NotFound) return null;
+        return Ok(code) ? r.ToString(Formatting.None) : throw new HttpRequestException($"journal {date}: HTTP {(int)code}");
     }
 
     public static async Task<bool> PatchJournalDoc(string account, string date, string json)

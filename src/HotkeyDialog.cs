@@ -82,6 +82,8 @@ class HotkeyDialog : Form
         BuildTitleBar(actionName);
 
         var mono = new Font("Courier New", 11f, FontStyle.Regular, GraphicsUnit.Pixel);
+        // Shared by several labels, so it goes with the dialog rather than with any one of them.
+        Disposed += (_, __) => mono.Dispose();
         var lblCurrent = new Label
         {
             Text      = string.IsNullOrEmpty(currentCombo)
@@ -317,8 +319,9 @@ class HotkeyDialog : Form
             : Loc.T("hotkeydlg.press_any_key");
         _lblDisplay.ForeColor = parts.Count > 0 ? White : Dim;
         // The state is read live. Once any key is released the count drops below 3 and Save is
-        // disabled again. The user must click Save while still holding the keys.
-        _btnSave.Enabled      = KeyCount >= 3;
+        // disabled again. The user must click Save while still holding the keys, a final key
+        // among them: three modifiers alone are no combination.
+        _btnSave.Enabled      = KeyCount >= 3 && _finalKey != Keys.None;
         _lblDisplay.Invalidate();   // triggers PaintCaptureBox to redraw border colour
     }
 

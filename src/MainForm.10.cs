@@ -243,7 +243,7 @@ internal partial class MainForm : Form
 
         try
         {
-            var process = Process.GetProcessById((int)matchedPid);
+            using var process = Process.GetProcessById((int)matchedPid);
             // The install dir is read before Kill, because MainModule cannot be read once the
             // process has exited. Separators are trimmed so that it compares equal to the
             // watcher's paths.
@@ -348,6 +348,7 @@ internal partial class MainForm : Form
         try
         {
             foreach (var proc in Process.GetProcessesByName("terminal64"))
+            using (proc)
             {
                 try
                 {

@@ -108,7 +108,7 @@ internal partial class MainForm : WinForms.Form
         // Off carries no parameters. The empty field after the action is kept, so a command looks
         // like "CLICK_MODE_ON||1.0|5.00|20|2.0". A TP value of 0.0 means TP is disabled.
         string fullAction = enable
-            ? $"{action}||{riskPct:0.0}|{maxCap:0.00}|{buffer}|{tpR:0.0}"
+            ? FormattableString.Invariant($"{action}||{riskPct:0.0}|{maxCap:0.00}|{buffer}|{tpR:0.0}")
             : action;
 
         // The timestamp goes down to milliseconds and the action is in the name, so commands sent
@@ -147,11 +147,11 @@ internal partial class MainForm : WinForms.Form
             double maxCap  = _autoSizeSettings.MaxLotCap;
             int    buffer  = _autoSizeSettings.BufferPoints;
             double tpR     = _autoSizeSettings.TpREnabled ? _autoSizeSettings.TpRMultiple : 0.0;
-            // The numbers use the current culture. Under a comma-decimal culture, 1.5 becomes
-            // "1,5", which is not valid JSON.
+            // The numbers are written invariantly, so 1.5 stays "1.5" (valid JSON) under a
+            // comma-decimal culture.
             string json = $"{{\"click_mode\":{(enable ? "true" : "false")}," +
-                          $"\"risk_pct\":{riskPct:0.0},\"max_lot_cap\":{maxCap:0.00},\"buffer\":{buffer}," +
-                          $"\"tp_r\":{tpR:0.0}}}";
+                          FormattableString.Invariant($"\"risk_pct\":{riskPct:0.0},\"max_lot_cap\":{maxCap:0.00},\"buffer\":{buffer},") +
+                          FormattableString.Invariant($"\"tp_r\":{tpR:0.0}}}");
 
             List<string> paths = new List<string>();
             paths.Add(filesFolder != null ? Path.Combine(filesFolder, "CybeNo") : GetMT5FilesPath());

@@ -98,8 +98,8 @@ internal partial class MainForm : Form
             var tpRVal  = _autoSizeSettings.TpREnabled ? (double)_autoSizeSettings.TpRMultiple : 0.0;
             // Field order is AUTO_x|symbol|risk%|TP|SL timeframe|lookback|buffer|max lot|TP R. For
             // example, "AUTO_BUY|XAUUSD|1.0|0|H1|5|20|2.00|2.0". The reader splits on '|', so
-            // fields are positional.
-            content = $"{autoDir}|{targetSym}|{_autoSizeSettings.RiskPercent:0.0}|{(int)_nudTP.Value}|{_autoSizeSettings.SlTimeframe}|{_autoSizeSettings.CandleLookback}|{_autoSizeSettings.BufferPoints}|{_autoSizeSettings.MaxLotCap:0.00}|{tpRVal:0.0}";
+            // fields are positional, and numbers take '.' whatever the culture.
+            content = FormattableString.Invariant($"{autoDir}|{targetSym}|{_autoSizeSettings.RiskPercent:0.0}|{(int)_nudTP.Value}|{_autoSizeSettings.SlTimeframe}|{_autoSizeSettings.CandleLookback}|{_autoSizeSettings.BufferPoints}|{_autoSizeSettings.MaxLotCap:0.00}|{tpRVal:0.0}");
             // The log shows the risk as a percentage, such as "1.0%", because the lot is computed
             // at execution and is not known here.
             lots    = _autoSizeSettings.RiskPercent.ToString("0.0") + "%";
@@ -109,7 +109,7 @@ internal partial class MainForm : Form
         {
             // Manual mode sends action|symbol|lots|SL|TP, such as "BUY|NAS100|0.10|50|100". SL and
             // TP are truncated to whole numbers.
-            content = $"{action_}|{targetSym}|{_nudLot.Value:0.00}|{(int)_nudSL.Value}|{(int)_nudTP.Value}";
+            content = FormattableString.Invariant($"{action_}|{targetSym}|{_nudLot.Value:0.00}|{(int)_nudSL.Value}|{(int)_nudTP.Value}");
             lots    = _nudLot.Value.ToString("0.00");
         }
 
@@ -200,10 +200,18 @@ internal partial class MainForm : Form
         return null;
     }
 
+    // The latest poll of each result file. A terminal answers its commands in the order they
+    // were sent, through one file, so each poll waits for the one before it to end: two commands
+    // sent close together each take their own answer.
+    private static readonly Dictionary<string, Task<string>> _resultPolls = new(StringComparer.OrdinalIgnoreCase);
+
     private async Task ReadResultAsync(string time, string symbol, string action,
                                        string lots, Color actionColor, string resultFile)
     {
-        var r = await PollResultFileAsync(resultFile);
+        _resultPolls.TryGetValue(resultFile, out var before);
+        async Task<string> PollAfter() { if (before != null) await before; return await PollResultFileAsync(resultFile); }
+        var poll = _resultPolls[resultFile] = PollAfter();
+        var r = await poll;
         string status; Color statusColor;
         if (r != null)
         {

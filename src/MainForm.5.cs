@@ -9,7 +9,8 @@ partial class MainForm : Form
     private void ShowMandatoryUpdate(string version, string downloadUrl, string releaseNotes, string installerHash)
     {
         // Borderless with no control box, so there is no title-bar close; the dialog is disposed
-        // when ShowDialog returns.
+        // when ShowDialog returns. Closed any other way than by the update (the system close),
+        // it exits the application as the Exit button does.
         using var dlg = new Form
         {
             FormBorderStyle = FormBorderStyle.None,
@@ -68,11 +69,11 @@ partial class MainForm : Form
         };
         btnUpdate.FlatAppearance.BorderColor = Green;
         btnUpdate.FlatAppearance.MouseOverBackColor = Color.FromArgb(20, 0, 255, 136);
-        // The dialog closes before the download starts, so the modal loop ends first; an exception
-        // from the awaited call escapes an async void handler.
+        // The dialog closes (with OK) before the download starts, so the modal loop ends first; an
+        // exception from the awaited call escapes an async void handler.
         btnUpdate.Click += async (_, __) =>
         {
-            dlg.Close();
+            dlg.DialogResult = DialogResult.OK;
             await DownloadAndLaunchUpdate(downloadUrl, installerHash, version);
         };
 
@@ -105,7 +106,7 @@ partial class MainForm : Form
         };
 
         dlg.Controls.AddRange(new Control[] { title, subtitle, notes, btnUpdate, btnExit, hint });
-        dlg.ShowDialog(this);
+        if (dlg.ShowDialog(this) != DialogResult.OK) Application.Exit();
     }
 
     // ── Journal ─────────────────────────────────────────────────

@@ -70,7 +70,7 @@ partial class MainForm : Form
                     localToday = bd.Date;
             }
 
-            dynamic halt = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile));
+            dynamic halt = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile), KeepDateText);
             if (halt == null) return;
 
             // Per-account halt record: an account is only affected by its own halt.

@@ -148,6 +148,11 @@ partial class MainForm : Form
                             _riskHalted      = false;
                             _riskHaltReason  = "";
                             _riskHaltAccount = "";
+                            // As the cleared signal does: the next halt alerts again and may
+                            // start its own kill, and a kill still pending for this one is dropped.
+                            _alertShownForCurrentHalt = false;
+                            _killMt5TimerStarted    = false;
+                            _killMt5TargetPath      = "";
                             PruneStaleHalts(effectiveDate);
                             SetRiskHaltedUI(false);
                             WriteEaHaltFile(_currentAccountNumber, false);
@@ -191,8 +196,8 @@ partial class MainForm : Form
                     // shown.
                     try { alertSettings = JsonConvert.DeserializeObject(File.ReadAllText(RiskSettingsFile)); } catch { }
 
-                    // At most one alert per halt; the flag is reset only when the debounced clear
-                    // completes.
+                    // At most one alert per halt; the flag is reset when the halt clears (the
+                    // debounced clear, the next day's auto-clear or RESET HALT).
                     if (!_alertShownForCurrentHalt)
                     {
                         if ((bool)(alertSettings?.show_alert_on_limit ?? true))

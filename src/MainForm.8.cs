@@ -40,6 +40,7 @@ internal partial class MainForm : Form
         _riskHalted        = false;
         _riskHaltReason    = "";
         _riskHaltAccount   = "";
+        _alertShownForCurrentHalt = false;   // the next halt alerts again
         SetRiskHaltedUI(false);
         UpdateSyncStatus("↑ Risk reset", Green);
         AppendLog(DateTime.Now.ToString("HH:mm:ss"), "RISK", "RESET", "-",
@@ -51,8 +52,8 @@ internal partial class MainForm : Form
             if (File.Exists(RiskHaltFile))
             {
                 var updatedArr = new JArray();
-                // A parse failure leaves the list empty, which deletes the file below rather than
-                // rewriting it.
+                // A file that cannot be read (being written, damaged) is left as it is: rewriting
+                // or deleting it from nothing would drop the other accounts' entries.
                 try
                 {
                     var rArr = JObject.Parse(File.ReadAllText(RiskHaltFile))["halted_accounts"] as JArray;
@@ -73,15 +74,15 @@ internal partial class MainForm : Form
                         }
                     }
                 }
-                catch { }
+                catch { updatedArr = null; }
                 // No entries left means nothing to keep, so the file is removed instead of writing
                 // an empty list.
-                if (updatedArr.Count > 0)
+                if (updatedArr?.Count > 0)
                 {
                     var multiRetain = new JObject { ["halted_accounts"] = updatedArr };
                     File.WriteAllText(RiskHaltFile, multiRetain.ToString(Formatting.Indented));
                 }
-                else File.Delete(RiskHaltFile);
+                else if (updatedArr != null) File.Delete(RiskHaltFile);
             }
 
             // Notify EA directly for this account
@@ -101,7 +102,7 @@ internal partial class MainForm : Form
         try
         {
             if (!File.Exists(RiskHaltFile)) return false;
-            dynamic obj  = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile));
+            dynamic obj  = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile), KeepDateText);
             if (obj?.halted_accounts == null) return false;
             foreach (var entry in obj.halted_accounts)
             {

@@ -10,12 +10,17 @@ using System.Collections.Generic;
 internal partial class MainForm : Form
 {
     // ── Halt state ───────────────────────────────────────────────
+    // Halt files are read with their time stamps left as the text written: parsed into dates, a
+    // (string) cast gives them back in invariant month-first form, which a day-first culture
+    // then misreads.
+    static readonly JsonSerializerSettings KeepDateText = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
+
     private string GetHaltedAtForAccount(string account)
     {
         try
         {
             if (!File.Exists(RiskHaltFile)) return "";
-            dynamic d = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile));
+            dynamic d = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile), KeepDateText);
             // Format: { "halted_accounts": [{ "account":"...", "halted":true, "halted_at":"..." }] }
             if (d?.halted_accounts == null) return "";
             // The first record for the account that is marked halted wins; unhalted records are
@@ -108,7 +113,7 @@ internal partial class MainForm : Form
             // rather than as a read failure.
             if (!File.Exists(haltFile)) return false;
 
-            dynamic d = JsonConvert.DeserializeObject(File.ReadAllText(haltFile));
+            dynamic d = JsonConvert.DeserializeObject(File.ReadAllText(haltFile), KeepDateText);
             if (d == null) return null;
 
             // Parsed as a number so that an account written as a JSON number or as a numeric

@@ -507,12 +507,13 @@ internal class MfaCodeForm : Form
 
     /// <summary>
     /// Backup codes are redeemed with the email alone, not the pending credential, so this path
-    /// never sets CredentialExpired.
+    /// never sets CredentialExpired. The box is disabled while a redeem runs, and a second click
+    /// or Enter returns then.
     /// </summary>
     private async void OnVerifyBackup()
     {
         var code = _txtBackup.Text.Trim();
-        if (string.IsNullOrEmpty(code)) return;
+        if (string.IsNullOrEmpty(code) || !_txtBackup.Enabled) return;
 
         SetBusy(true);
         var (ok, error) = await FirebaseService.RedeemBackupCodeAtLogin(_email, code);

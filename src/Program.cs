@@ -777,12 +777,14 @@ class RiskManagerForm : Form
         _blockedSymbols.Add(sym);
         _txtBlockedAdd.Text = "";
         RebuildBlockedListUI();
+        MarkDirty();
     }
 
     void OnBlockedRemoveClick(string sym)
     {
         _blockedSymbols.Remove(sym);
         RebuildBlockedListUI();
+        MarkDirty();
     }
 
     /// <summary>
@@ -1270,8 +1272,12 @@ class RiskManagerForm : Form
             return;
         }
 
-        // The lock file is written first, then the locked look is applied, then the window closes.
-        // ApplyLockUI re-reads the file to word its banner.
+        // The values checked above are the ones locked: unsaved edits are saved first, and a
+        // failed save (shown in the status line) locks nothing. The lock file is written next,
+        // then the locked look is applied, then the window closes. ApplyLockUI re-reads the file
+        // to word its banner.
+        if (_dirty) SaveSettings();
+        if (_dirty) return;
         SaveLockState(true, _brokerDate, days);
         ApplyLockUI();
         Close();

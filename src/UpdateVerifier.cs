@@ -113,6 +113,8 @@ internal static class UpdateVerifier
         }
         finally
         {
+            // The path string that StructureToPtr allocated goes with the block.
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFileInfo);
             Marshal.FreeCoTaskMem(pFileInfo);
         }
 
@@ -121,12 +123,13 @@ internal static class UpdateVerifier
         {
             // Reached only after trust succeeded. CreateFromSignedFile throws for unsigned files,
             // which the catch reports.
-            using var cert = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(filePath);
+            using var signed = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(filePath);
+            using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(signed);
             var subject = cert.Subject ?? "";
             
-            // This is an ordinal substring test, so any subject containing the CN text matches,
-            // including one with a longer CN.
-            if (!subject.Contains($"CN={RequiredSignerCN}", StringComparison.OrdinalIgnoreCase))
+            // The whole CN must equal the required name (case ignored); a longer CN does not match.
+            if (!string.Equals(cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false),
+                               RequiredSignerCN, StringComparison.OrdinalIgnoreCase))
             {
                 return (false, subject, $"Signer certificate does not match. Expected CN={RequiredSignerCN}, got: {subject}");
             }

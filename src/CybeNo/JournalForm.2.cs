@@ -45,10 +45,18 @@ using Newtonsoft.Json;
                     }
                 }
             }
-            catch (Exception ex) { Console.WriteLine("Journal streak error: " + ex.Message); }
+            catch (Exception ex)
+            {
+                // A day that could not be read (a failed request, an unparseable _brokerDate)
+                // leaves the streak as it stands rather than restarting it.
+                Console.WriteLine("Journal streak error: " + ex.Message);
+                _lblStreak.Text = Loc.T("journal.streak") + ": " + _streakValue;
+                _lblStreak.ForeColor = Green;
+                return _streakValue;
+            }
 
-            // No entry found in the past week, a document without fields, or any exception
-            // (including an unparseable _brokerDate) falls through to a streak of 1.
+            // No entry found in the past week, or a document without fields, falls through to a
+            // streak of 1.
             _lblStreak.Text = Loc.T("journal.streak") + ": 1";
             _lblStreak.ForeColor = Green;
             return 1;

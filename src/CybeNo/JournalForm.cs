@@ -135,9 +135,9 @@ internal sealed partial class JournalForm : Form
     }
 
     /// <summary>
-    /// The footer is docked first, then the absolutely placed tab strip, then the Fill host last. A
-    /// Fill control takes whatever space the earlier docked siblings leave, so this order keeps the
-    /// body between the padding and the footer.
+    /// The footer, the absolutely placed tab strip and the Fill host are added in that order. Docking
+    /// runs from the last control added, so the host is brought to the front: it is docked after
+    /// the footer and takes only the space between the padding and the footer.
     /// </summary>
     private void BuildBody()
     {
@@ -174,7 +174,8 @@ internal sealed partial class JournalForm : Form
         _btnTabBefore.Paint += (s, e) =>
         {
             if (_activeTab != 0) return;
-            e.Graphics.FillRectangle(new SolidBrush(Amber), 0, 33, 260, 2); // línea ámbar bajo la pestaña activa
+            using var amber = new SolidBrush(Amber);
+            e.Graphics.FillRectangle(amber, 0, 33, 260, 2); // línea ámbar bajo la pestaña activa
         };
         _btnTabBefore.Click += (_, _) => SwitchTab(0);
         _btnTabAfter = new Button
@@ -189,7 +190,8 @@ internal sealed partial class JournalForm : Form
         _btnTabAfter.Paint += (s, e) =>
         {
             if (_activeTab != 1) return;
-            e.Graphics.FillRectangle(new SolidBrush(Amber), 0, 33, 260, 2);
+            using var amber = new SolidBrush(Amber);
+            e.Graphics.FillRectangle(amber, 0, 33, 260, 2);
         };
         _btnTabAfter.Click += (_, _) => SwitchTab(1);
         tabs.Controls.AddRange(new Control[] { _btnTabBefore, _btnTabAfter });
@@ -206,6 +208,7 @@ internal sealed partial class JournalForm : Form
         host.Controls.Add(_pnlAfter);
         host.Controls.Add(_pnlBefore);
         Controls.Add(host);
+        host.BringToFront();
     }
 
     /// <summary>

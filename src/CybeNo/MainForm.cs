@@ -111,9 +111,13 @@ using System.Windows.Forms;
             return localPart[0] + "****" + localPart.Substring(localPart.Length - 3) + "@" + parts[1];
         }
 
+        // The menu of the last click; the next click disposes it before making its own.
+        private ContextMenuStrip _dashboardMenu;
+
         private void ShowDashboardContextMenu()
         {
-            var menu = new ContextMenuStrip();
+            _dashboardMenu?.Dispose();
+            var menu = _dashboardMenu = new ContextMenuStrip();
             menu.Items.Add("Signed in as: " + MaskEmail(FirebaseService.ConnectedEmail)).Enabled = false;
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Sign Out", null, (_, __) => {

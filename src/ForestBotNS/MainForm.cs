@@ -24,7 +24,7 @@ using static System.Net.Mime.MediaTypeNames;
                 // A missing file means there is nothing to prune.
                 if (!File.Exists(RiskHaltFile)) return;
 
-                dynamic root = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile));
+                dynamic root = JsonConvert.DeserializeObject(File.ReadAllText(RiskHaltFile), KeepDateText);
                 // With no halted_accounts list the file is left untouched.
                 if (root?.halted_accounts == null) return;
 

@@ -26,6 +26,8 @@ public class JournalTests
     {
         SignIn();
         var a = new JournalForm("2025-03-12", _account, null);
+        // The panels end above the footer with its save button.
+        Assert.True(Field<Panel>(a, "_pnlBefore").Parent.Bottom <= Field<Button>(a, "_btnSave").Parent.Top);
         string[] numbers = { "_txt1R", "_txtMaxRisk", "_txtSoftStop", "_txtHardStop", "_txtMaxAttempts", "_txtEmotion",
                              "_txtNetR", "_txtValidX", "_txtValidY" };
         string[] values  = { "100", "250", "300", "500", "3", "7", "2.5", "1", "2" };
@@ -76,6 +78,16 @@ public class JournalTests
         Assert.Equal(3, SaveDay("2025-04-10", false));   // a day without a journal is skipped
         Assert.Equal(0, SaveDay("2025-04-11", true));
         Assert.Equal(1, SaveDay("2025-04-14", false));   // after a failed day it starts again
+        Assert.Equal(2, SaveDay("2025-04-15", false));
+
+        // The day before can't be read (the request fails): today's saved streak stays as it is.
+        File.WriteAllText(Path.Combine(FirebaseStandIn.Data, "docs", "users", FirebaseService.UserId, "accounts", _account, "journal", "2025-04-14.json"), "{");
+        var g = new JournalForm("2025-04-15", _account, null);
+        typeof(JournalForm).GetField("_loading", Priv).SetValue(g, true);
+        Run(g, "LoadJournal");
+        typeof(JournalForm).GetField("_activeTab", Priv).SetValue(g, 1);
+        Run(g, "SaveJournal");
+        Assert.Equal(2, Field<int>(g, "_streakValue"));
         FirebaseService.SignOut();
     }
 

@@ -76,9 +76,14 @@ public class LoginTests
             yield return () => Shown<FrozenForm>() != null;
             seen.Add(Frozen());
 
-            // The second step: a wrong code, then the authenticator's.
-            LogIn("m@x.io", "pw1");
+            // The second step, with Enter pressed twice in the password box: one sign-in, one
+            // dialog; in it a wrong code, then the authenticator's.
+            Field<TextBox>(login, "_txtEmail").Text = "m@x.io";
+            login.BeginInvoke(new Action(() => { Enter(Field<TextBox>(login, "_txtPassword")); Enter(Field<TextBox>(login, "_txtPassword")); }));
             yield return () => Shown<MfaCodeForm>() != null;
+            var sw = Stopwatch.StartNew();
+            yield return () => sw.ElapsedMilliseconds > 1000;
+            seen.Add(Application.OpenForms.OfType<MfaCodeForm>().Count() + " dialog");
             var mfa = Shown<MfaCodeForm>();
             Field<TextBox>(mfa, "_txtCode").Text = "000000";
             yield return () => Field<Label>(mfa, "_lblError").Visible;
@@ -107,13 +112,45 @@ public class LoginTests
 
         Assert.True(Drive(login, User()));
         Assert.NotEqual(DialogResult.OK, login.DialogResult);
-        Assert.Equal(6, seen.Count);
+        Assert.Equal(7, seen.Count);
         Assert.Equal("Wrong e-mail or password.", seen[0]);
         Assert.Contains(Loc.T("login.frozen_disabled_title"), seen[1]);
-        Assert.Equal(Loc.T("mfa.err_invalid"), seen[2]);
-        Assert.Contains(Loc.T("login.frozen_nosub_title"), seen[3]);
+        Assert.Equal("1 dialog", seen[2]);
+        Assert.Equal(Loc.T("mfa.err_invalid"), seen[3]);
         Assert.Contains(Loc.T("login.frozen_nosub_title"), seen[4]);
-        Assert.Equal(Loc.T("mfa.err_invalid_backup"), seen[5]);
+        Assert.Contains(Loc.T("login.frozen_nosub_title"), seen[5]);
+        Assert.Equal(Loc.T("mfa.err_invalid_backup"), seen[6]);
+    }
+
+    // Enter in a box, as the user presses it.
+    static void Enter(TextBox box) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
+
+    // The dashboard sign-in of the main window: Enter pressed twice starts one sign-in, whose
+    // second step signs the dashboard in.
+    [Fact]
+    public void DashboardSignInTakesItsSecondStepOnce()
+    {
+        Loc.Init();
+        FirebaseStandIn.Users("""[{"email":"m@x.io","password":"pw1","totp_secret":"GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ"}]""");
+        using var dash = new FirebaseLoginForm();
+        IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var boxes = All(dash).OfType<TextBox>().ToList();
+        int dialogs = 0;
+        IEnumerable<Func<bool>> User()
+        {
+            (boxes[0].Text, boxes[1].Text) = ("m@x.io", "pw1");
+            dash.BeginInvoke(new Action(() => { Enter(boxes[1]); Enter(boxes[1]); }));
+            yield return () => Shown<MfaCodeForm>() != null;
+            var sw = Stopwatch.StartNew();
+            yield return () => sw.ElapsedMilliseconds > 1000;
+            dialogs = Application.OpenForms.OfType<MfaCodeForm>().Count();
+            Field<TextBox>(Shown<MfaCodeForm>(), "_txtCode").Text = Totp();
+            yield return () => FirebaseService.IsEmailSignedIn;
+        }
+        Assert.True(Drive(dash, User()));
+        Assert.Equal(1, dialogs);
+        FirebaseService.SignOut();
     }
 
     static string Totp()

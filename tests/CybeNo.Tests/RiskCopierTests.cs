@@ -25,8 +25,10 @@ public class RiskCopierTests : IDisposable
         };
         _guard.Start();
     }
+    readonly System.Globalization.CultureInfo _culture = System.Globalization.CultureInfo.CurrentCulture;
     public void Dispose()
     {
+        System.Globalization.CultureInfo.CurrentCulture = _culture;
         _guard.Dispose();
         _t.Dispose();
         FirebaseService.SignOut();
@@ -80,8 +82,13 @@ public class RiskCopierTests : IDisposable
         Assert.True(Wait(() => Field<System.Windows.Forms.Timer>(rm, "_refreshTimer") != null));
         Field<TextBox>(rm, "_txtLoss").Text = "50";
         Field<CheckBox>(rm, "_chkLoss").Checked = true;
+        // Added with the panel scrolled down: the sections below move down by the new row.
+        var panel = Field<Panel>(rm, "_scrollPanel");
+        panel.AutoScrollPosition = new System.Drawing.Point(0, 200);
+        Assert.NotEqual(0, panel.AutoScrollPosition.Y);
         Field<TextBox>(rm, "_txtBlockedAdd").Text = "nas100.cash";
         Field<Button>(rm, "_btnBlockedAdd").PerformClick();
+        Assert.Equal(Field<Panel>(rm, "_pnlBlockedList").Bottom, Field<Panel>(rm, "_divBlockedEnd").Top);
         Field<Button>(rm, "_btnSave").PerformClick();
         var saved = JObject.Parse(Read(RiskManagerForm.SettingsFile));
         Assert.Equal((50.0, true, "NAS100"), ((double)saved["daily_loss_limit"], (bool)saved["daily_loss_enabled"], (string)saved["blocked_symbols_csv"]));
@@ -94,7 +101,21 @@ public class RiskCopierTests : IDisposable
         Call(f, "CheckRiskLimits", bridge);
         Assert.Equal("1", Field<Label>(rm, "_lblTradesVal").Text);
 
-        // Lock for 7 days: pick the days, then type CONFIRM.
+        // A symbol added and the window closed: the prompt's Yes saves it.
+        Field<TextBox>(rm, "_txtBlockedAdd").Text = "XAUUSD";
+        Field<Button>(rm, "_btnBlockedAdd").PerformClick();
+        using (Answer(d =>
+        {
+            d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+            return true;
+        }))
+            rm.Close();
+        Assert.Equal("NAS100,XAUUSD", (string)JObject.Parse(Read(RiskManagerForm.SettingsFile))["blocked_symbols_csv"]);
+
+        // Lock for 7 days: pick the days, then type CONFIRM. The edit not yet saved is what is locked.
+        Call(f, "OpenRiskManager");
+        rm = Get<RiskManagerForm>(f, "_riskManagerForm");
+        Field<TextBox>(rm, "_txtLoss").Text = "60";
         string today = (string)JObject.Parse(Read(bridge, "hkb_daily_stats.json"))["date"];
         using var a1 = Answer(d =>
         {
@@ -106,6 +127,7 @@ public class RiskCopierTests : IDisposable
         Field<Button>(rm, "_btnLock").PerformClick();
         Assert.True(rm.IsDisposed);
         Assert.Equal(DateTime.Parse(today).AddDays(7).ToString("yyyy-MM-dd"), (string)JObject.Parse(Read(AppData, "CybeNo", "risk_lock.json"))["locked_until"]);
+        Assert.Equal(60.0, (double)JObject.Parse(Read(RiskManagerForm.SettingsFile))["daily_loss_limit"]);
         Call(f, "OpenRiskManager");
         Assert.Null(Get<RiskManagerForm>(f, "_riskManagerForm"));
 
@@ -147,8 +169,10 @@ public class RiskCopierTests : IDisposable
         Assert.True(Wait(() => !Alive("5001")));
         Assert.Contains("✓ MT5 killed: Alpha Markets", Log(f));
 
-        // A restart of the program keeps the halt and the lock; a reopened terminal is closed again.
+        // A restart of the program keeps the halt and the lock, under a day-first culture too; a
+        // reopened terminal is closed again.
         f.Dispose();
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
         var g = _t.Open();
         Assert.True(Get<bool>(g, "_riskHalted"));
         Assert.True(Get<bool>(g, "_mt5Locked"));
@@ -159,15 +183,28 @@ public class RiskCopierTests : IDisposable
     [Fact]
     public void ResetHaltHoldsUntilALimitIsHitAgain()
     {
-        var (bridge, f) = ArmedWith("""{"max_trades_enabled":true,"max_trades_per_day":1,"show_alert_on_limit":false}""");
+        var (bridge, f) = ArmedWith("""{"max_trades_enabled":true,"max_trades_per_day":1}""");
         ClickCard(f, 1);
         Assert.True(Wait(() => Log(f).Contains("✓ FILLED")));
         ClickCard(f, 1);
         Assert.True(Wait(() => Log(f).Contains("max trades per day reached")));
         Sync(f);
         Assert.True(Get<bool>(f, "_riskHalted"));
+        // Each halt shows its alert.
+        Form Alert()
+        {
+            var a = Get<Form>(f, "_riskNotificationPopup");
+            Assert.True(a is { IsDisposed: false, Visible: true });
+            a.Close();
+            return a;
+        }
+        Alert();
 
-        // RESET HALT in the risk window, confirmed: the EA is told, and the next passes stay reset.
+        // RESET HALT in the risk window, confirmed, while another program is still writing the
+        // halt file: the EA is told, the file is left as it is, and the next passes stay reset.
+        string haltFile = Path.Combine(AppData, "CybeNo", "risk_halt.json");
+        string halfWritten = Read(haltFile).Substring(0, 20);
+        File.WriteAllText(haltFile, halfWritten);
         Call(f, "OpenRiskManager");
         using var yes = Answer(d =>
         {
@@ -176,6 +213,7 @@ public class RiskCopierTests : IDisposable
         });
         Field<Button>(Get<RiskManagerForm>(f, "_riskManagerForm"), "_btnReset").PerformClick();
         Assert.Contains("5001:false", Read(bridge, "hkb_risk_halt.txt"));
+        Assert.Equal(halfWritten, Read(haltFile));
         Assert.True(Wait(() => Read(bridge, "hkb_risk_halt_ea.json").Contains("\"halted\":false")));
         Sync(f);
         Sync(f);
@@ -188,6 +226,16 @@ public class RiskCopierTests : IDisposable
         Assert.True(Wait(() => Read(bridge, "hkb_risk_halt_ea.json").Contains("\"halted\":true")));
         Sync(f);
         Assert.True(Get<bool>(f, "_riskHalted"));
+        Alert();
+
+        // Stamped the day before, the halt clears itself at the next pass; the EA's own halt of
+        // today halts again, with its alert.
+        string today = DateTime.Today.ToString("yyyy-MM-dd");
+        File.WriteAllText(haltFile, Read(haltFile).Replace(today, DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
+        Sync(f);
+        Assert.True(Get<bool>(f, "_riskHalted"));
+        Assert.Contains(today, Read(haltFile));
+        Alert();
     }
 
     [Fact]
@@ -256,6 +304,8 @@ public class RiskCopierTests : IDisposable
 
         Field<Button>(c, "_btnOnOff").PerformClick();
         Assert.Contains("enabled=0", Read(CopierConfig.CommonCopierDir, "control.txt"));
+        // KILL goes out even while the roles don't validate (two MASTERs); the configs stay as last valid.
+        combos[3].SelectedIndex = 1;
         using var a2 = Answer(d =>
         {
             d.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick();
@@ -263,5 +313,7 @@ public class RiskCopierTests : IDisposable
         });
         c.Controls.OfType<Button>().Single(b => b.Text == Loc.T("copier.kill")).PerformClick();
         Assert.Contains("kill_seq=1", Read(CopierConfig.CommonCopierDir, "control.txt"));
+        Assert.Equal(1, CopierConfig.Load().KillSeq);
+        Assert.Contains("role=FOLLOWER\n", Read(CopierConfig.CommonCopierDir, "config_6002.txt"));
     }
 }

@@ -7,7 +7,12 @@ using static TradingTests;
 public class SettingsTests : IDisposable
 {
     readonly TradingTests _t = new();
-    public void Dispose() => _t.Dispose();
+    readonly System.Globalization.CultureInfo _culture = System.Globalization.CultureInfo.CurrentCulture;
+    public void Dispose()
+    {
+        System.Globalization.CultureInfo.CurrentCulture = _culture;
+        _t.Dispose();
+    }
 
     static string AppFile(string name) => Path.Combine(TradingTests.AppData, "CybeNo", name);
     static void Click(Control c) =>
@@ -70,16 +75,23 @@ public class SettingsTests : IDisposable
         _t.Start("5001", "Alpha Markets", "--chart", "EURUSD", "H1");
         var f = _t.Open();
         TradingTests.Call(f, "PollMt5Symbol");
+        bool modifiersOnly = true;
         OnDialog<HotkeyDialog>(d =>
         {
-            foreach (var k in new[] { Keys.ControlKey, Keys.ShiftKey, Keys.K })
-                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d, new object[] { new KeyEventArgs(k) });
+            void Key(string on, Keys k) =>
+                typeof(Control).GetMethod(on, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d, new object[] { new KeyEventArgs(k) });
+            // Three modifiers without a final key can't be saved.
+            foreach (var k in new[] { Keys.ControlKey, Keys.Menu, Keys.ShiftKey }) Key("OnKeyDown", k);
+            modifiersOnly = Btn(d, "hotkeydlg.btn_save").Enabled;
+            Key("OnKeyUp", Keys.Menu);
+            Key("OnKeyDown", Keys.K);
             Btn(d, "hotkeydlg.btn_save").PerformClick();
         });
         var entry = ((System.Collections.IDictionary)TradingTests.Get<object>(f, "_hotkeyCards"))[1];
         var card = (Control)entry.GetType().GetField("Item1").GetValue(entry);
         typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(card, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+        Assert.False(modifiersOnly);
         Assert.Equal("Ctrl+Shift+K", (string)JObject.Parse(File.ReadAllText(AppFile("hotkeys.json")))["BUY"]);
 
         // Disarmed, a bound key logs its action as blocked. Presses arrive in order, so once
@@ -96,6 +108,8 @@ public class SettingsTests : IDisposable
     [Fact]
     public void AutoSizeSendsAutoOrdersAndClickSlMode()
     {
+        // A culture that writes decimals with a comma: the files keep the EA's '.'.
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
         string files = _t.StartWithoutEa("EURUSD,H1");
         var f = _t.Open();
         TradingTests.Call(f, "PollMt5Symbol");
@@ -103,28 +117,34 @@ public class SettingsTests : IDisposable
         {
             TradingTests.Get<Button>(f, "_btnAutoSize").PerformClick();
             var form = Application.OpenForms.OfType<AutoSizeForm>().Single();
+            // The fields end above the footer, whose buttons would hide the last rows.
+            Assert.True(Field<Panel>(form, "_scrollPanel").Bottom <= Btn(form, "autosize.btn_save").Parent.Top);
             foreach (var t in toggles) Click(Field<Control>(form, t));
             Btn(form, "autosize.btn_save").PerformClick();
             form.Close();
         }
         string ClickMode() => File.ReadAllText(Path.Combine(files, "CybeNo", "hkb_click_mode.json"));
 
-        Save("_chkEnabled");
+        // The 15-minute stop keeps its place when a TP multiple is picked.
+        Save("_chkEnabled", "_rb15M", "_chkTpR", "_rbR3");
         Assert.True((bool)JObject.Parse(File.ReadAllText(AutoSizeForm.SettingsFile))["enabled"]);
         TradingTests.Call(f, "ToggleArmed");
         TradingTests.ClickCard(f, 1);
-        // The EA sizes it from the settings: 1% risk, the stop beyond the last M5 candle, 5 lots at most.
-        Assert.Equal("AUTO_BUY|EURUSD|1.0|0|5|1|0|5.00|0.0", TradingTests.Queue(files).Single().Trim());
+        // The EA sizes it from the settings: 1% risk, the stop beyond the last M15 candle, 5 lots at most, TP at 3R.
+        Assert.Equal("AUTO_BUY|EURUSD|1.0|0|15|1|0|5.00|3.0", TradingTests.Queue(files).Single().Trim());
 
         Save("_chkEnabled", "_chkClickSL");
-        Assert.Contains("\"click_mode\":true", ClickMode());
-        Assert.Contains("Click-SL mode ON (1.0% risk)", TradingTests.Log(f));
-        Assert.Equal("CLICK_MODE_ON||1.0|5.00|0|0.0", TradingTests.Queue(files).Last().Trim());
+        Assert.Equal((true, 3.0), ((bool)JObject.Parse(ClickMode())["click_mode"], (double)JObject.Parse(ClickMode())["tp_r"]));
+        Assert.Contains("Click-SL mode ON", TradingTests.Log(f));
+        Assert.Equal("CLICK_MODE_ON||1.0|5.00|0|3.0", TradingTests.Queue(files).Last().Trim());
         // The next start loads the mode.
         Assert.Contains("CLICK SL", TradingTests.Get<Button>(_t.Open(), "_btnAutoSize").Text);
 
         Save("_chkClickSL");
         Assert.Contains("\"click_mode\":false", ClickMode());
+        // Auto size off: the card sends the lot as it stands.
+        TradingTests.ClickCard(f, 1);
+        Assert.Equal("BUY|EURUSD|0.01|0|0", TradingTests.Queue(files).Last().Trim());
     }
 
     [Fact]

@@ -135,6 +135,18 @@ public class TradingTests : IDisposable
         Press("ctrl+alt+q");
         Assert.True(Wait(() => Queue(files).Length == 1));
         Assert.Equal("BUY|EURUSD|0.01|0|0", Queue(files).Single().Trim());
+
+        // SELL pressed just after: the terminal answers both in turn, through its one result
+        // file (the first answer 80 ms after SELL), and each command is logged with its own answer.
+        ClickCard(f, 2);
+        for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 80; Thread.Sleep(5)) Application.DoEvents();
+        string result = Path.Combine(files, "hotkey_result.txt");
+        File.WriteAllText(result, "REJECTED|BUY|EURUSD|0|0|market closed");
+        Assert.True(Wait(() => !File.Exists(result)));
+        File.WriteAllText(result, "FILLED|SELL|EURUSD|0.01");
+        Assert.True(Wait(() => Log(f).Contains("FILLED")));
+        Assert.Contains("BUY", Log(f).Split('\n').Single(l => l.Contains("REJECTED - market closed")));
+        Assert.Contains("SELL", Log(f).Split('\n').Single(l => l.Contains("✓ FILLED")));
     }
 
     [Fact]

@@ -65,6 +65,15 @@ public class UpdateTests
             var wrong = (Task)typeof(MainForm).GetMethod("DownloadAndLaunchUpdate", Private).Invoke(form, new object[] { url + "setup.exe", new string('0', 64), "99.0" });
             Pump(() => wrong.IsCompleted);
             Assert.Contains("✗ SHA-256 mismatch", Get<RichTextBox>("_rtbLog").Text);
+
+            // A mandatory version: its dialog, closed the system's way (as Alt+F4 does) rather
+            // than by a button, exits the application.
+            File.WriteAllText(doc, File.ReadAllText(doc).Replace("\"booleanValue\":false", "\"booleanValue\":true"));
+            shown = null;
+            var check = (Task)typeof(MainForm).GetMethod("CheckForUpdates", Private).Invoke(form, null);
+            Pump(() => check.IsCompleted);
+            Assert.Equal("", shown);
+            Assert.True(form.IsDisposed);
         }
         finally
         {
