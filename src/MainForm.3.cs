@@ -209,9 +209,12 @@ internal partial class MainForm : Form
                                        string lots, Color actionColor, string resultFile)
     {
         _resultPolls.TryGetValue(resultFile, out var before);
-        async Task<string> PollAfter() { if (before != null) await before; return await PollResultFileAsync(resultFile); }
-        var poll = _resultPolls[resultFile] = PollAfter();
-        var r = await poll;
+        async Task<string> PollAfter()
+        {
+            if (before != null) await before;
+            return await PollResultFileAsync(resultFile);
+        }
+        var r = await (_resultPolls[resultFile] = PollAfter());
         string status; Color statusColor;
         if (r != null)
         {

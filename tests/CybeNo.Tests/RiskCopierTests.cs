@@ -13,6 +13,7 @@ public class RiskCopierTests : IDisposable
     readonly System.Windows.Forms.Timer _guard = new() { Interval = 5000 };
     Form _open;
     string _unanswered;
+    readonly System.Globalization.CultureInfo _culture = System.Globalization.CultureInfo.CurrentCulture;
     public RiskCopierTests()
     {
         // The terminals of the test before are still in MainForm's static cache for 5 s.
@@ -25,7 +26,6 @@ public class RiskCopierTests : IDisposable
         };
         _guard.Start();
     }
-    readonly System.Globalization.CultureInfo _culture = System.Globalization.CultureInfo.CurrentCulture;
     public void Dispose()
     {
         System.Globalization.CultureInfo.CurrentCulture = _culture;
@@ -191,12 +191,11 @@ public class RiskCopierTests : IDisposable
         Sync(f);
         Assert.True(Get<bool>(f, "_riskHalted"));
         // Each halt shows its alert.
-        Form Alert()
+        void Alert()
         {
             var a = Get<Form>(f, "_riskNotificationPopup");
             Assert.True(a is { IsDisposed: false, Visible: true });
             a.Close();
-            return a;
         }
         Alert();
 
