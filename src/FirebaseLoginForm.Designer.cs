@@ -254,13 +254,9 @@ partial class FirebaseLoginForm
     private static (Panel wrapper, TextBox textbox) MakeInput(
         int x, int y, int w, bool isPassword, string placeholder)
     {
-        var border  = Color.FromArgb(26, 32, 48);
-        var bg      = Color.FromArgb(13, 16, 23);
-        var focused = Color.FromArgb(0, 170, 255);
-
         var wrapper = new Panel
         {
-            BackColor = border,
+            BackColor = BorderCol,
             Location  = new Point(x, y),
             Size      = new Size(w, 40)
         };
@@ -268,7 +264,7 @@ partial class FirebaseLoginForm
         // Inner panel with inset from border
         var inner = new Panel
         {
-            BackColor = bg,
+            BackColor = BgBox,
             Location  = new Point(1, 1),
             Size      = new Size(w - 2, 38)
         };
@@ -277,15 +273,15 @@ partial class FirebaseLoginForm
         {
             Font          = new Font("Courier New", 13f, FontStyle.Regular, GraphicsUnit.Pixel),
             ForeColor     = Color.White,
-            BackColor     = bg,
+            BackColor     = BgBox,
             BorderStyle   = BorderStyle.None,
             PlaceholderText = placeholder,
         };
         if (isPassword) txt.UseSystemPasswordChar = true;
 
         // Focus color
-        txt.Enter += (_, __) => wrapper.BackColor = focused;
-        txt.Leave += (_, __) => wrapper.BackColor = border;
+        txt.Enter += (_, __) => wrapper.BackColor = Blue;
+        txt.Leave += (_, __) => wrapper.BackColor = BorderCol;
 
         inner.Layout += (_, __) =>
         {

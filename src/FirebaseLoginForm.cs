@@ -81,7 +81,7 @@ internal partial class FirebaseLoginForm : Form
 
         if (success)
         {
-            ShowStatus(lblStatus, Loc.T("dash.connected_msg"), Color.FromArgb(0, 255, 136));
+            ShowStatus(lblStatus, Loc.T("dash.connected_msg"), Green);
             btnConnect.Text = Loc.T("dash.connected_btn");
 
             // Auto-close after 1.5s
@@ -93,7 +93,7 @@ internal partial class FirebaseLoginForm : Form
         }
         else
         {
-            ShowStatus(lblStatus, $"✗ {message}", Color.FromArgb(255, 51, 85));
+            ShowStatus(lblStatus, $"✗ {message}", Red);
             btnConnect.Enabled = true;
             btnConnect.Text    = Loc.T("dash.title");
         }
