@@ -1,11 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
 using System.Management;
@@ -134,8 +131,7 @@ partial class LicenseForm : Form
         // Paint subtle border around the entire window
         Paint += (_, e) =>
         {
-            // Same value as BorderCol.
-            using var pen = new Pen(Color.FromArgb(26, 32, 48));
+            using var pen = new Pen(BorderCol);
             e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
         };
 
