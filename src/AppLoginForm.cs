@@ -277,10 +277,7 @@ internal class AppLoginForm : Form
         // ── Center the brand title + subtitle horizontally ──────────────
         Layout += (_, __) =>
         {
-            int totalW = brandName.Width;
-            int titleX = (ClientSize.Width - totalW) / 2;
-
-            brandName.Location = new Point(titleX, 46);
+            brandName.Location = new Point((ClientSize.Width - brandName.Width) / 2, 46);
 
             lblSub.Location = new Point(
                 (ClientSize.Width - lblSub.Width) / 2,

@@ -41,8 +41,7 @@ internal sealed class BrandTitle : Control
         {
             // Uses the same flags as drawing; NoPadding keeps the measured width equal to where
             // the first word's glyphs end.
-            Size a = TextRenderer.MeasureText(Word1, Font, Size.Empty, Flags);
-            return a.Width;
+            return TextRenderer.MeasureText(Word1, Font, Size.Empty, Flags).Width;
         }
     }
 

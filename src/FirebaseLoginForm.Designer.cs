@@ -232,9 +232,7 @@ partial class FirebaseLoginForm
         // Center labels after form layout is known
         this.Layout += (_, __) =>
         {
-            int titleW = brandName.Width;
-            int startX = (this.ClientSize.Width - titleW) / 2;
-            brandName.Location    = new Point(startX, 40);
+            brandName.Location    = new Point((this.ClientSize.Width - brandName.Width) / 2, 40);
             lblSubheader.Location = new Point((this.ClientSize.Width - lblSubheader.Width) / 2, 74);
             lblSkip.Location      = new Point((this.ClientSize.Width - lblSkip.Width) / 2, 386);
             lblRegister.Location  = new Point((this.ClientSize.Width - lblRegister.Width) / 2, 404);

@@ -298,9 +298,7 @@ partial class LicenseForm : Form
         // their text is measured.
         Layout += (_, __) =>
         {
-            int bx = brandName.Width;
-            int lx = (ClientSize.Width - bx) / 2;
-            brandName.Location = new Point(lx, 50);
+            brandName.Location = new Point((ClientSize.Width - brandName.Width) / 2, 50);
 
             lblSubheader.Location = new Point((ClientSize.Width - lblSubheader.Width) / 2, 84);
             lblPurchase.Location = new Point((ClientSize.Width - lblPurchase.Width) / 2, 234);

@@ -76,9 +76,7 @@ internal class SplashScreen : Form
         // only know their widths once laid out.
         Layout += (_, __) => {
             lblInit.Location     = new Point((Width - lblInit.Width) / 2, 18);
-            int brandW = brandName.Width;
-            int brandX = (Width - brandW) / 2;
-            brandName.Location   = new Point(brandX, 90);
+            brandName.Location   = new Point((Width - brandName.Width) / 2, 90);
             lblSubtitle.Location = new Point((Width - lblSubtitle.Width) / 2, brandName.Bottom + 10);
             // Track sits 28 px above the bottom edge; the version label sits 10 px above it.
             track.Location       = new Point((Width - TrackWidth) / 2, Height - 28 - track.Height);
