@@ -12,7 +12,7 @@ internal class AppLoginForm : Form
 {
     readonly string _sessionMessage;
 
-    public static readonly string SavedLoginFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CybeNo", "saved_login.json");
+    public static readonly string SavedLoginFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CybeNo", "saved_login.json");
 
     static readonly Color BgForm    = Color.FromArgb(8, 10, 15);
     static readonly Color BgBox     = Color.FromArgb(13, 16, 23);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
 /// Checks an update file in two stages: first Windows Authenticode trust with revocation checked on
@@ -123,12 +124,12 @@ internal static class UpdateVerifier
         {
             // Reached only after trust succeeded. CreateFromSignedFile throws for unsigned files,
             // which the catch reports.
-            using var signed = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(filePath);
-            using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(signed);
+            using var signed = X509Certificate.CreateFromSignedFile(filePath);
+            using var cert = new X509Certificate2(signed);
             var subject = cert.Subject ?? "";
             
             // The whole CN must equal the required name (case ignored); a longer CN does not match.
-            if (!string.Equals(cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false),
+            if (!string.Equals(cert.GetNameInfo(X509NameType.SimpleName, false),
                                RequiredSignerCN, StringComparison.OrdinalIgnoreCase))
             {
                 return (false, subject, $"Signer certificate does not match. Expected CN={RequiredSignerCN}, got: {subject}");
