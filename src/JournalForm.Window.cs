@@ -1,10 +1,10 @@
-// Bitácora diaria: modo "antes del trading" (números, 8 compromisos + firma)
-// y modo "después del trading".
+// Daily journal: a "before trading" mode (numbers, 8 commitments + signature)
+// and an "after trading" mode.
 internal sealed partial class JournalForm : Form
 {
     private readonly string _brokerDate;
 
-    // Se invoca al guardar el "antes".
+    // Called when the "before" side is saved.
     private readonly Action<bool> _onBeforeSaved;
     private bool _beforeCompleted;
     private bool _afterCompleted;
@@ -29,7 +29,7 @@ internal sealed partial class JournalForm : Form
     private int _streakValue;
     private Button _btnSave = null!;
     private Label _lblStatus = null!;
-    // Cuenta a la que pertenece este diario.
+    // Account this journal belongs to.
     private string _accountId;
 
     /// <summary>
@@ -49,7 +49,7 @@ internal sealed partial class JournalForm : Form
         BackColor = BgForm;
         // The top padding reserves room for the title bar at y=0 and the tab strip at y=32, which
         // are placed absolutely; without it the docked footer and body would slide under them.
-        Padding = new Padding(0, 68, 0, 0); // 68 px: 32 barra de título + 36 pestañas
+        Padding = new Padding(0, 68, 0, 0); // 68 px: 32 title bar + 36 tabs
         // KeyPreview lets the form see Escape before the focused text box or checkbox does, so
         // Escape closes the window from any control.
         KeyPreview = true;
@@ -157,7 +157,7 @@ internal sealed partial class JournalForm : Form
         footer.Controls.AddRange(new Control[] { _btnSave, _lblStatus });
         Controls.Add(footer);
 
-        // Antes del trading / Después del trading (tabs)
+        // Before trading / After trading (tabs)
         var tabs = new Panel { Location = new Point(0, 32), Size = new Size(520, 36), BackColor = BgForm };
         tabs.Controls.Add(new Panel { BackColor = BorderCol, Location = new Point(0, 35), Size = new Size(520, 1) });
         _btnTabBefore = new Button
@@ -175,7 +175,7 @@ internal sealed partial class JournalForm : Form
         {
             if (_activeTab != 0) return;
             using var amber = new SolidBrush(Amber);
-            e.Graphics.FillRectangle(amber, 0, 33, 260, 2); // línea ámbar bajo la pestaña activa
+            e.Graphics.FillRectangle(amber, 0, 33, 260, 2); // amber line under the active tab
         };
         _btnTabBefore.Click += (_, _) => SwitchTab(0);
         _btnTabAfter = new Button
@@ -197,7 +197,7 @@ internal sealed partial class JournalForm : Form
         tabs.Controls.AddRange(new Control[] { _btnTabBefore, _btnTabAfter });
         Controls.Add(tabs);
 
-        // Paneles (scroll) — orden: Fill añadido antes queda detrás
+        // Panels (scrolling) — order: a Fill control added earlier stays behind
         var host = new Panel { Dock = DockStyle.Fill, BackColor = BgForm };
         _pnlBefore = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = BgForm };
         _pnlAfter = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = BgForm, Visible = false };
@@ -219,7 +219,7 @@ internal sealed partial class JournalForm : Form
     private void BuildBeforePanel()
     {
         int y = 0;
-        // ── [01] Tus números ──
+        // ── [01] Your numbers ──
         _pnlBefore.Controls.Add(new Label
         {
             Text = Loc.T("journal.numbers_title"), ForeColor = Amber, BackColor = Color.Transparent,
@@ -275,7 +275,7 @@ internal sealed partial class JournalForm : Form
         DividerOn(_pnlBefore, y);
         y += 1;
 
-        // ── Compromiso ──
+        // ── Commitment ──
         y += 8;
         _pnlBefore.Controls.Add(new Label
         {
@@ -296,7 +296,7 @@ internal sealed partial class JournalForm : Form
         DividerOn(_pnlBefore, y);
         y += 1;
 
-        // Estado del checklist
+        // Checklist status
         y += 8;
         _lblPreStatus = new Label
         {
