@@ -104,14 +104,14 @@ internal static class CopierConfig
         if (map == null) return "";
         // Keys are upper-cased after cleaning, so two keys that differ only in case or in stripped
         // characters both reach Join as duplicates. Values keep their case.
-        return string.Join(";", map.Select(kv => (qq(kv.Key).ToUpperInvariant(), qq(kv.Value)))
+        return string.Join(";", map.Select(kv => (CleanSymbol(kv.Key).ToUpperInvariant(), CleanSymbol(kv.Value)))
                                     .Where(kv => kv.Item1.Length > 0 && kv.Item2.Length > 0)
                                     .OrderBy(kv => kv.Item1, StringComparer.Ordinal)
                                     .Select(kv => kv.Item1 + ">" + kv.Item2));
     }
 
     // Strips line breaks and the key/map delimiters from a symbol, then trims it.
-    internal static string qq(string v) => new string(v
+    internal static string CleanSymbol(string v) => new string(v
         .Where(c => c != '\n' && c != '\r' && c != ';' && c != '=' && c != '>').ToArray()).Trim();
 
     // preflight_<login>.txt: header lines ("key=value") + per-symbol R| rows.
