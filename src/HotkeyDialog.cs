@@ -330,13 +330,13 @@ class HotkeyDialog : Form
     /// </summary>
     static Color ActionColor(string action) => action.ToUpperInvariant() switch
     {
-        "BUY"        => Color.FromArgb(0x00, 0xFF, 0x88),
-        "SELL"       => Color.FromArgb(0xFF, 0x33, 0x55),
-        "BREAKEVEN"  => Color.FromArgb(0x00, 0xAA, 0xFF),
-        "HALF CLOSE" => Color.FromArgb(0x00, 0xAA, 0xFF),
+        "BUY"        => Green,
+        "SELL"       => Red,
+        "BREAKEVEN"  => Blue,
+        "HALF CLOSE" => Blue,
         "CLOSE SYMBOL"=>Color.FromArgb(0xFF, 0xB3, 0x00),
-        "FLATTEN ALL"=> Color.FromArgb(0xFF, 0x33, 0x55),
-        _            => Color.FromArgb(0xE8, 0xF4, 0xFF),
+        "FLATTEN ALL"=> Red,
+        _            => White,
     };
 
     static bool IsValidFinalKey(Keys k) =>

@@ -255,7 +255,7 @@ class RiskManagerForm : Form
         // Amber Lock button — free at expiry so user can lock settings and
         // leave for the day; orange when free, flips to LOCKED with red banner.
         _btnLock = MakeBtn(Loc.T("risk.btn_lock"), new Point(160, 8), new Size(148, 36),
-            Color.FromArgb(40, 30, 0), Color.FromArgb(255, 179, 0), Color.FromArgb(255, 179, 0));
+            Color.FromArgb(40, 30, 0), Amber, Amber);
         _btnLock.Font = new Font("Courier New", 10, FontStyle.Bold, GraphicsUnit.Pixel);
         _btnLock.Click += OnLockClick;
 
@@ -1037,8 +1037,8 @@ class RiskManagerForm : Form
         _btnReset.Enabled            = true;
         _btnLock.Text      = Loc.T("risk.btn_lock");
         _btnLock.BackColor = Color.FromArgb(40, 30, 0);
-        _btnLock.ForeColor = Color.FromArgb(255, 179, 0);
-        _btnLock.FlatAppearance.BorderColor = Color.FromArgb(255, 179, 0);
+        _btnLock.ForeColor = Amber;
+        _btnLock.FlatAppearance.BorderColor = Amber;
         _btnLock.FlatAppearance.MouseOverBackColor = Color.FromArgb(20, 255, 179, 0);
         // Puts back the same amber colours set at build time.
         _btnLock.Enabled   = true;   // free — user can lock to end the day
@@ -1346,12 +1346,12 @@ class RiskManagerForm : Form
     }
 
     /// <summary>
-    /// The colours are the Green and Dim values written out again.
+    /// Colours the box Green when ticked and Dim when not.
     /// </summary>
     static void SetChk(CheckBox chk, bool value)
     {
         chk.Checked   = value;
-        chk.ForeColor = value ? Color.FromArgb(0, 255, 136) : Color.FromArgb(74, 90, 112);
+        chk.ForeColor = value ? Green : Dim;
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ internal class SymbolMappingForm : Form
         _grid.DefaultCellStyle.ForeColor          = White;
         _grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(30, 0, 170, 255);
         _grid.DefaultCellStyle.SelectionForeColor = White;
-        _grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(13, 16, 24);
+        _grid.ColumnHeadersDefaultCellStyle.BackColor = BgBox;
         _grid.ColumnHeadersDefaultCellStyle.ForeColor = Dim;
         _grid.ColumnHeadersDefaultCellStyle.Font =
             new Font("Segoe UI", 10f, FontStyle.Bold, GraphicsUnit.Pixel);
