@@ -21,9 +21,7 @@ internal sealed partial class JournalForm : Form
             // _streakValue is written unchanged.
             if (_activeTab == 1)
             {
-                int streakVal = 0;
-                streakVal = await ComputeStreak(pass);
-                _streakValue = streakVal;
+                _streakValue = await ComputeStreak(pass);
             }
 
             // Ladder rides an array field on the journal doc.

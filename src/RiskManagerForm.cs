@@ -831,10 +831,9 @@ class RiskManagerForm : Form
             btnRm.FlatAppearance.BorderSize         = 0;
             btnRm.FlatAppearance.MouseOverBackColor = Red;
             // Each remove button captures its own copy of the symbol for its click handler.
-            string capturedSym = sym;
             btnRm.MouseEnter += (_, __) => btnRm.ForeColor = Color.White;
             btnRm.MouseLeave += (_, __) => btnRm.ForeColor = Dim;
-            btnRm.Click      += (_, __) => OnBlockedRemoveClick(capturedSym);
+            btnRm.Click      += (_, __) => OnBlockedRemoveClick(sym);
 
             _pnlBlockedList.Controls.Add(lbl);
             _pnlBlockedList.Controls.Add(btnRm);
@@ -1091,7 +1090,6 @@ class RiskManagerForm : Form
             foreach (var (lbl, dur) in new[] { ("1 Day", 1), ("7 Days", 7), ("30 Days", 30) })
             {
                 // Each button captures its own copy of the duration.
-                int val = dur; // capture for lambda
                 var btn = new Button
                 {
                     Text      = lbl == "1 Day" ? Loc.T("risk.lock_picker_1day") : string.Format(Loc.T("risk.lock_picker_ndays"), dur),
@@ -1104,7 +1102,7 @@ class RiskManagerForm : Form
                     Cursor    = Cursors.Hand,
                 };
                 btn.FlatAppearance.BorderColor = Color.FromArgb(80, 80, 85);
-                btn.Click += (_, __) => nudDays.Value = val;
+                btn.Click += (_, __) => nudDays.Value = dur;
                 pickForm.Controls.Add(btn);
                 bx += 70;
             }
