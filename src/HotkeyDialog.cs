@@ -308,7 +308,7 @@ class HotkeyDialog : Form
 
     void UpdateDisplay()
     {
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (_ctrl)              parts.Add("Ctrl");
         if (_alt)               parts.Add("Alt");
         if (_shift)             parts.Add("Shift");
@@ -347,7 +347,7 @@ class HotkeyDialog : Form
 
     static string FriendlyKeyName(Keys k) =>
         k >= Keys.A && k <= Keys.Z             ? k.ToString() :
-        k >= Keys.D0 && k <= Keys.D9           ? ((int)k - 48).ToString() :
-        k >= Keys.NumPad0 && k <= Keys.NumPad9 ? "Num" + ((int)k - 96) :
-        k >= Keys.F1                           ? k.ToString() : k.ToString();
+        k >= Keys.D0 && k <= Keys.D9           ? (k - Keys.D0).ToString() :
+        k >= Keys.NumPad0 && k <= Keys.NumPad9 ? "Num" + (k - Keys.NumPad0) :
+        k.ToString();
 }
