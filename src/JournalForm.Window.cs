@@ -236,9 +236,9 @@ internal sealed partial class JournalForm : Form
         DividerOn(_pnlBefore, y);
         y += 1;
         y += 8;
-        (_txt1R, _) = InputPair(_pnlBefore, ref y, Loc.T("journal.one_r"), "$", Green, Loc.T("journal.max_risk"), "$", Green, out _txtMaxRisk);
-        (_txtSoftStop, _) = InputPair(_pnlBefore, ref y, Loc.T("journal.soft_stop"), "$", Amber, Loc.T("journal.hard_stop"), "$", Red, out _txtHardStop);
-        (_txtMaxAttempts, _) = InputPair(_pnlBefore, ref y, Loc.T("journal.max_attempts"), "", Blue, Loc.T("journal.no_trade_emo"), "", Red, out _txtEmotion);
+        _txt1R = InputPair(_pnlBefore, ref y, Loc.T("journal.one_r"), "$", Green, Loc.T("journal.max_risk"), "$", Green, out _txtMaxRisk);
+        _txtSoftStop = InputPair(_pnlBefore, ref y, Loc.T("journal.soft_stop"), "$", Amber, Loc.T("journal.hard_stop"), "$", Red, out _txtHardStop);
+        _txtMaxAttempts = InputPair(_pnlBefore, ref y, Loc.T("journal.max_attempts"), "", Blue, Loc.T("journal.no_trade_emo"), "", Red, out _txtEmotion);
         y += 4;
         DividerOn(_pnlBefore, y);
         y += 1;

@@ -397,13 +397,12 @@ internal sealed partial class JournalForm : Form
     }
 
     /// <summary>
-    /// Only the left box comes back in the tuple; the right one comes back through the out
-    /// parameter, and the second tuple item is always 0.
+    /// Returns the left box; the right one comes back through the out parameter.
     /// </summary>
-    private (TextBox left, int unused) InputPair(Panel parent, ref int y,
-                                                  string labelL, string prefixL, Color accentL,
-                                                  string labelR, string prefixR, Color accentR,
-                                                  out TextBox right)
+    private TextBox InputPair(Panel parent, ref int y,
+                              string labelL, string prefixL, Color accentL,
+                              string labelR, string prefixR, Color accentR,
+                              out TextBox right)
     {
         int inputW = 230;
         int x0 = 20;
@@ -421,7 +420,7 @@ internal sealed partial class JournalForm : Form
         right = MakeInput(parent, new Point(x0 + inputW + 16, y + 16), inputW, accentR);
         // 16-px label row plus the 36-px input plus 6 px of space.
         y += 58;
-        return (left, 0);
+        return left;
     }
 
     private CheckBox MakeCheckbox(Panel parent, ref int y, string text, bool def, Color accent)
