@@ -262,9 +262,9 @@ internal class CopierForm : Form
             // such logins.
             var stats = fl > 0 ? CopierConfig.LatencyStats(fl, 200) : null;
             string s = lat is { } L
-                ? $"{L.Item1}  {L.Item2}  {L.Item3}" + (L.Item4 >= 0 ? $"  {L.Item4} ms" : "")
+                ? $"{L.timeMs}  {L.master}  {L.status}" + (L.latency >= 0 ? $"  {L.latency} ms" : "")
                 : Loc.T("copier.no_signal");
-            if (stats is { } ST) s += "   " + string.Format(Loc.T("copier.latency"), ST.Item1, ST.Item2, ST.Item3);
+            if (stats is { } ST) s += "   " + string.Format(Loc.T("copier.latency"), ST.p50, ST.p95, ST.n);
             lines.Add(string.Format(Loc.T("copier.status_follower"), login, s));
             foreach (var p in fl > 0 ? CopierConfig.LoadPending(fl) : new List<PendingStops>())
             {

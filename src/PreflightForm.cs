@@ -83,17 +83,17 @@ internal class PreflightForm : Form
             BackColor = Color.Transparent, Font = new Font("Segoe UI", 10) };
         Controls.Add(_lblFoot);
 
-        var ok = MakeButton(Loc.T("copier.close"), 90, Dim); ok.Location = new Point(814, 490);
+        var btnClose = MakeButton(Loc.T("copier.close"), 90, Dim); btnClose.Location = new Point(814, 490);
         // Close reports Cancel; only the confirm button reports OK, so a caller that checks
         // DialogResult goes ahead only on an explicit confirm.
-        ok.Click += (_, __) => { DialogResult = DialogResult.Cancel; Close(); };
-        Controls.Add(ok);
+        btnClose.Click += (_, __) => { DialogResult = DialogResult.Cancel; Close(); };
+        Controls.Add(btnClose);
 
         if (confirmMode)
         {
-            var run = MakeButton(Loc.T("copier.pf_confirm"), 200, Green); run.Location = new Point(606, 490);
-            run.Click += (_, __) => { DialogResult = DialogResult.OK; Close(); };
-            Controls.Add(run);
+            var btnConfirm = MakeButton(Loc.T("copier.pf_confirm"), 200, Green); btnConfirm.Location = new Point(606, 490);
+            btnConfirm.Click += (_, __) => { DialogResult = DialogResult.OK; Close(); };
+            Controls.Add(btnConfirm);
         }
         ResumeLayout(false);
 
