@@ -883,7 +883,7 @@ class RiskManagerForm : Form
                 null, System.Globalization.DateTimeStyles.None, out var parsed)
                 ? parsed : DateTime.Today;
             // The expiry is the start date plus durationDays. Starting from day D with 7 days
-            // gives D+7, and LoadLockStateEx treats that day as already unlocked.
+            // gives D+7, and LoadLockState treats that day as already unlocked.
             string expDate = srvDate.AddDays(durationDays).ToString("yyyy-MM-dd");
             // The CybeNo folder may not exist yet on a first run.
             Directory.CreateDirectory(Path.GetDirectoryName(LockFile)!);
@@ -906,7 +906,7 @@ class RiskManagerForm : Form
     /// file, a null document, locked=false, no usable date, or any read or cast error all come back
     /// as (false, "", 0), meaning unlocked.
     /// </summary>
-    static (bool active, string untilDate, int durationDays) LoadLockStateEx(string currentBrokerDate)
+    static (bool active, string untilDate, int durationDays) LoadLockState(string currentBrokerDate)
     {
         try
         {
@@ -959,7 +959,7 @@ class RiskManagerForm : Form
     }
 
     public static bool IsCurrentlyLocked(string currentBrokerDate = "")
-        => LoadLockStateEx(currentBrokerDate).active;
+        => LoadLockState(currentBrokerDate).active;
 
     void ApplyLockUI()
     {
@@ -985,7 +985,7 @@ class RiskManagerForm : Form
         _btnReset.ForeColor = ColorTranslator.FromHtml("#4A5878");
 
         // Button and banner show the days remaining until the lock expires.
-        var lockInfo = LoadLockStateEx(_brokerDate);
+        var lockInfo = LoadLockState(_brokerDate);
         string? until = lockInfo.untilDate;
         // Locks of one day or less show the "until midnight" text. Longer locks show a count of
         // days left.
