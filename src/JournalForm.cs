@@ -215,7 +215,7 @@ internal sealed partial class JournalForm : Form
             Location  = new Point(20, y),
             Size      = new Size(464, 70)
         };
-        var txtChangePanel = new Panel
+        var txtChangeStrip = new Panel
         {
             BackColor = Amber,
             Location  = new Point(0, 0),
@@ -241,7 +241,7 @@ internal sealed partial class JournalForm : Form
         _txtChangeTomorrow.Leave += (_,__) => txtChangeWrapper.BackColor = BorderCol;
 
         txtChangeInnerPanel.Controls.Add(_txtChangeTomorrow);
-        txtChangeWrapper.Controls.AddRange(new Control[] { txtChangePanel, txtChangeInnerPanel });
+        txtChangeWrapper.Controls.AddRange(new Control[] { txtChangeStrip, txtChangeInnerPanel });
         _pnlAfter.Controls.Add(txtChangeWrapper);
         // 70-px box plus 10 px of space below.
         y += 80;
@@ -364,7 +364,7 @@ internal sealed partial class JournalForm : Form
             Location  = loc,
             Size      = new Size(width, 36)
         };
-        var panel = new Panel {
+        var strip = new Panel {
             BackColor = accent,
             Location  = new Point(0, 0),
             Size      = new Size(3, 36)
@@ -391,7 +391,7 @@ internal sealed partial class JournalForm : Form
         txt.Leave += (_,__) => wrapper.BackColor = BorderCol;
 
         inner.Controls.Add(txt);
-        wrapper.Controls.AddRange(new Control[] { panel, inner });
+        wrapper.Controls.AddRange(new Control[] { strip, inner });
         parent.Controls.Add(wrapper);
         return txt;
     }
