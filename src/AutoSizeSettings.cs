@@ -1,7 +1,4 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows.Forms;
-
 
 /// <summary>
 /// JSON-bound lot-sizing settings; the JsonPropertyName keys are the on-disk names, so renaming a

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 
 // One terminal's copier settings.
 internal sealed class CopierTerminalSettings

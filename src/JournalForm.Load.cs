@@ -1,9 +1,5 @@
-using CybeNo;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 
 internal sealed partial class JournalForm : Form

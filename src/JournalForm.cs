@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Linq;
-using Newtonsoft.Json;
 
 internal sealed partial class JournalForm : Form
 {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
 internal class PreflightForm : Form
 {
