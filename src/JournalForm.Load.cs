@@ -9,7 +9,7 @@ internal sealed partial class JournalForm : Form
     /// one without fields leaves every control as it was. Any exception is written to the console
     /// and never reaches the caller.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadJournal()
+    private async Task LoadJournal()
     {
         try
         {

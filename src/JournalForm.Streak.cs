@@ -9,7 +9,7 @@ using Newtonsoft.Json;
     internal sealed partial class JournalForm : Form
     {
         // Async helper for streak computation
-        private async System.Threading.Tasks.Task<int> ComputeStreak(bool todayPass)
+        private async Task<int> ComputeStreak(bool todayPass)
         {
             // A failed today always resets the streak to 0 without reading any stored entry.
             if (!todayPass)
@@ -23,7 +23,7 @@ using Newtonsoft.Json;
             {
                 for (int i = 1; i <= 7; i++)
                 {
-                    var checkDate = System.DateTime.Parse(_brokerDate).AddDays(-i);
+                    var checkDate = DateTime.Parse(_brokerDate).AddDays(-i);
                     string dateStr = checkDate.ToString("yyyy-MM-dd");
                     string json = await FirebaseService.GetJournalDoc(_accountId, dateStr);
                     if (json != null)
