@@ -1410,7 +1410,7 @@ class RiskManagerForm : Form
 
             // After 2 seconds the status reverts to the halted or allowed state. The one-shot
             // timer stops and disposes itself.
-            var t = new System.Windows.Forms.Timer { Interval = 2000 };
+            var t = new Timer { Interval = 2000 };
             t.Tick += (_, __) =>
             {
                 t.Stop(); t.Dispose();
