@@ -6,9 +6,7 @@ using System.Text;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 
-using WinForms = System.Windows.Forms;
-
-internal partial class MainForm : WinForms.Form
+internal partial class MainForm : Form
 {
     private void RestoreMt5LockOnStartup()
     {
@@ -173,11 +171,11 @@ internal partial class MainForm : WinForms.Form
     }
 
     private void AppendLogSafe(string time, string symbol, string action, string lots,
-                               System.Drawing.Color actionColor, System.Drawing.Color statusColor, string status)
+                               Color actionColor, Color statusColor, string status)
     {
         if (InvokeRequired)
         {
-            Invoke(new System.Action(() => AppendLog(time, symbol, action, lots, actionColor, statusColor, status)));
+            Invoke(new Action(() => AppendLog(time, symbol, action, lots, actionColor, statusColor, status)));
             return;
         }
         AppendLog(time, symbol, action, lots, actionColor, statusColor, status);
@@ -188,76 +186,76 @@ internal partial class MainForm : WinForms.Form
         // Only one alert can be open at a time; repeated limit hits while it is open are dropped.
         if (_riskNotificationPopup != null && !_riskNotificationPopup.IsDisposed) return;
 
-        var popup = new WinForms.Form
+        var popup = new Form
         {
-            FormBorderStyle = WinForms.FormBorderStyle.None,
-            BackColor       = System.Drawing.Color.FromArgb(8, 10, 15),
-            Size            = new System.Drawing.Size(320, 140),
+            FormBorderStyle = FormBorderStyle.None,
+            BackColor       = Color.FromArgb(8, 10, 15),
+            Size            = new Size(320, 140),
             TopMost         = true,
             ShowInTaskbar   = false,
         };
 
-        var screen = WinForms.Screen.PrimaryScreen;
+        var screen = Screen.PrimaryScreen;
         // If there is no primary screen, a 1920x1080 area is assumed, so the popup goes 16px
         // inside the bottom-right corner.
-        var area   = screen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
-        popup.Location = new System.Drawing.Point(area.Right - popup.Width - 16, area.Bottom - popup.Height - 16);
+        var area   = screen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
+        popup.Location = new Point(area.Right - popup.Width - 16, area.Bottom - popup.Height - 16);
 
         popup.Paint += (_, e) => {
-            using var outerPen = new System.Drawing.Pen(Red, 2f);
+            using var outerPen = new Pen(Red, 2f);
             e.Graphics.DrawRectangle(outerPen, 1, 1, popup.Width-2, popup.Height-2);
         };
 
-        var lblTitle = new WinForms.Label
+        var lblTitle = new Label
         {
             Text      = "⚠ RISK LIMIT REACHED",
             ForeColor = Red,
-            BackColor = System.Drawing.Color.Transparent,
-            Font      = new System.Drawing.Font("Segoe UI", 12f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel),
+            BackColor = Color.Transparent,
+            Font      = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel),
             AutoSize  = true,
-            Location  = new System.Drawing.Point(12, 10),
+            Location  = new Point(12, 10),
         };
 
-        var lblReason = new WinForms.Label
+        var lblReason = new Label
         {
             Text      = reason,
-            ForeColor = System.Drawing.Color.FromArgb(200, 200, 200),
-            BackColor = System.Drawing.Color.Transparent,
-            Font      = new System.Drawing.Font("Courier New", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel),
+            ForeColor = Color.FromArgb(200, 200, 200),
+            BackColor = Color.Transparent,
+            Font      = new Font("Courier New", 9f, FontStyle.Regular, GraphicsUnit.Pixel),
             AutoSize  = false,
-            Size      = new System.Drawing.Size(296, 28),
-            Location  = new System.Drawing.Point(12, 32),
+            Size      = new Size(296, 28),
+            Location  = new Point(12, 32),
             AutoEllipsis = true,
         };
 
-        var lblInfo = new WinForms.Label
+        var lblInfo = new Label
         {
             Text      = "All positions closed  ·  Trading disabled",
-            ForeColor = System.Drawing.Color.FromArgb(74, 90, 112),
-            BackColor = System.Drawing.Color.Transparent,
-            Font      = new System.Drawing.Font("Courier New", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel),
+            ForeColor = Color.FromArgb(74, 90, 112),
+            BackColor = Color.Transparent,
+            Font      = new Font("Courier New", 9f, FontStyle.Regular, GraphicsUnit.Pixel),
             AutoSize  = true,
-            Location  = new System.Drawing.Point(12, 62),
+            Location  = new Point(12, 62),
         };
 
-        var btnOpen = new WinForms.Button
+        var btnOpen = new Button
         {
             Text      = "View Risk Manager",
-            FlatStyle = WinForms.FlatStyle.Flat,
-            Location  = new System.Drawing.Point(12, 94),
-            Size      = new System.Drawing.Size(148, 30),
-            BackColor = System.Drawing.Color.FromArgb(13, 16, 23),
+            FlatStyle = FlatStyle.Flat,
+            Location  = new Point(12, 94),
+            Size      = new Size(148, 30),
+            BackColor = Color.FromArgb(13, 16, 23),
             ForeColor = Amber,
-            Font      = new System.Drawing.Font("Segoe UI", 10f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel),
-            Cursor    = WinForms.Cursors.Hand,
+            Font      = new Font("Segoe UI", 10f, FontStyle.Regular, GraphicsUnit.Pixel),
+            Cursor    = Cursors.Hand,
             TabStop   = false,
         };
         btnOpen.FlatAppearance.BorderColor        = Amber;
         btnOpen.FlatAppearance.BorderSize         = 1;
-        btnOpen.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(20, 255, 179, 0);
+        btnOpen.FlatAppearance.MouseOverBackColor = Color.FromArgb(20, 255, 179, 0);
         btnOpen.Click += (_, _) => { popup.Close(); OpenRiskManager(); };
 
-        popup.Controls.AddRange(new WinForms.Control[] { lblTitle, lblReason, lblInfo, btnOpen });
+        popup.Controls.AddRange(new Control[] { lblTitle, lblReason, lblInfo, btnOpen });
         // Clearing the field on close lets the next limit hit open a new popup.
         popup.FormClosed += (_, _) => { _riskNotificationPopup = null; };
         _riskNotificationPopup = popup;
@@ -265,7 +263,7 @@ internal partial class MainForm : WinForms.Form
 
         // Closes the popup after 30 seconds. A popup that is already closed is not closed a second
         // time.
-        var dismiss = new WinForms.Timer { Interval = 30000 };
+        var dismiss = new Timer { Interval = 30000 };
         dismiss.Tick += (_, _) => { dismiss.Stop(); dismiss.Dispose(); if (!popup.IsDisposed) popup.Close(); };
         dismiss.Start();
     }
@@ -279,7 +277,7 @@ internal partial class MainForm : WinForms.Form
         // there.
         if (InvokeRequired)
         {
-            Invoke(new System.Action(() => UpdateRiskBars(cfg, pnl, trades, streak)));
+            Invoke(new Action(() => UpdateRiskBars(cfg, pnl, trades, streak)));
             return;
         }
 
@@ -300,7 +298,7 @@ internal partial class MainForm : WinForms.Form
             double ratio = limit > 0 ? used / limit : 0;
             int filled   = (int)Math.Round(ratio * 10);
             _lblRiskLossBar.Text     = $"LOSS:   {new string('█', filled)}{new string('░', 10 - filled)}  ${used:0.##} / ${limit:0.##}";
-            _lblRiskLossBar.ForeColor = ratio >= 0.8 ? Red : System.Drawing.Color.FromArgb(180, 60, 80);
+            _lblRiskLossBar.ForeColor = ratio >= 0.8 ? Red : Color.FromArgb(180, 60, 80);
             _lblRiskLossBar.Visible  = true;
         }
         else { _lblRiskLossBar.Visible = false; }
@@ -314,7 +312,7 @@ internal partial class MainForm : WinForms.Form
             double ratio  = target > 0 ? Math.Min(gained / target, 1.0) : 0;
             int filled    = (int)Math.Round(ratio * 10);
             _lblRiskProfitBar.Text     = $"PROFIT: {new string('█', filled)}{new string('░', 10 - filled)}  ${gained:0.##} / ${target:0.##}";
-            _lblRiskProfitBar.ForeColor = ratio >= 0.8 ? Green : System.Drawing.Color.FromArgb(0, 180, 100);
+            _lblRiskProfitBar.ForeColor = ratio >= 0.8 ? Green : Color.FromArgb(0, 180, 100);
             _lblRiskProfitBar.Visible  = true;
         }
         else { _lblRiskProfitBar.Visible = false; }

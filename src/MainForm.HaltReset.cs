@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Text.Json;
 using System.Management;
 using Microsoft.Win32;
-using T = System.Windows.Forms.Timer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;

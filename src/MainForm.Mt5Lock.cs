@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Collections.Generic;
-using IOPath = System.IO.Path;
 
 internal partial class MainForm : Form
 {
@@ -135,7 +134,7 @@ internal partial class MainForm : Form
         try
         {
             Directory.CreateDirectory(queueDir);
-            string dest = IOPath.Combine(queueDir, cmdFileName);
+            string dest = Path.Combine(queueDir, cmdFileName);
             string tmp = dest + ".tmp";
             // The command is written to a .tmp file and then renamed, so a queue reader never sees
             // a partially written command file.
