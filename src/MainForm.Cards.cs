@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
     internal partial class MainForm : Form
     {
-        // ======================== SECTION: ENTRY HEADERS UI BUILD ========================
+        // ── Trade settings label and dashboard status ────────────────────
         private Panel BuildSettingsSectionLabel(out Label symbolLabel)
         {
             Color panelBg = Color.FromArgb(8, 10, 15);
@@ -134,7 +134,7 @@ using System.Windows.Forms;
             menu.Show(_lblDashboardHeader, new Point(0, _lblDashboardHeader.Height));
         }
 
-        // ======================== SECTION: ROW OF ENTRY CARDS ========================
+        // ── Entry cards ──────────────────────────────────────────────────
         private Panel BuildEntryCards()
         {
             Panel row = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = Color.FromArgb(8, 10, 15) };
@@ -160,7 +160,7 @@ using System.Windows.Forms;
             return row;
         }
 
-        // ======================== SECTION: MANAGEMENT CARDS ===================
+        // ── Management cards ─────────────────────────────────────────────
         private Panel BuildManagementRow(
             Color accent1, string action1, string desc1, string[] keys1,
             Color accent2, string action2, string desc2, string[] keys2)
@@ -245,7 +245,7 @@ using System.Windows.Forms;
             return card;
         }
 
-        // ======================== SECTION: CARD - HOTKEY (BUY / SELL) ========================
+        // ── Hotkey card (BUY / SELL) ─────────────────────────────────────
         private Panel MakeHotkeyCard(Color accent, string action, string desc, string[] keys)
         {
             Panel card = new Panel { BackColor = Color.FromArgb(13, 16, 23) };
@@ -303,7 +303,7 @@ using System.Windows.Forms;
             return card;
         }
 
-        // ======================== SECTION: KEY BADGE (Ctrl | Alt | Q) ========================
+        // ── Key badge (Ctrl | Alt | Q) ───────────────────────────────────
         private static Panel MakeKeyBadge(List<string> keys)
         {
             Font font = new Font("Courier New", 11f, FontStyle.Regular, GraphicsUnit.Point);
@@ -369,7 +369,7 @@ using System.Windows.Forms;
             return Math.Max(1, totalWidth);
         }
 
-        // ======================== SECTION: LIVE LOG-PANEL ========================
+        // ── Command log panel ────────────────────────────────────────────
         private Panel BuildLogPanel()
         {
             Color panelBg = Color.FromArgb(8, 10, 15);
@@ -432,7 +432,7 @@ using System.Windows.Forms;
             return container;
         }
 
-        // ======================== SECTION: MEASURE FRESHEST BROKER DAILY STATS ========================
+        // ── Freshest broker date ─────────────────────────────────────────
         // Scans every MT terminal's MQL5/Files/CybeNo/hkb_daily_stats.json
         // and returns the latest "date" value found. If none is found, or the
         // freshest one is older than today, returns today's date.

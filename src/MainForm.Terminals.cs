@@ -212,10 +212,10 @@ internal partial class MainForm : Form
                     Directory.CreateDirectory(path);
                     File.WriteAllText(Path.Combine(path, "hkb_auto_sltp.json"), json);
                 }
-                catch { /* terminal cerrado — archivo huérfano, ignorar */ }
+                catch { /* terminal closed — orphaned file, ignore */ }
             }
         }
-        catch { /* silencioso */ }
+        catch { /* silent */ }
     }
 
     private void WriteAutoSltpToNewTerminals()
@@ -431,7 +431,7 @@ internal partial class MainForm : Form
             var info = group.First();
             var login = GetTerminalLogin(info.FilesFolder);
             if (login <= 0) continue;
-            // Se dedupea por login y se muestra "Broker #Login".
+            // Deduplicated by login and shown as "Broker #Login".
             var label = TerminalDisplayName(info);
             if (!label.Contains('#')) label = $"{label} #{login}";
             // One entry per login. Terminals that share a login appear once, and accounts whose
@@ -524,7 +524,7 @@ internal partial class MainForm : Form
                                  long newLogin = 0)
     {
         Console.WriteLine($"[HKB] TerminalChanged: '{oldBroker}'({_currentTerminalId}:{_currentLogin})→'{newBroker}'({newTerminalId}:{newLogin}) | currentSym='{_currentSymbol}' incomingSym='{incomingNormalizedSymbol}'");
-        // Guardar settings del símbolo/cuenta anterior antes de cambiar identidad visual.
+        // Save the previous symbol/account settings before the shown identity changes.
         SaveCurrentSymbolSettings();
         _currentBroker     = newBroker;
         _currentTerminalId = newTerminalId;
