@@ -121,7 +121,7 @@ internal partial class MainForm : Form
             string tmp  = fin + ".tmp";
             // The command is written to a .tmp file and then renamed, so a reader polling the
             // queue never sees a partly written command.
-            File.WriteAllText(tmp, fullAction, System.Text.Encoding.ASCII);
+            File.WriteAllText(tmp, fullAction, Encoding.ASCII);
             File.Move(tmp, fin, overwrite: true);
             AppendLog(DateTime.Now.ToString("HH:mm:ss"), "SYSTEM", action, "-",
                 enable ? Red : Dim, enable ? Red : Dim,

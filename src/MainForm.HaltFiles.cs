@@ -50,7 +50,7 @@ internal partial class MainForm : Form
             {
                 var eaHaltFile = Path.Combine(mt5Path, "hkb_risk_halt.txt");
                 // Read existing entries for other accounts
-                var existing = new System.Collections.Generic.List<string>();
+                var existing = new List<string>();
                 if (File.Exists(eaHaltFile))
                 {
                     foreach (var line in File.ReadAllLines(eaHaltFile))

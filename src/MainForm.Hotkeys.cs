@@ -266,8 +266,7 @@ internal partial class MainForm : Form
             // for every button; the right click belongs to the hotkey dialog.
             if (!_armed || e is MouseEventArgs { Button: not MouseButtons.Left }) return;
 
-            var (activeHandle, _, isTerminal) = GetFocusedTerminal();
-            string targetHandle = activeHandle;
+            var (focusedFolder, _, isTerminal) = GetFocusedTerminal();
             // A command is sent only when the focused window is a terminal. Otherwise the card
             // flashes amber and the click is logged as blocked.
             if (!isTerminal)
@@ -279,7 +278,7 @@ internal partial class MainForm : Form
             }
 
             FlashCard(card);
-            ExecuteCommand(cmdAction, targetHandle);
+            ExecuteCommand(cmdAction, focusedFolder);
         });
     }
 

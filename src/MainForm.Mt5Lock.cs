@@ -219,7 +219,7 @@ internal partial class MainForm : Form
         // Cache entries are matched on FilesFolder against the parent of targetPath, so targetPath
         // is expected to sit one level below that folder.
         string terminalDataDir = Path.GetDirectoryName(targetPath) ?? "";
-        UInt32 matchedPid = 0;
+        uint matchedPid = 0;
         string matchedBroker = "";
 
         // Look up the running terminal in the metadata cache

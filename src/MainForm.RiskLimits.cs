@@ -262,7 +262,7 @@ partial class MainForm : Form
     {
         // Marshals to the UI thread; CheckRiskLimits may call this from another thread.
         if (InvokeRequired) { Invoke(new Action(() => SetRiskHaltedUI(halted))); return; }
-        Console.WriteLine($"[HKB] SetRiskHaltedUI({halted}) — stack: {new System.Diagnostics.StackTrace(true).ToString().Split('\n')[1].Trim()}");
+        Console.WriteLine($"[HKB] SetRiskHaltedUI({halted}) — stack: {new StackTrace(true).ToString().Split('\n')[1].Trim()}");
 
         if (halted)
         {

@@ -90,15 +90,13 @@ internal partial class MainForm : Form
     {
         if (_btnAutoSltp == null) return;
 
-        Color amber = Amber;
         Color bgDim = Color.FromArgb(18, 20, 28);
 
-        Color green = Green;
         Color bgActive = Color.FromArgb(12, 30, 20);
         Color borderDim = Color.FromArgb(50, 56, 70);
         Color borderGreen = Color.FromArgb(0, 180, 96);
 
-        _btnAutoSltp.ForeColor = _autoSltpEnabled ? green : amber;
+        _btnAutoSltp.ForeColor = _autoSltpEnabled ? Green : Amber;
         _btnAutoSltp.BackColor = _autoSltpEnabled ? bgActive : bgDim;
         _btnAutoSltp.FlatAppearance.BorderColor = _autoSltpEnabled ? borderGreen : borderDim;
         _btnAutoSltp.FlatAppearance.MouseOverBackColor = _autoSltpEnabled
@@ -187,7 +185,7 @@ internal partial class MainForm : Form
                 .ToList();
 
             var targets = uniqueTerminals
-                .Select(t => (path: Path.Combine(t.FilesFolder, AutoStartValueName), info: (TerminalInfo?)t))
+                .Select(t => (path: Path.Combine(t.FilesFolder, AutoStartValueName), info: t))
                 .ToList();
 
             // With no detected terminals it falls back to the default MT5 Files path. A null info

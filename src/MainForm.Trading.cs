@@ -78,16 +78,16 @@ internal partial class MainForm : Form
             }
             // Exactly one distinct folder lets the command go through, even if several cache
             // entries share that folder.
-            filesFolder = distinctFolders.Count == 1 ? distinctFolders[0] : (string)null;
+            filesFolder = distinctFolders.Count == 1 ? distinctFolders[0] : null;
         }
 
         // Command written to file — matches EA's ProcessCommand parser exactly
         string cmdAction = action == "FLATTEN_ALL" ? "CLOSE_ALL" :
                            action == "BREAKEVEN"   ? "BE"        :
                            action == "HALF_CLOSE"  ? "HALF"      : action;
-        // action_ carries the command word into the filename. In AUTO mode it becomes AUTO_BUY or
+        // fileAction carries the command word into the filename. In AUTO mode it becomes AUTO_BUY or
         // AUTO_SELL, so the filename matches the file content.
-        var action_ = cmdAction;
+        var fileAction = cmdAction;
         var targetSym = action == "FLATTEN_ALL" ? "ALL" : _mt5Symbol;
         string content; string lots;
         if (_autoSizeSettings.Enabled && (action == "BUY" || action == "SELL"))
@@ -95,7 +95,7 @@ internal partial class MainForm : Form
             // AUTO mode: tell EA to compute lot + SL from equity/candles at execution time
             var autoDir = action == "BUY" ? "AUTO_BUY" : "AUTO_SELL";
             // Zero in the last field means no R-multiple take profit.
-            var tpRVal  = _autoSizeSettings.TpREnabled ? (double)_autoSizeSettings.TpRMultiple : 0.0;
+            var tpRVal  = _autoSizeSettings.TpREnabled ? _autoSizeSettings.TpRMultiple : 0.0;
             // Field order is AUTO_x|symbol|risk%|TP|SL timeframe|lookback|buffer|max lot|TP R. For
             // example, "AUTO_BUY|XAUUSD|1.0|0|H1|5|20|2.00|2.0". The reader splits on '|', so
             // fields are positional, and numbers take '.' whatever the culture.
@@ -103,26 +103,24 @@ internal partial class MainForm : Form
             // The log shows the risk as a percentage, such as "1.0%", because the lot is computed
             // at execution and is not known here.
             lots    = _autoSizeSettings.RiskPercent.ToString("0.0") + "%";
-            action_ = autoDir;
+            fileAction = autoDir;
         }
         else
         {
             // Manual mode sends action|symbol|lots|SL|TP, such as "BUY|NAS100|0.10|50|100". SL and
             // TP are truncated to whole numbers.
-            content = FormattableString.Invariant($"{action_}|{targetSym}|{_nudLot.Value:0.00}|{(int)_nudSL.Value}|{(int)_nudTP.Value}");
+            content = FormattableString.Invariant($"{fileAction}|{targetSym}|{_nudLot.Value:0.00}|{(int)_nudSL.Value}|{(int)_nudTP.Value}");
             lots    = _nudLot.Value.ToString("0.00");
         }
 
         // Local time is used so queued filenames sort in the order the presses were made.
-        var now_  = DateTime.Now;
-
         // Timestamped filename avoids OldestCommandFile race with EA's sort/close in same tick
-        string ts       = now_.ToString("yyyyMMdd_HHmmss_fff");
+        string ts       = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
         // Millisecond precision plus the action and symbol keep filenames unique for presses in
         // the same second, except for repeats of the same BUY or SELL in the same millisecond.
         string cmdFname = action == "FLATTEN_ALL"
             ? $"cmd_{ts}_CLOSEALL.txt"
-            : $"cmd_{ts}_{action_}_{NormalizeSymbol(targetSym)}.txt";
+            : $"cmd_{ts}_{fileAction}_{NormalizeSymbol(targetSym)}.txt";
 
         string queueFolder = filesFolder != null ? GetQueueFolder(filesFolder) : "";
         string resultFile  = filesFolder != null ? GetResultFile(filesFolder)  : "";
@@ -158,19 +156,17 @@ internal partial class MainForm : Form
         _lblLatencyVal.Text  = sw.ElapsedMilliseconds.ToString() + "ms";
 
         var actionColor = GetActionColor(action);
-        var logNow = DateTime.Now;
-        var sym = targetSym;
-        string timeStamp = logNow.ToString("HH:mm:ss");
+        string timeStamp = DateTime.Now.ToString("HH:mm:ss");
 
         if (!writeOk)
         {
-            AppendLog(timeStamp, sym, action, lots, actionColor, Red, "✗ FILE ERR");
+            AppendLog(timeStamp, targetSym, action, lots, actionColor, Red, "✗ FILE ERR");
             return;
         }
 
         // This call is not awaited, so the UI thread returns right away. The result row is added
         // later from ReadResultAsync.
-        ReadResultAsync(timeStamp, sym, action, lots, actionColor, resultFile);
+        ReadResultAsync(timeStamp, targetSym, action, lots, actionColor, resultFile);
     }
 
     private static async Task<string> PollResultFileAsync(string resultFile)
@@ -556,7 +552,7 @@ internal partial class MainForm : Form
         }
 
         _armed = !_armed;
-        System.Console.WriteLine("[HKB] ToggleArmed → " + (_armed ? "ARMED" : "DISARMED") + " (user click)");
+        Console.WriteLine("[HKB] ToggleArmed → " + (_armed ? "ARMED" : "DISARMED") + " (user click)");
         var col = _armed ? Green : Amber;
 
         _accentStrip.BackColor           = col;

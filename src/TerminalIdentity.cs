@@ -54,7 +54,7 @@ static class TerminalIdentity
     {
         var result = new Dictionary<uint, TerminalInfo>();
         // Case-insensitive, so a process exe dir matches origin.txt whatever its casing.
-        var dirMap = new Dictionary<string, TerminalInfo>(System.StringComparer.OrdinalIgnoreCase);
+        var dirMap = new Dictionary<string, TerminalInfo>(StringComparer.OrdinalIgnoreCase);
         if (Directory.Exists(metaQuotesPath))
         {
             foreach (string folder in Directory.GetDirectories(metaQuotesPath))
@@ -66,7 +66,7 @@ static class TerminalIdentity
                 {
                     // origin.txt is read as UTF-16. Trailing separators are trimmed to match the
                     // exe-dir normalization in the process loop.
-                    string dir = File.ReadAllText(origin, System.Text.Encoding.Unicode).Trim()
+                    string dir = File.ReadAllText(origin, Encoding.Unicode).Trim()
                         .TrimEnd('\\', '/');
                     string id = Path.GetFileName(folder);
                     // If two data folders name the same install dir, the later one enumerated
@@ -92,7 +92,7 @@ static class TerminalIdentity
             string filesFolder = Path.Combine(exeDir, "MQL5", "Files");
             if (Directory.Exists(filesFolder))
                 result[pid] = new TerminalInfo(filesFolder, CleanFolderName(exeDir, Path.GetFileName(exeDir)),
-                                               TerminalIdentity.PortableId(exeDir), Portable: true);
+                                               PortableId(exeDir), Portable: true);
         }
         return result;
     }
