@@ -327,12 +327,12 @@ internal partial class MainForm : Form
 
     private static int ActionToHotkeyId(string action) => action switch
     {
-        "BUY"          => 1,
-        "SELL"         => 2,
-        "BREAKEVEN"    => 3,
-        "HALF CLOSE"   => 4,
-        "CLOSE SYMBOL" => 5,
-        "FLATTEN ALL"  => 6,
+        "BUY"          => HK_BUY,
+        "SELL"         => HK_SELL,
+        "BREAKEVEN"    => HK_BREAKEVEN,
+        "HALF CLOSE"   => HK_HALF_CLOSE,
+        "CLOSE SYMBOL" => HK_CLOSE_SYMBOL,
+        "FLATTEN ALL"  => HK_FLATTEN_ALL,
         _              => -1
     };
 
@@ -463,17 +463,17 @@ internal partial class MainForm : Form
 
     private static string JsonKeyByHotkeyId(int id) => id switch
     {
-        1 => "BUY",        2 => "SELL",
-        3 => "BREAKEVEN",  4 => "HALF_CLOSE",
-        5 => "CLOSE_SYMBOL", 6 => "FLATTEN_ALL",
+        HK_BUY          => "BUY",          HK_SELL        => "SELL",
+        HK_BREAKEVEN    => "BREAKEVEN",    HK_HALF_CLOSE  => "HALF_CLOSE",
+        HK_CLOSE_SYMBOL => "CLOSE_SYMBOL", HK_FLATTEN_ALL => "FLATTEN_ALL",
         _ => ""
     };
 
     private static int JsonKeyToHotkeyId(string key) => key switch
     {
-        "BUY"          => 1,  "SELL"        => 2,
-        "BREAKEVEN"    => 3,  "HALF_CLOSE"  => 4,
-        "CLOSE_SYMBOL" => 5,  "FLATTEN_ALL" => 6,
+        "BUY"          => HK_BUY,           "SELL"        => HK_SELL,
+        "BREAKEVEN"    => HK_BREAKEVEN,     "HALF_CLOSE"  => HK_HALF_CLOSE,
+        "CLOSE_SYMBOL" => HK_CLOSE_SYMBOL,  "FLATTEN_ALL" => HK_FLATTEN_ALL,
         _              => -1
     };
 
