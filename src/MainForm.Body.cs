@@ -247,7 +247,7 @@ internal partial class MainForm : Form
     // The window only hides: hotkeys, timers and the tray icon keep running.
     private void HideToTray() => Hide();
 
-    private static Icon CreateHtkTrayIcon()
+    private static Icon CreateTrayIcon()
     {
         // The bitmap is kept in _trayBitmap for as long as the icon made from its handle lives.
         _trayBitmap = new Bitmap(16, 16);

@@ -452,15 +452,15 @@ using System.Windows.Forms;
                     {
                         // The subfolder name comes from AutoStartValueName, so the path depends on
                         // that value matching the folder the terminals write into.
-                        string f1 = Path.Combine(termDir, "MQL5", "Files", AutoStartValueName, "hkb_daily_stats.json");
-                        if (File.Exists(f1))
+                        string statsPath = Path.Combine(termDir, "MQL5", "Files", AutoStartValueName, "hkb_daily_stats.json");
+                        if (File.Exists(statsPath))
                         {
                             try
                             {
                                 // Each file is parsed on its own, so one unreadable or malformed
                                 // file is skipped by the inner catch and the scan goes on with the
                                 // remaining terminals.
-                                dynamic stats = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(f1));
+                                dynamic stats = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(statsPath));
                                 string dt = (string)(stats?.date ?? "");
                                 // Dates are compared as plain strings with ordinal order, which
                                 // only ranks them correctly while every file writes the same

@@ -27,11 +27,11 @@ internal partial class MainForm : Form
             if (string.IsNullOrEmpty(installDir) || string.IsNullOrEmpty(until)) return;
 
             // Check if still valid (broker date hasn't passed)
-            string brk = string.IsNullOrEmpty(_currentBrokerDate) ? DateTime.Today.ToString("yyyy-MM-dd") : _currentBrokerDate;
+            string brokerDate = string.IsNullOrEmpty(_currentBrokerDate) ? DateTime.Today.ToString("yyyy-MM-dd") : _currentBrokerDate;
             // Dates are compared as "yyyy-MM-dd" strings, so ordinal order matches calendar order;
             // the lock is over once the broker date reaches the until date, not only once it
             // passes it. A broker date in any other format would break this comparison.
-            if (string.Compare(brk, until, StringComparison.Ordinal) >= 0)
+            if (string.Compare(brokerDate, until, StringComparison.Ordinal) >= 0)
             {
                 // Lock expired — clear it
                 ClearMt5Lock();
@@ -117,12 +117,12 @@ internal partial class MainForm : Form
         try
         {
             Directory.CreateDirectory(queueFolder);
-            string fin  = Path.Combine(queueFolder, name);
-            string tmp  = fin + ".tmp";
+            string dest = Path.Combine(queueFolder, name);
+            string tmp  = dest + ".tmp";
             // The command is written to a .tmp file and then renamed, so a reader polling the
             // queue never sees a partly written command.
             File.WriteAllText(tmp, fullAction, Encoding.ASCII);
-            File.Move(tmp, fin, overwrite: true);
+            File.Move(tmp, dest, overwrite: true);
             AppendLog(DateTime.Now.ToString("HH:mm:ss"), "SYSTEM", action, "-",
                 enable ? Red : Dim, enable ? Red : Dim,
                 enable ? $"Click-SL mode ON ({riskPct:0.0}% risk)" : "Click-SL mode OFF");

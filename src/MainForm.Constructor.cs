@@ -88,7 +88,7 @@ partial class MainForm : Form
 
         _trayIcon = new NotifyIcon
         {
-            Icon = CreateHtkTrayIcon(),
+            Icon = CreateTrayIcon(),
             Text = Loc.T("app.tray.running"),
             ContextMenuStrip = trayMenu,
             Visible = true,

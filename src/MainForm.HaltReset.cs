@@ -55,10 +55,10 @@ internal partial class MainForm : Form
                 // or deleting it from nothing would drop the other accounts' entries.
                 try
                 {
-                    var rArr = JObject.Parse(File.ReadAllText(RiskHaltFile))["halted_accounts"] as JArray;
-                    if (rArr != null)
+                    var savedEntries = JObject.Parse(File.ReadAllText(RiskHaltFile))["halted_accounts"] as JArray;
+                    if (savedEntries != null)
                     {
-                        foreach (var entry in rArr)
+                        foreach (var entry in savedEntries)
                         {
                             // The cleared entry keeps its account and halted_at; only halted and
                             // reason change, so other accounts' entries stay as read.
@@ -78,8 +78,8 @@ internal partial class MainForm : Form
                 // an empty list.
                 if (updatedArr?.Count > 0)
                 {
-                    var multiRetain = new JObject { ["halted_accounts"] = updatedArr };
-                    File.WriteAllText(RiskHaltFile, multiRetain.ToString(Formatting.Indented));
+                    var retained = new JObject { ["halted_accounts"] = updatedArr };
+                    File.WriteAllText(RiskHaltFile, retained.ToString(Formatting.Indented));
                 }
                 else if (updatedArr != null) File.Delete(RiskHaltFile);
             }

@@ -82,22 +82,22 @@ partial class MainForm : Form
                 {
                     bool acctHalted = (bool)(acct.halted ?? false);
                     string acctNumberStr = (string)(acct.account ?? "");
-                    string hatStr = (string)(acct.halted_at ?? "");
+                    string haltedAtText = (string)(acct.halted_at ?? "");
                     string reason = (string)(acct.reason ?? "Risk limit reached");
 
                     if (!acctHalted) continue;
 
-                    DateTime hat;
+                    DateTime haltedAt;
                     // An unparseable halt time cannot be matched to a day, so the entry is handed
                     // to pruning.
-                    if (!DateTime.TryParse(hatStr, out hat))
+                    if (!DateTime.TryParse(haltedAtText, out haltedAt))
                     {
                         maybeRemoved = true;
                         continue;
                     }
 
                     // Not from the current broker day — leave it for PruneStaleHalts.
-                    if (hat.Date != localToday)
+                    if (haltedAt.Date != localToday)
                     {
                         maybeRemoved = true;
                         continue;
@@ -110,23 +110,23 @@ partial class MainForm : Form
                     bool recovered = false;
                     try
                     {
-                        string tr = Path.Combine(
+                        string terminalRoot = Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                             "MetaQuotes", "Terminal");
-                        if (Directory.Exists(tr))
+                        if (Directory.Exists(terminalRoot))
                         {
-                            foreach (string dir in Directory.GetDirectories(tr))
+                            foreach (string dir in Directory.GetDirectories(terminalRoot))
                             {
-                                string halPath = Path.Combine(dir, "MQL5", "Files", AutoStartValueName, "hkb_risk_halt_ea.json");
-                                if (!File.Exists(halPath)) continue;
-                                dynamic halLevel = JsonConvert.DeserializeObject(File.ReadAllText(halPath));
-                                if (halLevel == null) continue;
+                                string eaHaltPath = Path.Combine(dir, "MQL5", "Files", AutoStartValueName, "hkb_risk_halt_ea.json");
+                                if (!File.Exists(eaHaltPath)) continue;
+                                dynamic eaHalt = JsonConvert.DeserializeObject(File.ReadAllText(eaHaltPath));
+                                if (eaHalt == null) continue;
                                 // A file without an account reads as 0, so it never matches a real
                                 // account string.
-                                if (((long)(halLevel.account ?? 0L)).ToString() != acctNumberStr) continue;
+                                if (((long)(eaHalt.account ?? 0L)).ToString() != acctNumberStr) continue;
                                 // The EA still reports a halt for this account, so the search
                                 // stops and the halt is restored.
-                                if ((bool)(halLevel.halted ?? false)) break;
+                                if ((bool)(eaHalt.halted ?? false)) break;
                                 // Only an explicit false from the EA counts as cleared; a missing
                                 // or unreadable EA file leaves recovered false and the halt
                                 // restored.

@@ -275,10 +275,10 @@ partial class MainForm : Form
         foreach (var (_, t) in GetTerminalCache()) {
             // The bridge subfolder reuses the auto-start value name, so renaming that constant
             // also moves the folder every terminal reads from.
-            string hbPath = Path.Combine(t.FilesFolder, AutoStartValueName);
+            string bridgePath = Path.Combine(t.FilesFolder, AutoStartValueName);
             // Add returns false for a path already seen in any casing, which keeps the list free
             // of duplicates while keeping scan order.
-            if (unique.Add(hbPath)) paths.Add(hbPath);
+            if (unique.Add(bridgePath)) paths.Add(bridgePath);
         }
         return paths;
     }
