@@ -24,7 +24,7 @@ internal partial class MainForm : Form
         // Every settings file lives under %APPDATA%\CybeNo, the folder RiskManagerForm and
         // AutoSizeForm use too.
         string appDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AutoStartValueName);
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppName);
         SettingsFile         = Path.Combine(appDir, "hotkeys.json");
         SymbolSettingsFile   = Path.Combine(appDir, "symbol_settings.json");
         SymbolMappingsFile   = Path.Combine(appDir, "symbol_mappings.json");
@@ -402,7 +402,7 @@ internal partial class MainForm : Form
             UpdateSyncStatus("⚠ Update failed", Red);
             AppendLog(DateTime.Now.ToString("HH:mm:ss"), "SYSTEM", "UPDATE", "-", Amber, Red, "✗ " + ex.Message);
             MessageBox.Show(this, string.Format(Loc.T("update.failed"), ex.Message),
-                AutoStartValueName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

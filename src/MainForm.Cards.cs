@@ -450,9 +450,9 @@ using System.Windows.Forms;
                 {
                     foreach (string termDir in Directory.GetDirectories(terminalDir))
                     {
-                        // The subfolder name comes from AutoStartValueName, so the path depends on
+                        // The subfolder name comes from AppName, so the path depends on
                         // that value matching the folder the terminals write into.
-                        string statsPath = Path.Combine(termDir, "MQL5", "Files", AutoStartValueName, "hkb_daily_stats.json");
+                        string statsPath = Path.Combine(termDir, "MQL5", "Files", AppName, "hkb_daily_stats.json");
                         if (File.Exists(statsPath))
                         {
                             try

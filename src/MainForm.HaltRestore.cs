@@ -35,7 +35,7 @@ partial class MainForm : Form
                 {
                     foreach (string dir in Directory.GetDirectories(terminalRoot))
                     {
-                        string statsPath = Path.Combine(dir, "MQL5", "Files", AutoStartValueName, "hkb_daily_stats.json");
+                        string statsPath = Path.Combine(dir, "MQL5", "Files", AppName, "hkb_daily_stats.json");
                         if (!File.Exists(statsPath)) continue;
                         try
                         {
@@ -117,7 +117,7 @@ partial class MainForm : Form
                         {
                             foreach (string dir in Directory.GetDirectories(terminalRoot))
                             {
-                                string eaHaltPath = Path.Combine(dir, "MQL5", "Files", AutoStartValueName, "hkb_risk_halt_ea.json");
+                                string eaHaltPath = Path.Combine(dir, "MQL5", "Files", AppName, "hkb_risk_halt_ea.json");
                                 if (!File.Exists(eaHaltPath)) continue;
                                 dynamic eaHalt = JsonConvert.DeserializeObject(File.ReadAllText(eaHaltPath));
                                 if (eaHalt == null) continue;

@@ -109,13 +109,13 @@ internal partial class MainForm : Form
         // folder under the AppData MetaQuotes root. An empty string means nothing was found.
         string picked = PickDefaultTerminalFolder();
         if (picked is not null)
-            return Path.Combine(picked, AutoStartValueName);
+            return Path.Combine(picked, AppName);
 
         var terminals = GetTerminalCache();
 
         foreach (var (_, terminal) in terminals)
         {
-            string candidate = Path.Combine(terminal.FilesFolder, AutoStartValueName);
+            string candidate = Path.Combine(terminal.FilesFolder, AppName);
             if (Directory.Exists(Path.Combine(candidate, "in")))
                 return candidate;
         }
@@ -123,7 +123,7 @@ internal partial class MainForm : Form
         // This loop returns on its first pass, so it yields the first cached terminal even when no
         // "in" folder exists yet.
         foreach (var (_, terminal) in terminals)
-            return Path.Combine(terminal.FilesFolder, AutoStartValueName);
+            return Path.Combine(terminal.FilesFolder, AppName);
 
         string terminalRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -134,7 +134,7 @@ internal partial class MainForm : Form
             foreach (string dir in Directory.GetDirectories(terminalRoot))
             {
                 if (Directory.Exists(Path.Combine(dir, "MQL5")))
-                    return Path.Combine(dir, "MQL5", "Files", AutoStartValueName);
+                    return Path.Combine(dir, "MQL5", "Files", AppName);
             }
         }
 
@@ -358,7 +358,7 @@ internal partial class MainForm : Form
         {
             var logDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                AutoStartValueName);
+                AppName);
             Directory.CreateDirectory(logDir);
             // The error is appended to a log file first, in a best-effort way, so a failure to log
             // never stops the user from seeing the warning.

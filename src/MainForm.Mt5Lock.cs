@@ -53,7 +53,7 @@ internal partial class MainForm : Form
     {
         if (string.IsNullOrEmpty(_lastFocusedFilesFolder))
         {
-            MessageBox.Show(Loc.T("stepaway.focus_first"), AutoStartValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(Loc.T("stepaway.focus_first"), AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -65,7 +65,7 @@ internal partial class MainForm : Form
             // can still step away.
             if (!string.IsNullOrEmpty(installDir) && installDir.Equals(_mt5LockedInstallDir, StringComparison.OrdinalIgnoreCase))
             {
-                MessageBox.Show(Loc.T("stepaway.already_locked"), AutoStartValueName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(Loc.T("stepaway.already_locked"), AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
         }
@@ -121,7 +121,7 @@ internal partial class MainForm : Form
         // Lock " pass.
         if (!lockText.Equals("LOCK", StringComparison.OrdinalIgnoreCase))
         {
-            MessageBox.Show(Loc.T("stepaway.failed"), AutoStartValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(Loc.T("stepaway.failed"), AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 

@@ -21,7 +21,7 @@ partial class MainForm : Form
         {
             var lockPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                AutoStartValueName, "risk_lock.json");
+                AppName, "risk_lock.json");
             if (!File.Exists(lockPath)) return;
 
             dynamic lockData = JsonConvert.DeserializeObject(File.ReadAllText(lockPath));
@@ -213,7 +213,7 @@ partial class MainForm : Form
             {
                 var overridePath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    AutoStartValueName, "update_override.json");
+                    AppName, "update_override.json");
                 if (File.Exists(overridePath))
                 {
                     try

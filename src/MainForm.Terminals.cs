@@ -185,7 +185,7 @@ internal partial class MainForm : Form
                 .ToList();
 
             var targets = uniqueTerminals
-                .Select(t => (path: Path.Combine(t.FilesFolder, AutoStartValueName), info: t))
+                .Select(t => (path: Path.Combine(t.FilesFolder, AppName), info: t))
                 .ToList();
 
             // With no detected terminals it falls back to the default MT5 Files path. A null info

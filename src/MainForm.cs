@@ -23,7 +23,7 @@ partial class MainForm : Form
     // ── Tray / auto-start ────────────────────────────────────────────
     private static Bitmap _trayBitmap;
     private const string AutoStartRegKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-    private const string AutoStartValueName = "CybeNo";
+    private const string AppName = "CybeNo";
 
     // ── Alert state ──────────────────────────────────────────────────
     private Form _riskNotificationPopup;
@@ -273,9 +273,9 @@ partial class MainForm : Form
         var unique = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var paths  = new List<string>();
         foreach (var (_, t) in GetTerminalCache()) {
-            // The bridge subfolder reuses the auto-start value name, so renaming that constant
-            // also moves the folder every terminal reads from.
-            string bridgePath = Path.Combine(t.FilesFolder, AutoStartValueName);
+            // The bridge subfolder is named after the app, so changing AppName also moves the
+            // folder every terminal reads from.
+            string bridgePath = Path.Combine(t.FilesFolder, AppName);
             // Add returns false for a path already seen in any casing, which keeps the list free
             // of duplicates while keeping scan order.
             if (unique.Add(bridgePath)) paths.Add(bridgePath);
@@ -315,7 +315,7 @@ partial class MainForm : Form
     private static string GetQueueFolder(string filesFolder) {
         // Commands go into the "in" subfolder of the bridge folder inside the terminal's files
         // folder.
-        return Path.Combine(filesFolder, AutoStartValueName, "in");
+        return Path.Combine(filesFolder, AppName, "in");
     }
     private static string GetResultFile(string filesFolder) {
         return Path.Combine(filesFolder, "hotkey_result.txt");
