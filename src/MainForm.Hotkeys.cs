@@ -389,8 +389,8 @@ internal partial class MainForm : Form
             }
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
             File.WriteAllText(SettingsFile,
-                System.Text.Json.JsonSerializer.Serialize(json,
-                    new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                JsonSerializer.Serialize(json,
+                    new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex) { NotifySettingsSaveError("hotkeys.json", ex); }
     }
@@ -400,7 +400,7 @@ internal partial class MainForm : Form
         if (!File.Exists(SettingsFile)) return;
         try
         {
-            var json = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(
+            var json = JsonSerializer.Deserialize<Dictionary<string, string>>(
                 File.ReadAllText(SettingsFile));
             if (json is null) return;
 
@@ -593,7 +593,7 @@ internal partial class MainForm : Form
         {
             string path = AutoSizeForm.SettingsFile;
             if (File.Exists(path))
-                _autoSizeSettings = System.Text.Json.JsonSerializer
+                _autoSizeSettings = JsonSerializer
                     .Deserialize<AutoSizeSettings>(File.ReadAllText(path))
                     ?? new AutoSizeSettings();
         }
@@ -684,7 +684,7 @@ internal partial class MainForm : Form
         if (!File.Exists(SymbolMappingsFile)) return;
         try
         {
-            var loaded = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(
+            var loaded = JsonSerializer.Deserialize<Dictionary<string, string>>(
                 File.ReadAllText(SymbolMappingsFile));
             if (loaded is not null)
                 _userSymbolMappings = new Dictionary<string, string>(loaded, StringComparer.OrdinalIgnoreCase);
@@ -698,8 +698,8 @@ internal partial class MainForm : Form
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SymbolMappingsFile)!);
             File.WriteAllText(SymbolMappingsFile,
-                System.Text.Json.JsonSerializer.Serialize(_userSymbolMappings,
-                    new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                JsonSerializer.Serialize(_userSymbolMappings,
+                    new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex) { NotifySettingsSaveError("symbol_mappings.json", ex); }
     }

@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 internal partial class MainForm : Form
 {
@@ -17,7 +19,7 @@ internal partial class MainForm : Form
         {
             if (!File.Exists(RiskSettingsFile)) return;
             var json = File.ReadAllText(RiskSettingsFile);
-            dynamic s = Newtonsoft.Json.JsonConvert.DeserializeObject(json);
+            dynamic s = JsonConvert.DeserializeObject(json);
             if (s == null) return;
             bool kill = (bool)(s.kill_mt5_on_limit ?? false);
             bool close = (bool)(s.close_positions_on_limit ?? false);
@@ -200,7 +202,7 @@ internal partial class MainForm : Form
             if (File.Exists(perHaltFile))
             {
                 var json = File.ReadAllText(perHaltFile);
-                dynamic ea = Newtonsoft.Json.JsonConvert.DeserializeObject(json);
+                dynamic ea = JsonConvert.DeserializeObject(json);
                 positionsFlat = (bool)(ea?.positions_flat ?? false);
             }
         }
@@ -388,18 +390,18 @@ internal partial class MainForm : Form
                 // record "unlocked".
                 if (!_mt5Locked) return;
                 Directory.CreateDirectory(Path.GetDirectoryName(RiskHaltFile)!);
-                File.WriteAllText(RiskHaltFile, Newtonsoft.Json.JsonConvert.SerializeObject(new
+                File.WriteAllText(RiskHaltFile, JsonConvert.SerializeObject(new
                 {
                     mt5_locked = true,
                     mt5_locked_terminal = _mt5LockedInstallDir,
                     mt5_locked_broker = _mt5LockedBroker,
                     mt5_locked_until = _mt5LockedUntil,
-                }, Newtonsoft.Json.Formatting.Indented));
+                }, Formatting.Indented));
                 return;
             }
             // Other keys in the halt file are preserved. Only the lock fields are rewritten or
             // removed.
-            var root = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(RiskHaltFile));
+            var root = JObject.Parse(File.ReadAllText(RiskHaltFile));
             // The plural key is always dropped, so only the single-terminal fields remain.
             root.Remove("mt5_locked_terminals");
             if (_mt5Locked)
@@ -416,7 +418,7 @@ internal partial class MainForm : Form
                 root.Remove("mt5_locked_broker");
                 root.Remove("mt5_locked_until");
             }
-            File.WriteAllText(RiskHaltFile, root.ToString(Newtonsoft.Json.Formatting.Indented));
+            File.WriteAllText(RiskHaltFile, root.ToString(Formatting.Indented));
         }
         catch { }
     }
