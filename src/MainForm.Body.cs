@@ -252,7 +252,7 @@ internal partial class MainForm : Form
         // The bitmap is kept in _trayBitmap for as long as the icon made from its handle lives.
         _trayBitmap = new Bitmap(16, 16);
         using (var g = Graphics.FromImage(_trayBitmap))
-        using (var b = new SolidBrush(Color.FromArgb(0, 255, 136)))
+        using (var b = new SolidBrush(Green))
         {
             g.Clear(Color.FromArgb(8, 10, 15));
             g.FillRectangle(b, 4, 4, 8, 8);

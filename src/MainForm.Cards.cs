@@ -187,7 +187,7 @@ using System.Windows.Forms;
 
         private Panel MakeMgmtCard(Color accent, string action, string desc, string[] keys)
         {
-            Panel card = new Panel { BackColor = Color.FromArgb(13, 16, 23) };
+            Panel card = new Panel { BackColor = BgPanel };
             card.Paint += (_, e) => {
                 using (Pen pen = new Pen(Color.FromArgb(26, 32, 48)))
                     e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
@@ -248,7 +248,7 @@ using System.Windows.Forms;
         // ── Hotkey card (BUY / SELL) ─────────────────────────────────────
         private Panel MakeHotkeyCard(Color accent, string action, string desc, string[] keys)
         {
-            Panel card = new Panel { BackColor = Color.FromArgb(13, 16, 23) };
+            Panel card = new Panel { BackColor = BgPanel };
             card.Paint += (_, e) => {
                 using (Pen pen = new Pen(Color.FromArgb(26, 32, 48)))
                     e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);

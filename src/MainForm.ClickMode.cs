@@ -231,7 +231,7 @@ internal partial class MainForm : Form
         var lblInfo = new Label
         {
             Text      = "All positions closed  ·  Trading disabled",
-            ForeColor = Color.FromArgb(74, 90, 112),
+            ForeColor = Dim,
             BackColor = Color.Transparent,
             Font      = new Font("Courier New", 9f, FontStyle.Regular, GraphicsUnit.Pixel),
             AutoSize  = true,
@@ -244,7 +244,7 @@ internal partial class MainForm : Form
             FlatStyle = FlatStyle.Flat,
             Location  = new Point(12, 94),
             Size      = new Size(148, 30),
-            BackColor = Color.FromArgb(13, 16, 23),
+            BackColor = BgPanel,
             ForeColor = Amber,
             Font      = new Font("Segoe UI", 10f, FontStyle.Regular, GraphicsUnit.Pixel),
             Cursor    = Cursors.Hand,

@@ -259,7 +259,7 @@ partial class MainForm : Form
         var lblTitleIcon = new Label
         {
             Text = "■",
-            ForeColor = Color.FromArgb(0, 255, 136), // Green
+            ForeColor = Green,
             Font = new Font("Segoe UI", 8f, FontStyle.Regular, GraphicsUnit.Pixel),
             AutoSize = true,
             BackColor = Color.Transparent
@@ -290,16 +290,16 @@ partial class MainForm : Form
             FlatStyle = FlatStyle.Flat,
             Size = new Size(44, 32),
             Dock = DockStyle.Right,
-            ForeColor = Color.FromArgb(74, 90, 112), // Dim
+            ForeColor = Dim,
             BackColor = Color.FromArgb(8, 10, 15), // bg3
             Font = new Font("Segoe UI", 11f, FontStyle.Regular, GraphicsUnit.Pixel),
             Cursor = Cursors.Hand,
             TabStop = false
         };
         btnClose.FlatAppearance.BorderSize = 0;
-        btnClose.FlatAppearance.MouseOverBackColor = Color.FromArgb(255, 51, 85); // --red
+        btnClose.FlatAppearance.MouseOverBackColor = Red;
         btnClose.MouseEnter += (_, __) => btnClose.ForeColor = Color.White;
-        btnClose.MouseLeave += (_, __) => btnClose.ForeColor = Color.FromArgb(74, 90, 112); // reset to Dim
+        btnClose.MouseLeave += (_, __) => btnClose.ForeColor = Dim;
         btnClose.Click += (_, __) => HideToTray();
 
         // Maximize Button (Flat + custom hover)
@@ -309,7 +309,7 @@ partial class MainForm : Form
             FlatStyle = FlatStyle.Flat,
             Size = new Size(44, 32),
             Dock = DockStyle.Right,
-            ForeColor = Color.FromArgb(74, 90, 112),
+            ForeColor = Dim,
             BackColor = Color.FromArgb(8, 10, 15),
             Font = new Font("Segoe UI", 11f, FontStyle.Regular, GraphicsUnit.Pixel),
             Cursor = Cursors.Hand,
@@ -318,7 +318,7 @@ partial class MainForm : Form
         btnMaximize.FlatAppearance.BorderSize = 0;
         btnMaximize.FlatAppearance.MouseOverBackColor = Color.FromArgb(26, 32, 48); // --border2
         btnMaximize.MouseEnter += (_, __) => btnMaximize.ForeColor = Color.FromArgb(232, 244, 255);
-        btnMaximize.MouseLeave += (_, __) => btnMaximize.ForeColor = Color.FromArgb(74, 90, 112);
+        btnMaximize.MouseLeave += (_, __) => btnMaximize.ForeColor = Dim;
         btnMaximize.Click += OnMaximizeClick;
 
         // Minimize Button
@@ -328,7 +328,7 @@ partial class MainForm : Form
             FlatStyle = FlatStyle.Flat,
             Size = new Size(44, 32),
             Dock = DockStyle.Right,
-            ForeColor = Color.FromArgb(74, 90, 112),
+            ForeColor = Dim,
             BackColor = Color.FromArgb(8, 10, 15),
             Font = new Font("Segoe UI", 14f, FontStyle.Bold, GraphicsUnit.Pixel),
             Cursor = Cursors.Hand,
@@ -337,13 +337,13 @@ partial class MainForm : Form
         btnMinimize.FlatAppearance.BorderSize = 0;
         btnMinimize.FlatAppearance.MouseOverBackColor = Color.FromArgb(26, 32, 48);
         btnMinimize.MouseEnter += (_, __) => btnMinimize.ForeColor = Color.FromArgb(232, 244, 255);
-        btnMinimize.MouseLeave += (_, __) => btnMinimize.ForeColor = Color.FromArgb(74, 90, 112);
+        btnMinimize.MouseLeave += (_, __) => btnMinimize.ForeColor = Dim;
         btnMinimize.Click += (_, __) => HideToTray();
 
         // Language switcher fixed 105px dropdown settings
         var langBtnBg = Color.FromArgb(8, 10, 15);
         var langMenuBg = Color.FromArgb(26, 32, 48);
-        var langText = Color.FromArgb(255, 179, 0);
+        var langText = Amber;
         var langFont = new Font("Courier New", 9f, FontStyle.Regular, GraphicsUnit.Pixel);
 
         var btnLang = new Button

@@ -15,7 +15,7 @@ partial class MainForm : Form
         {
             FormBorderStyle = FormBorderStyle.None,
             Size = new Size(420, 270),
-            BackColor = Color.FromArgb(13, 16, 23),
+            BackColor = BgPanel,
             StartPosition = FormStartPosition.CenterParent,
             ControlBox = false
         };

@@ -270,7 +270,7 @@ internal partial class MainForm : Form
         var t = new System.Windows.Forms.Timer { Interval = 150 };
         t.Tick += (_, _) =>
         {
-            card.BackColor = Color.FromArgb(13, 16, 23);
+            card.BackColor = BgPanel;
             t.Stop();
             t.Dispose();
         };

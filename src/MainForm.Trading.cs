@@ -239,21 +239,21 @@ internal partial class MainForm : Form
         switch (code)
         {
             case "FILLED":
-                return ("✓ FILLED", Color.FromArgb(0, 255, 136));
+                return ("✓ FILLED", Green);
             case "REJECTED":
                 // REJECTED takes the reason from field 6, falls back to field 5, and uses "error"
                 // otherwise. For example, "REJECTED|a|b|c|d|no money" gives "no money".
                 string rej = parts.Length > 5 ? parts[5] : (parts.Length > 4 ? parts[4] : "error");
-                return ("✗ REJECTED - " + rej, Color.FromArgb(255, 51, 85));
+                return ("✗ REJECTED - " + rej, Red);
             case "BLOCKED":
                 string blk = parts.Length > 3 ? parts[3] : "blocked";
-                return ("⚠ BLOCKED - " + blk, Color.FromArgb(255, 179, 0));
+                return ("⚠ BLOCKED - " + blk, Amber);
             case "PARTIAL":
                 string par = parts.Length > 4 ? parts[4] : "some positions failed";
-                return ("⚠ PARTLY DONE - " + par, Color.FromArgb(255, 179, 0));
+                return ("⚠ PARTLY DONE - " + par, Amber);
             default:
                 // An unknown code shows the whole raw line, so new result codes remain readable.
-                return ("? " + line, Color.FromArgb(74, 90, 112));
+                return ("? " + line, Dim);
         }
     }
 
@@ -262,13 +262,13 @@ internal partial class MainForm : Form
     {
         return action switch
         {
-            "BUY"        => Color.FromArgb(0, 255, 136),
-            "SELL"       => Color.FromArgb(255, 51, 85),
-            "BREAKEVEN"  => Color.FromArgb(0, 170, 255),
-            "HALF_CLOSE" => Color.FromArgb(0, 170, 255),
-            "CLOSE_SYMBOL" => Color.FromArgb(255, 179, 0),
-            "FLATTEN_ALL"  => Color.FromArgb(255, 51, 85),
-            _            => Color.FromArgb(74, 90, 112)
+            "BUY"        => Green,
+            "SELL"       => Red,
+            "BREAKEVEN"  => Blue,
+            "HALF_CLOSE" => Blue,
+            "CLOSE_SYMBOL" => Amber,
+            "FLATTEN_ALL"  => Red,
+            _            => Dim
         };
     }
 
