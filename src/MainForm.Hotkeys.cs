@@ -347,8 +347,8 @@ internal partial class MainForm : Form
         // and "F1" to "F24". A key outside these ranges gets no label, so only modifiers are saved
         // for it.
         if (k >= Keys.A && k <= Keys.Z)                   keys.Add(k.ToString());
-        else if (k >= Keys.D0 && k <= Keys.D9)            keys.Add(((int)k - 48).ToString());
-        else if (k >= Keys.NumPad0 && k <= Keys.NumPad9)  keys.Add("Num" + ((int)k - 96));
+        else if (k >= Keys.D0 && k <= Keys.D9)            keys.Add((k - Keys.D0).ToString());
+        else if (k >= Keys.NumPad0 && k <= Keys.NumPad9)  keys.Add("Num" + (k - Keys.NumPad0));
         else if (k >= Keys.F1 && k <= Keys.F24)           keys.Add(k.ToString());
         return keys;
     }

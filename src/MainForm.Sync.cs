@@ -239,8 +239,7 @@ partial class MainForm : Form
                 }
             }
 
-            var (fbVer, fbUrl, fbNotes, fbMandatory, fbHash) = await FirebaseService.GetLatestVersion();
-            ver = fbVer; url = fbUrl; notes = fbNotes; mandatory = fbMandatory; hash = fbHash;
+            (ver, url, notes, mandatory, hash) = await FirebaseService.GetLatestVersion();
             if (string.IsNullOrEmpty(ver)) return;
 
             if (!IsNewerVersion(ver, APP_VERSION)) return;
