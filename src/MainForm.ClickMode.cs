@@ -152,7 +152,7 @@ internal partial class MainForm : Form
                           FormattableString.Invariant($"\"tp_r\":{tpR:0.0}}}");
 
             List<string> paths = new List<string>();
-            paths.Add(filesFolder != null ? Path.Combine(filesFolder, "CybeNo") : GetMT5FilesPath());
+            paths.Add(filesFolder != null ? Path.Combine(filesFolder, AppName) : GetMT5FilesPath());
 
             foreach (string p in paths)
             {

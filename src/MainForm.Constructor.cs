@@ -146,7 +146,7 @@ partial class MainForm : Form
             BackColor = Color.Transparent
         };
 
-        _lblSymbol = new Label
+        _lblMt5Status = new Label
         {
             Text = Loc.T("status.mt5_waiting"),
             ForeColor = Dim,
@@ -184,7 +184,7 @@ partial class MainForm : Form
         };
 
         header.Controls.Add(lblConnected);
-        header.Controls.Add(_lblSymbol);
+        header.Controls.Add(_lblMt5Status);
         header.Controls.Add(_lblDashboardHeader);
 
         header.Layout += (_, __) =>
@@ -192,7 +192,7 @@ partial class MainForm : Form
             // The status labels are right-aligned again on every layout, because AutoSize widths
             // change with the text and the language.
             lblConnected.Location = new Point(header.Width - lblConnected.Width - 15, 14);
-            _lblSymbol.Location = new Point(header.Width - _lblSymbol.Width - 15, 32);
+            _lblMt5Status.Location = new Point(header.Width - _lblMt5Status.Width - 15, 32);
             _lblDashboardHeader.Location = new Point(
                 header.Width - _lblDashboardHeader.Width - 15,
                 52

@@ -351,8 +351,8 @@ internal partial class MainForm : Form
         WriteAutoSltpToNewTerminals();
         WriteSymbolMapToNewTerminals();
 
-        _lblSymbol.ForeColor = focusedMatched ? Green : Red;
-        _lblSymbol.Text = focusedMatched
+        _lblMt5Status.ForeColor = focusedMatched ? Green : Red;
+        _lblMt5Status.Text = focusedMatched
             ? string.Format(Loc.T("status.mt5_focused"), _focusedBrokerName ?? "TERMINAL")
             : Loc.T("status.mt5_not_focused");
     }

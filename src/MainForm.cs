@@ -56,7 +56,7 @@ partial class MainForm : Form
     // ── Dashboard panel ─────────────────────────────────────────────
     private Label _lblLatencyVal;
     private Label _lblTradesVal;
-    private Label _lblSymbol;
+    private Label _lblMt5Status;
     private Label _lblSyncStatus;
     private System.Windows.Forms.Timer _firebaseTimer;
     private System.Windows.Forms.Timer _historySyncTimer;
