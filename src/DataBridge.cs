@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+internal enum PreflightLevel { Ok, Amber, Red }
+
 // One row of a preflight report: a master/follower symbol pair with its values and both prices.
 internal sealed record PreflightRow(
     string MasterSym, string FollowerSym, string How, string Status,

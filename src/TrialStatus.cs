@@ -1,5 +1,3 @@
-internal enum PreflightLevel { Ok, Amber, Red }
-
 /// <summary>
 /// The set of states the trial can be in, including a hardware-ID mismatch.
 /// </summary>
